@@ -1,0 +1,34 @@
+using Avalonia.Controls;
+using Avalonia.Media;
+using JalraVex.AppCore;
+using JalraVex.Models;
+
+namespace JalraVex.Views;
+
+/// <summary>
+/// Live view of the send log (<see cref="AppState.SendLog"/>), with status
+/// icons and colours via <see cref="Converters"/>.
+/// </summary>
+public partial class SendLogWindow : Window
+{
+    private readonly AppState _state = AppState.Shared;
+
+    public SendLogWindow()
+    {
+        InitializeComponent();
+        LogItems.ItemsSource = _state.SendLog;
+        _state.SendLog.CollectionChanged += (_, _) => Sync();
+        ClearButton.Click += (_, _) => _state.SendLog.Clear();
+        // Events fire only on later changes, so this covers entries logged before the window
+        // opened.
+        Sync();
+    }
+
+    private void Sync()
+    {
+        bool any = _state.SendLog.Count > 0;
+        // The placeholder and scroller share one Panel, and exactly one is shown.
+        EmptyState.IsVisible = !any;
+        LogScroller.IsVisible = any;
+    }
+}
