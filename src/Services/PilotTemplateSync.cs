@@ -45,7 +45,7 @@ public static class PilotTemplateSync
                 // word, falls back to Merge.
                 tpl.Mode = string.Equals(pt.KeywordMode, "replace", StringComparison.OrdinalIgnoreCase)
                     ? TemplateKeywordMode.Replace
-                    : TemplateKeywordMode.Merge;
+                    : TemplateKeywordMode.Append;
                 // This stamp is UTC and is set on every import, even when no field value changed.
                 tpl.ModifiedDate = DateTime.UtcNow;
                 TemplateStorage.Save(tpl);
