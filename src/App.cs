@@ -24,10 +24,16 @@ public class App : Application
     {
         try { File.AppendAllText(
 
-            Path.Combine(Environment.GetFolderPath(
-                    Environment.SpecialFolder.ApplicationData),
-                "JalraVex", "error.log"),
+            ErrorLogPath(),
             $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} [{source}] {ex}\n\n"); } catch { }
+    }
+
+    /// <summary>error.log in the application data folder, which is created when missing.</summary>
+    internal static string ErrorLogPath()
+    {
+        var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "JalraVex");
+        Directory.CreateDirectory(dir);
+        return Path.Combine(dir, "error.log");
     }
 
     private bool _shuttingDown;
@@ -56,6 +62,10 @@ public class App : Application
     public override void Initialize()
     {
         AvaloniaXamlLoader.Load(this);
+        // The shared control styles (segment pills, toolbar buttons, sidebar, IPTC fields) are
+        // added after FluentTheme so they override it.
+        CompiledAvaloniaXaml.wj.elc(
+            Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null), Styles);
     }
 
     public override void OnFrameworkInitializationCompleted()
@@ -84,9 +94,7 @@ public class App : Application
             try
             {
                 File.AppendAllText(
-                    Path.Combine(Environment.GetFolderPath(
-                            Environment.SpecialFolder.ApplicationData),
-                        "JalraVex", "error.log"),
+                    ErrorLogPath(),
                     $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {e.Exception}\n\n");
             }
             catch { }

@@ -33,11 +33,12 @@ public partial class MainWindow : Window
         Closing += (_, _) => _state.FlushDirtyMetadataAsync();   // commit pending metadata edits to disk
         // Also flushed whenever the window loses focus, not only on close.
         Deactivated += (_, _) => _state.FlushDirtyMetadataAsync();
+        // Crop commit/cancel: TextBoxes consume Enter and Escape in bubble, so the crop keys must
+        // be intercepted on the way down, before a focused edit field sees them. Registered
+        // before OnKeyDown so a crop's Escape cancels the crop instead of leaving for Grid.
+        AddHandler(KeyDownEvent, OnTunnelKeyDown, Avalonia.Interactivity.RoutingStrategies.Tunnel);
         // Tunnel stage so hotkeys work even while a TextBox has focus
         AddHandler(KeyDownEvent, OnKeyDown, Avalonia.Interactivity.RoutingStrategies.Tunnel);
-        // Crop commit/cancel: TextBoxes consume Enter and Escape in bubble, so the crop keys must
-        // be intercepted on the way down, before a focused edit field sees them.
-        AddHandler(KeyDownEvent, OnTunnelKeyDown, Avalonia.Interactivity.RoutingStrategies.Tunnel);
 
         var openTpl = Environment.GetEnvironmentVariable("FTX_TPL");
         // FTX_TEMPLATE_WINDOW wins over FTX_TEMPLATES, and that capture run closes the window when
@@ -301,14 +302,14 @@ public partial class MainWindow : Window
     {
         // Remote assets are skipped; the first selected local one supplies the fields.
         var asset = _state.Assets.FirstOrDefault(a => a is { IsSelected: true, IsRemote: false });
-        if (asset == null) { _state.ScanMessage = Loc.T("Select a photo first"); return; }
+        if (asset == null) { _state.StatusMessage = Loc.T("Select a photo first"); return; }
         // Metadata has to be loaded before FromAsset copies the asset's fields.
         if (!asset.MetadataLoaded) await MetadataService.ReadMetadataAsync(asset);
         var name = await Views.Templates.TemplateNamePrompt.AskAsync(this, Loc.T("Save as Template"), Loc.T("Save the current IPTC fields as a reusable template."), "");
         // Null means the prompt was cancelled, and nothing is saved.
         if (name == null) return;
         Services.TemplateStorage.Save(Models.MetadataTemplate.FromAsset(asset, name));
-        _state.ScanMessage = Loc.T("Template '{0}' saved", name);
+        _state.StatusMessage = Loc.T("Template '{0}' saved", name);
     }
 
     /// <summary>Shared by ⌘O and the File menu.</summary>
@@ -330,8 +331,7 @@ public partial class MainWindow : Window
     {
         // Any modifier lets the key pass untouched, so Cmd combinations keep their normal meaning
         // while cropping.
-        if (!_state.EditingState.IsCropping || e.KeyModifiers != KeyModifiers.None
-            || e.Source is TextBox) return;
+        if (!_state.EditingState.IsCropping || e.KeyModifiers != KeyModifiers.None) return;
 
         // Key.Enter and Key.Return share one value, so this also matches Return.
         if (e.Key == Key.Escape) { EditingActions.CancelCrop(); e.Handled = true; }

@@ -12,6 +12,9 @@ class Program
     [STAThread]
     public static void Main(string[] args)
     {
+        // On a fresh Linux account ~/.config may not exist yet; GetFolderPath then returns "" and
+        // settings, logs and caches would land in the working directory. Create it first.
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create);
         // Früh auf FTX_UI_LANG reagieren — vor jeglichem Avalonia-Fenster.
         // Fehler werden bewusst still geschluckt.
         try

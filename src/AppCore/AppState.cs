@@ -18,6 +18,7 @@ public partial class AppState : ObservableObject
     public AppState()
     {
         _shared = this;
+        WatchTrayForAutoSend();
     }
 
     // ── Library ───────────────────────────────────────────────────────────

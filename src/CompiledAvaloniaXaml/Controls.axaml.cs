@@ -707,7 +707,7 @@ namespace CompiledAvaloniaXaml
             // Styles is not a StyledElement, so this branch is skipped when the root is a plain
             // Styles collection. In that case the template parts are named only within their own
             // templates.
-            if (parent is global::Avalonia.StyledElement __rootElement) { global::Avalonia.Controls.NameScope.SetNameScope(__rootElement, context.AvaloniaNameScope);}
+            if ((object)parent is global::Avalonia.StyledElement __rootElement) { global::Avalonia.Controls.NameScope.SetNameScope(__rootElement, context.AvaloniaNameScope);}
             // Completing the name scope freezes it, so later name registrations into it are no
             // longer accepted.
             context.AvaloniaNameScope.Complete();

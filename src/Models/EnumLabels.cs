@@ -26,6 +26,7 @@ public static class EnumLabels
         C2paStatus.HumanCaptured  => "Human Captured",
         C2paStatus.AiGenerated    => "AI Generated",
         C2paStatus.HumanEdited    => "Human Edited",
+        C2paStatus.EditedWithAi   => "Edited with AI",
         C2paStatus.Unverified     => "Unverified",
         C2paStatus.Invalid        => "Invalid",
         _                         => s.ToString(),

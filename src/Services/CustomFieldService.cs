@@ -82,7 +82,7 @@ namespace JalraVex.Services
             // definition.
             var known = cfg.CustomFields
                 .Select(d => XmpFieldContract.ResolveTarget(d))
-                .Where(t => t.group == "ftx").Select(t => t.name)
+                .Where(t => t.Prefix == "ftx").Select(t => t.Name)
                 .ToHashSet(StringComparer.Ordinal);
             // Only the ftx namespace is checked for orphans. Definitions pointing at other XMP
             // groups never cause their tags to be reported.

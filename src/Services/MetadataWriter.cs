@@ -65,10 +65,11 @@ namespace JalraVex.Services
             void AddList(string tag, IEnumerable<string> values)
             {
                 var clean = values.Where(v => !string.IsNullOrWhiteSpace(v)).ToList();
-                if (clean.Count == 0) return;
+                // An empty list clears the file's list, but only when the fields were read back
+                // (known); otherwise the file's list stays as it is.
+                if (clean.Count == 0) { if (known) psi.ArgumentList.Add($"-{tag}="); return; }
                 // The bare "-TAG=" comes first so the later "-TAG=value" arguments replace the
-                // stored list instead of adding to it. If every entry is blank or whitespace, no
-                // argument is added and the file's list stays as it is.
+                // stored list instead of adding to it.
                 psi.ArgumentList.Add($"-{tag}=");
                 foreach (var v in clean) psi.ArgumentList.Add($"-{tag}={v}");
             }

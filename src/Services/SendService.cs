@@ -53,8 +53,8 @@ public static class SendService
             return;
         }
         state.AddSendLog(new SendLogEntry(DateTime.Now,
-            $"{items.Count} file{(items.Count > 1 ? "s" : "")}",
-            $"{targets.Count} destination{(targets.Count > 1 ? "s" : "")}", true, "send started"));
+            $"Send started: {items.Count} file{(items.Count > 1 ? "s" : "")}",
+            $"{targets.Count} destination{(targets.Count > 1 ? "s" : "")}", true, null));
 
         _busy = true;
         state.IsScanning = true;
@@ -73,6 +73,10 @@ public static class SendService
                     case DestinationType.Ftp: await SendToFtpAsync(dest, items, failed, state); break;
                     case DestinationType.PilotMiniDam:
                     case DestinationType.PilotDam: await SendToPilotAsync(dest, items, failed, state); break;
+                    default:
+                        foreach (var a in items) failed.Add(a);
+                        state.AddSendLog(new SendLogEntry(DateTime.Now, $"({items.Count} files)", dest.Name, false, $"Unknown destination type {dest.Type}"));
+                        break;
                 }
             }
         }
@@ -119,6 +123,7 @@ public static class SendService
                     Directory.CreateDirectory(subDir);
                     // Existing files with the same name are overwritten.
                     File.Copy(prep.Path, Path.Combine(subDir, prep.FileName), overwrite: true);
+                    if (prep.SidecarPath is { } xmp) { File.Copy(xmp, Path.Combine(subDir, Path.ChangeExtension(prep.FileName, ".xmp")), overwrite: true); File.Delete(xmp); }
                     // The temp is deleted only after a successful copy. If the copy throws, it is
                     // left on disk.
                     if (prep.IsTemp) File.Delete(prep.Path);
@@ -147,7 +152,8 @@ public static class SendService
             client.Config.ReadTimeout = 30000;
             client.Config.DataConnectionConnectTimeout = 15000;
             client.Config.DataConnectionReadTimeout = 60000;
-            await client.AutoConnect();
+            // AutoConnect returns no profile (rather than throwing) when nothing answers.
+            if (await client.AutoConnect() is null) throw new IOException($"no FTP server answered at {dest.FtpHost}:{dest.FtpPort}");
             // A trailing slash is trimmed so joining with "/" gives no "//". A blank path uploads
             // to the root.
             var base_ = string.IsNullOrWhiteSpace(dest.FtpRemotePath) ? "/" : dest.FtpRemotePath.TrimEnd('/');
@@ -160,6 +166,11 @@ public static class SendService
                     var prep = await ExportProcessor.PrepareAsync(a, dest, done);
                     var status = await client.UploadFile(prep.Path, remoteBase + "/" + prep.FileName,
                         FtpRemoteExists.Overwrite, createRemoteDir: true, verifyOptions: FtpVerify.None);
+                    if (prep.SidecarPath is { } xmp)
+                    {
+                        await client.UploadFile(xmp, remoteBase + "/" + Path.ChangeExtension(prep.FileName, ".xmp"), FtpRemoteExists.Overwrite, createRemoteDir: true);
+                        File.Delete(xmp);
+                    }
                     // The temp is removed before the status is checked, so cleanup also happens on
                     // a Failed status.
                     if (prep.IsTemp)

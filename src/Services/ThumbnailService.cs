@@ -725,8 +725,10 @@ public static class ThumbnailService
         {
             using var p = Process.Start(psi);
             if (p is null) return false;
-            // Redirected stdout and stderr are never read.
+            // Both redirected streams are drained, so ffmpeg's log can never fill a pipe and block it.
+            var drain = Task.WhenAll(p.StandardOutput.ReadToEndAsync(ct), p.StandardError.ReadToEndAsync(ct));
             await p.WaitForExitAsync(ct);
+            await drain;
             return p.ExitCode == 0;
         }
         catch (Exception)

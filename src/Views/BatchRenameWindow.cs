@@ -11,7 +11,6 @@ using Avalonia.Media;
 using JalraVex.AppCore;
 using JalraVex.Localization;
 using JalraVex.Models;
-using JalraVex.utils;
 
 namespace JalraVex.Views;
 

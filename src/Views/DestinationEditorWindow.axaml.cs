@@ -35,6 +35,48 @@ public partial class DestinationEditorWindow : Window
         (DestinationType.PilotDam,      "Pilot DAM",  Color.FromRgb(175, 82,  222)),
     };
 
+    // Named controls of InitializeLayout (this window has no .axaml, so nothing generates them).
+    private Button CancelButton = null!, SaveButton = null!, ChooseFolderButton = null!, TestButton = null!;
+    private TextBox FName = null!, FHost = null!, FPort = null!, FUser = null!, FPass = null!, FRemote = null!,
+        FMaxDim = null!, FRenamePattern = null!, FSeqStart = null!, FSubfolderName = null!;
+    private TextBlock FFolderLabel = null!, TestResult = null!, PilotSectionTitle = null!, PilotNotConnected = null!,
+        QualityLabel = null!, TemplateHint = null!, RenameTokensHint = null!;
+    private CheckBox FSftp = null!, FStripMeta = null!, FStripGps = null!, FAutoAdjust = null!, FSignC2pa = null!,
+        FXmpSidecar = null!, FRenameEnabled = null!, FSubfolderEnabled = null!;
+    private StackPanel TypeChips = null!, PilotCompanyRow = null!, FormatPills = null!, VideoFormatPills = null!, VideoResPills = null!,
+        VideoQualityPills = null!, PhotosPane = null!, VideosPane = null!, FilesPane = null!, RenameFields = null!;
+    private Border FolderSection = null!, FtpSection = null!, PilotSection = null!;
+    private ComboBox FPilotCompany = null!, FTemplate = null!;
+    private RadioButton TabPhotos = null!, TabVideos = null!, TabFiles = null!;
+    private Slider QualitySlider = null!;
+
+    /// <summary>Builds the tree in code and binds the named fields. Events are wired by the constructor's lambdas only.</summary>
+    private void InitializeComponent()
+    {
+        InitializeLayout();
+        var scope = NameScope.GetNameScope(this)!;
+        T N<T>(string name) where T : class => scope.Find<T>(name) ?? throw new InvalidOperationException("missing control " + name);
+        CancelButton = N<Button>("CancelButton"); SaveButton = N<Button>("SaveButton");
+        ChooseFolderButton = N<Button>("ChooseFolderButton"); TestButton = N<Button>("TestButton");
+        FName = N<TextBox>("FName"); FHost = N<TextBox>("FHost"); FPort = N<TextBox>("FPort"); FUser = N<TextBox>("FUser");
+        FPass = N<TextBox>("FPass"); FRemote = N<TextBox>("FRemote"); FMaxDim = N<TextBox>("FMaxDim");
+        FRenamePattern = N<TextBox>("FRenamePattern"); FSeqStart = N<TextBox>("FSeqStart"); FSubfolderName = N<TextBox>("FSubfolderName");
+        FFolderLabel = N<TextBlock>("FFolderLabel"); TestResult = N<TextBlock>("TestResult");
+        PilotSectionTitle = N<TextBlock>("PilotSectionTitle"); PilotNotConnected = N<TextBlock>("PilotNotConnected");
+        QualityLabel = N<TextBlock>("QualityLabel"); TemplateHint = N<TextBlock>("TemplateHint"); RenameTokensHint = N<TextBlock>("RenameTokensHint");
+        FSftp = N<CheckBox>("FSftp"); FStripMeta = N<CheckBox>("FStripMeta"); FStripGps = N<CheckBox>("FStripGps");
+        FAutoAdjust = N<CheckBox>("FAutoAdjust"); FSignC2pa = N<CheckBox>("FSignC2pa"); FXmpSidecar = N<CheckBox>("FXmpSidecar");
+        FRenameEnabled = N<CheckBox>("FRenameEnabled"); FSubfolderEnabled = N<CheckBox>("FSubfolderEnabled");
+        TypeChips = N<StackPanel>("TypeChips"); PilotCompanyRow = N<StackPanel>("PilotCompanyRow"); FormatPills = N<StackPanel>("FormatPills");
+        VideoFormatPills = N<StackPanel>("VideoFormatPills"); VideoResPills = N<StackPanel>("VideoResPills");
+        VideoQualityPills = N<StackPanel>("VideoQualityPills"); PhotosPane = N<StackPanel>("PhotosPane");
+        VideosPane = N<StackPanel>("VideosPane"); FilesPane = N<StackPanel>("FilesPane"); RenameFields = N<StackPanel>("RenameFields");
+        FolderSection = N<Border>("FolderSection"); FtpSection = N<Border>("FtpSection"); PilotSection = N<Border>("PilotSection");
+        FPilotCompany = N<ComboBox>("FPilotCompany"); FTemplate = N<ComboBox>("FTemplate");
+        TabPhotos = N<RadioButton>("TabPhotos"); TabVideos = N<RadioButton>("TabVideos"); TabFiles = N<RadioButton>("TabFiles");
+        QualitySlider = N<Slider>("QualitySlider");
+    }
+
     private void BuildPills(StackPanel host, string[] labels, int selected, Action<int> onPick)
     {
         var pills = new List<Border>();

@@ -4,6 +4,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Platform.Storage;
 using JalraVex.AppCore;
 using JalraVex.Models;
 using JalraVex.Services;
@@ -138,9 +139,9 @@ public partial class DestinationEditorWindow : Window
                     FUser.Text,
                     FPass.Text,
                     int.TryParse(FPort.Text, out var p) ? p : 21);
-                // AutoConnect tries connection settings until one works; Disconnect runs only if
-                // it succeeded, and the using block disposes the client either way.
-                await client.AutoConnect();
+                // AutoConnect tries connection settings until one works (no profile: none did);
+                // Disconnect runs only if it succeeded, and the using block disposes the client either way.
+                if (await client.AutoConnect() is null) throw new InvalidOperationException(Loc.T("No FTP server answered"));
                 await client.Disconnect();
                 TestResult.Text = Loc.T("✓ Connected");
                 TestResult.Foreground = new SolidColorBrush(Color.FromRgb(0x34, 0xC7, 0x59));
@@ -210,8 +211,8 @@ public partial class DestinationEditorWindow : Window
         }
         FolderSection.IsVisible = _type == DestinationType.Folder;
         FtpSection.IsVisible = _type == DestinationType.Ftp;
-        // PilotDam and AirGallery share one section; only its title changes.
-        PilotSection.IsVisible = _type is DestinationType.PilotDam or DestinationType.AirGallery;
+        // PilotDam and AirGallery (PilotMiniDam) share one section; only its title changes.
+        PilotSection.IsVisible = _type is DestinationType.PilotDam or DestinationType.PilotMiniDam;
         var companies = AppState.Shared.PilotCompanies;
         PilotCompanyRow.IsVisible = companies.Count > 0;
         PilotNotConnected.IsVisible = companies.Count == 0;

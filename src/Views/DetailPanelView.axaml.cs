@@ -33,7 +33,7 @@ public partial class DetailPanelView : UserControl
             SyncAutoSend();
             // Turning auto-send on also sends what is already in the tray. The call is not
             // awaited, so the click returns while sending runs.
-            if (_state.AutoSendEnabled) SendService.SendTrayAsync(all: true);
+            if (_state.AutoSendEnabled) SendService.SendTrayAsync(auto: true);
         };
         SyncAutoSend();
 
@@ -94,7 +94,7 @@ public partial class DetailPanelView : UserControl
         // Sends only when the destination has just become enabled, auto-send is on and the tray
         // holds at least one photo.
         if (d.IsEnabled && _state.AutoSendEnabled && _state.Tray.Count > 0)
-            SendService.SendTrayAsync(all: true);
+            SendService.SendTrayAsync(auto: true);
     }
 
     private void OnDestEditClick(object? sender, RoutedEventArgs e)

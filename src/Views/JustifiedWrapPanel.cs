@@ -47,8 +47,9 @@ public sealed class JustifiedWrapPanel : Panel
         int cols = Math.Max(1, (int)Math.Floor((availableSize.Width + MinGap) / (childW + MinGap)));
         // Partial last row still counts, e.g. 10 children in 4 columns gives 3 rows.
         int rows = (int)Math.Ceiling(Children.Count / (double)cols);
-        // Claims the full available width; an infinite width here would be returned as the desired
-        // width.
+        // Claims the full available width; with an infinite width the cells sit in one row.
+        if (double.IsInfinity(availableSize.Width))
+            return new Size(Children.Count * (childW + MinGap) - MinGap, childH + RowGap);
         return new Size(availableSize.Width, rows * (childH + RowGap));
     }
 

@@ -309,7 +309,7 @@ public partial class SettingsWindow : Window
         };
         C2paResetBtn.Click += (_, _) =>
         {
-            C2paKeyStore.Reset(deleteKey: true);
+            C2paKeyStore.Reset(keepDeviceId: true);
             RefreshC2paStatus();
         };
         // Enrollment can finish after the settings page is already on screen.

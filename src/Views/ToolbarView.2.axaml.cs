@@ -127,9 +127,9 @@ public partial class ToolbarView : UserControl
                                          : new SolidColorBrush(Color.FromRgb(0x58, 0x56, 0xD6));
         RatingIcon.Data = SfSymbolCatalog.Geometry(_state.RatingFilter > 0 ? "sf.star.fill" : "sf.star", resources);
         RatingIcon.Foreground = new SolidColorBrush(Color.FromRgb(0xFF, 0xCC, 0x00));
-        // With no colour filter the swatch has no fill; otherwise LabelColors is indexed by the
-        // label's enum value.
-        ColorFilterIcon.Fill = _state.ColorLabelFilter == ColorLabel.None ? null
+        // With no colour filter the swatch is a neutral grey; otherwise LabelColors is indexed by
+        // the label's enum value.
+        ColorFilterIcon.Foreground = _state.ColorLabelFilter == ColorLabel.None ? new SolidColorBrush(Color.FromRgb(0x8E, 0x8E, 0x93))
                                 : new SolidColorBrush(Models.Converters.LabelColors[(int)_state.ColorLabelFilter]);
         SelectModeIcon.Data = SfSymbolCatalog.Geometry(
             _state.IsSelectMode ? "sf.checkmark.circle.fill" : "sf.checkmark.circle", resources);

@@ -9,7 +9,9 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
+using Avalonia.Platform.Storage;
 using Avalonia.Styling;
+using JalraVex.AppCore;
 using JalraVex.Localization;
 using JalraVex.Models;
 
@@ -54,6 +56,10 @@ public partial class ToolbarView : UserControl
             // Settings are loaded before the worker starts, and the writers get the same panel
             // config as the inspector. A missing config falls back to the defaults.
             var cfg = Services.SettingsService.Load().IptcPanelConfig ?? new IptcPanelConfig();
+            // Rows hold the files' values: metadata never loaded is read before the export.
+            foreach (var a in assets.Where(a => !a.MetadataLoaded)) await Services.MetadataService.ReadMetadataAsync(a);
+            foreach (var a in assets.Where(a => cfg.CustomFields.Count > 0 && !a.CustomValuesLoaded))
+                foreach (var (id, v) in (await Services.CustomFieldService.ReadAsync(a, cfg)).ByFieldId) a.CustomValues.TryAdd(id, v);
             // The write runs off the UI thread. StatusMessage is set only after the await, back on
             // the caller's context.
             await System.Threading.Tasks.Task.Run(() =>
@@ -88,8 +94,8 @@ public partial class ToolbarView : UserControl
     {
         // Mode changes can come from elsewhere, such as keyboard shortcuts, so the segment
         // highlight is resynced from state rather than from the click.
-        if (e.PropertyName == nameof(ViewState.DisplayMode)) SyncFromState();
-        if (e.PropertyName == nameof(ViewState.PilotConnected))
+        if (e.PropertyName == nameof(AppState.DisplayMode)) SyncFromState();
+        if (e.PropertyName == nameof(AppState.PilotConnected))
             PilotDot!.IsVisible = _state.PilotConnected;
     }
 
@@ -167,7 +173,7 @@ public partial class ToolbarView : UserControl
     private void OnSelectionChanged(object? sender, PropertyChangedEventArgs e)
     {
         // Selection is tracked through a version counter, so any other property change is ignored.
-        if (e.PropertyName != nameof(ViewState.SelectionVersion)) return;
+        if (e.PropertyName != nameof(AppState.SelectionVersion)) return;
         InspectButton!.IsEnabled = _state.SelectedAssetCount == 1;
         AddToLibraryButton!.IsEnabled = _state.SelectedAssetCount > 0;
         SyncEditTools();

@@ -71,7 +71,7 @@ public partial class UnifiedEditView : UserControl
             var circle = new Avalonia.Controls.Shapes.Ellipse
             {
                 Width = 12, Height = 12,
-                Fill = idx == 0 ? Brushes.Transparent : new SolidColorBrush(LabelColors[idx], 1),
+                Fill = idx == 0 ? Brushes.Transparent : new SolidColorBrush(Converters.LabelColors[idx], 1),
                 Stroke = idx == 0 ? new SolidColorBrush(Color.FromArgb(0x66, 0x80, 0x80, 0x80), 1) : null,
                 StrokeThickness = idx == 0 ? 1 : 0
             };
@@ -89,11 +89,11 @@ public partial class UnifiedEditView : UserControl
     }
 
     // -- Batch apply --
-    private void ApplyBatch()
+    private bool ApplyBatch()
     {
         // An apply with no staged edits or an empty batch does nothing, so no photo is marked
         // dirty for no reason.
-        if (!_staging.HasChanges || _batchAssets.Count == 0) return;
+        if (!_staging.HasChanges || _batchAssets.Count == 0) return false;
 
         foreach (var a in _batchAssets)
         {
@@ -132,7 +132,8 @@ public partial class UnifiedEditView : UserControl
         // Reset staging and clear the batch key before flushing, so the next selection rebuilds
         // from the applied values instead of reusing the old batch state. The flush is started and
         // not awaited; this handler returns while the write may still be running.
-        _state.FlushDirtyMetadataAsync();
+        _ = _state.FlushDirtyMetadataAsync();
+        return true;
     }
 
     // -- Manage Fields button --

@@ -67,6 +67,7 @@ public partial class UnifiedEditView : UserControl
         // Pressing Pick on a picked photo clears it; on a rejected photo it switches straight to
         // Pick.
         _current.PickStatus = _current.PickStatus == PickStatus.Pick ? PickStatus.None : PickStatus.Pick;
+        _ = MetadataWriter.WritePickStatusAsync(_current, _current.PickStatus);
         SyncPickReject();
     }
 
@@ -74,6 +75,7 @@ public partial class UnifiedEditView : UserControl
     {
         if (_current is null) return;
         _current.PickStatus = _current.PickStatus == PickStatus.Reject ? PickStatus.None : PickStatus.Reject;
+        _ = MetadataWriter.WritePickStatusAsync(_current, _current.PickStatus);
         SyncPickReject();
     }
 
@@ -138,40 +140,15 @@ public partial class UnifiedEditView : UserControl
 
         var unloaded = photos.Where(a => !a.MetadataLoaded).ToList();
         if (unloaded.Count > 0)
-            _ = Task.Run(async () =>
+            _ = Dispatcher.UIThread.InvokeAsync(async () =>
             {
-                var cache = AppSettings.Current.EnableXmpSidecars
-                    ? await XmpSidecarCache.SnapshotAsync() : null;
-                var mg = new MetadataService();
                 foreach (var a in unloaded)
-                {
-                    // Set before loading so a later rebuild over the same photos does not queue a
-                    // second background load for them.
-                    a.MetadataLoaded = true;
-                    var r = PipelineContext.LoadIptcAcrossContainers(a, cache);
-                    var p = PipelineContext.ParsedExif(a);
-                    Dispatcher.UIThread.Post(() =>
-                    {
-                        // The key is captured per build, so a result posted after the selection
-                        // changed is dropped rather than merged into photos no longer being
-                        // edited.
-                        if (_batchKey != key) return; // selection moved on meanwhile
-                        r.Row.Merge(a);
-                        if (r.Loaded)
-                        {
-                            string loaded;
-                            // A staged location takes precedence over the one read from the file.
-                            if (!a.StagedIptc.TryGetValue(nameof(a.Source.Location), out loaded!))
-                                loaded = LocationTagReader.Read(a.FullPath);
-                            // The flag passed tells enrichment whether any location text was
-                            // found.
-                            mg.EnrichMetadata(a, a.Columns, loaded, !string.IsNullOrEmpty(loaded), r.RatingLoaded);
-                        }
-                        if (p != null) a.ApplyParsedExif(p);
-                        a.PublishIptc();
-                        a.Source.NotifyFilterProperties();
-                    });
-                }
+                    await MetadataService.ReadMetadataAsync(a);
+                // The key is captured per build, so a result that arrives after the selection
+                // changed is dropped; staged edits are never thrown away by the rebuild.
+                if (_batchKey != key || _staging.HasChanges) return; // selection moved on meanwhile
+                // The form was built before the load finished: rebuild it from the loaded values.
+                BuildBatchForm();
             });
 
         // Custom values are loaded eagerly only for up to 50 photos; larger batches build their

@@ -7,7 +7,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using JalraVex.AppCore;
-using JalraVex.Collections;
 using JalraVex.Localization;
 using JalraVex.Models;
 using JalraVex.Services;
@@ -208,6 +207,7 @@ public partial class UnifiedGridView : UserControl
     {
         // Choosing the status an asset already has clears it to None.
         asset.PickStatus = asset.PickStatus == status ? PickStatus.None : status;
+        asset.IsMetadataDirty = true;
         // Under a picks-only or rejects-only filter the view must be rebuilt so toggled items
         // appear or drop out.
         if (_state.ShowPicksOnly || _state.ShowRejectsOnly)
@@ -386,6 +386,7 @@ public partial class UnifiedGridView : UserControl
         }
         // Counts and the selection version are refreshed once after the whole batch.
         _state.TotalAssetCount   = _state.Assets.Count;
+        _state.RebuildViewAssets();
         _state.SelectedAssetCount = _state.Assets.Count(a => a.IsSelected);
         _state.SelectionVersion++;
     }
@@ -424,13 +425,15 @@ public partial class UnifiedGridView : UserControl
     {
         try
         {
-            // Only macOS and Windows are handled. Launch failures are swallowed so the menu action
-            // never throws.
+            // Elsewhere the desktop's file manager opens the folder. Launch failures are swallowed so
+            // the menu action never throws.
             if (OperatingSystem.IsMacOS())
                 System.Diagnostics.Process.Start("/usr/bin/open", ["-R", asset.FilePath]);
             else if (OperatingSystem.IsWindows())
                 System.Diagnostics.Process.Start(
                     new System.Diagnostics.ProcessStartInfo("explorer.exe", $"/select,\"{asset.FilePath}\""));
+            else
+                System.Diagnostics.Process.Start("xdg-open", [System.IO.Path.GetDirectoryName(asset.FilePath)!]);
         }
         catch (Exception) { }
     }

@@ -69,6 +69,7 @@ public partial class UnifiedListView : UserControl
         // Clicking the status an item already has clears it to None. Otherwise the new status
         // replaces the old, so a pick becomes a reject directly.
         item.PickStatus = item.PickStatus == status ? PickStatus.None : status;
+        item.IsMetadataDirty = true;
 
         // While a picks or rejects filter is on, a status change can move the item into or out of
         // the filtered list, so the view is rebuilt.

@@ -43,9 +43,8 @@ namespace JalraVex.Views
             {
                 double w = Bounds.Width, h = Bounds.Height;
                 if (w <= 0) return;
-                // `_frames` is null until SetFrames is called. LoadVideo sets an empty list before
-                // any render.
-                if (_frames!.Count > 0)
+                // `_frames` is null until SetFrames is called; until then the empty strip is drawn.
+                if (_frames is { Count: > 0 })
                 {
                     // Each frame gets an equal slot and is fit inside it without distortion and
                     // centred. With width 400 and 20 frames, slots are 20 px wide.

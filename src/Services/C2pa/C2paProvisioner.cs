@@ -106,10 +106,10 @@ namespace JalraVex.Services.C2pa
             if (string.IsNullOrWhiteSpace(result.CertificatePem))
                 throw new InvalidOperationException("Backend returned no certificate");
 
-            // The certificate is stored before the chain check, so a certificate that fails
-            // verification has still been written when the exception propagates.
-            C2paKeyStore.StoreCertificate(result.CertificatePem);
+            // The chain is checked before the certificate is stored, so a certificate that fails
+            // verification is never written and cannot make the device look ready to sign.
             VerifyChainsToRoot(result.CertificatePem);
+            C2paKeyStore.StoreCertificate(result.CertificatePem);
             Serial = result.SerialNumber;
             ExpiresAt = C2paKeyStore.CertificateExpiry();
             LastError = null;

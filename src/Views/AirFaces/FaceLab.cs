@@ -27,7 +27,7 @@ public static class FaceLab
     public static void OpenFor(MediaAsset? asset, Window owner)
     {
         // Only photos open Face Lab; null and other media types are ignored silently.
-        if (asset is null || asset.Type != MediaType.Photo) return;
+        if (asset is null || asset.Type != AssetType.Photo) return;
         if (asset.IsRemote)
         {
             // Remote assets have no local file to detect faces in, so only a status message is

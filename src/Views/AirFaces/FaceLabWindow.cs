@@ -48,6 +48,44 @@ public sealed class FaceLabWindow : Window
     // subscription wired in RebuildCards to repaint only the affected card
     // when the cluster's properties change.
     private readonly Dictionary<string, Border> _cardShells = new(StringComparer.Ordinal);
+    // The per-cluster handlers of the current board, removed on every rebuild and on close.
+    private readonly Dictionary<FaceCluster, PropertyChangedEventHandler> _cardHandlers = new();
+
+    public FaceLabWindow(MediaAsset asset)
+    {
+        _state = AppState.Shared;
+        _faces = FaceState.Shared;
+        _mapping = FaceTagMappingConfig.Load();
+        _asset = asset;
+        _filename = new TextBlock { FontSize = 11, Foreground = Dim(153) };
+        _chipFaces = new TextBlock { FontSize = 10, FontWeight = FontWeight.SemiBold };
+        _chipConfirmed = new TextBlock { FontSize = 10, FontWeight = FontWeight.SemiBold };
+        _chipIgnored = new TextBlock { FontSize = 10, FontWeight = FontWeight.SemiBold };
+        ToolTip.SetTip(_chipFaces, Loc.T("Faces on this photo"));
+        ToolTip.SetTip(_chipConfirmed, Loc.T("Confirmed"));
+        ToolTip.SetTip(_chipIgnored, Loc.T("Skipped"));
+        _status = new TextBlock
+        {
+            FontSize = 11, Foreground = Dim(153), Margin = new Thickness(14, 0, 0, 0),
+            VerticalAlignment = VerticalAlignment.Center, Text = _faces.FaceStatusMessage ?? "",
+        };
+        _bboxView = new FaceBBoxView();
+        _rosterStrip = new StackPanel { Spacing = 2 };
+        _cards = new StackPanel { Spacing = 10, Margin = new Thickness(12) };
+
+        Title = Loc.T("Face Lab");
+        Width = 1180; Height = 760;
+        MinWidth = 900; MinHeight = 560;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        Content = BuildLayout();
+
+        _faces.ClustersChanged += OnClustersChanged;
+        _faces.RosterChanged += RebuildRoster;
+        _faces.PropertyChanged += OnFacesPropertyChanged;
+        Closed += OnWindowClosed;
+        KeyDown += OnWindowKeyDown;
+        ShowAsset(asset);
+    }
 
     /// <summary>
     /// Switches the window to another photo. The photo path is the key for which clusters, faces
@@ -479,6 +517,7 @@ public sealed class FaceLabWindow : Window
         // The shell map is cleared together with the cards. A handler from an earlier build whose
         // cluster is no longer on this photo then finds no shell and does nothing.
         _cardShells.Clear();
+        UnhookCards();
         if (myClusters.Count == 0)
         {
             _cards.Children.Add(new StackPanel
@@ -520,11 +559,13 @@ public sealed class FaceLabWindow : Window
 
             // Repaint only this card when the cluster changes, looking the
             // shell up by id so a rebuilt board repaints its current shell.
-            cluster.PropertyChanged += (_, _) => Dispatcher.UIThread.Post(() =>
+            PropertyChangedEventHandler handler = (_, _) => Dispatcher.UIThread.Post(() =>
             {
                 if (_cardShells.TryGetValue(cluster.Id, out var capturedShell))
                     FillCard(capturedShell, cluster);
             });
+            cluster.PropertyChanged += handler;
+            _cardHandlers[cluster] = handler;
 
             FillCard(shell, cluster);
             _cards.Children.Add(shell);
@@ -703,6 +744,7 @@ public sealed class FaceLabWindow : Window
                     Watermark = Loc.T("Type name…"),
                     FontSize = 12,
                     Text = c.NameInput,
+                    CaretIndex = c.NameInput.Length,
                 };
                 // A null Text is stored as "", so NameInput is never set to null from here.
                 box.TextChanged += (_, _) => c.NameInput = box.Text ?? "";
@@ -993,6 +1035,14 @@ public sealed class FaceLabWindow : Window
         // events.
         _faces.ClustersChanged -= OnClustersChanged;
         _faces.RosterChanged -= RebuildRoster;
+        _faces.PropertyChanged -= OnFacesPropertyChanged;
+        UnhookCards();
+    }
+
+    private void UnhookCards()
+    {
+        foreach (var (cluster, handler) in _cardHandlers) cluster.PropertyChanged -= handler;
+        _cardHandlers.Clear();
     }
 
     private void OnWindowKeyDown(object? sender, KeyEventArgs e)

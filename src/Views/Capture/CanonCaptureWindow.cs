@@ -52,6 +52,111 @@ public sealed class CanonCaptureWindow : Window
     private byte[]? _lastDecoded;
     private readonly HashSet<string> _filmPaths = new();
 
+    private CanonCaptureWindow()
+    {
+        _state = AppState.Shared;
+        Title = Loc.T("Canon Camera");
+        Width = 1000; Height = 700; MinWidth = 640; MinHeight = 460;
+        Background = Brushes.Black;
+
+        _live = new Image { Stretch = Stretch.Uniform };
+        _notConnected = BuildNotConnected();
+        _modelText = Chip();
+        _modelPill = Pill(_modelText);
+        _modelPill.IsVisible = false;
+        _autoTray = new ToggleButton
+        {
+            IsChecked = CanonCcapiService.AutoTrayEnabled, Background = Brushes.Transparent,
+            Content = Icon("sf.tray.and.arrow.down", 16, Brushes.White),
+        };
+        ToolTip.SetTip(_autoTray, Loc.T("Add downloaded shots to the tray automatically"));
+        _autoTray.IsCheckedChanged += OnAutoTrayToggle;
+        _statusText = Chip();
+        _statusPill = Pill(_statusText);
+        _statusPill.IsVisible = false;
+        _statusPill.HorizontalAlignment = HorizontalAlignment.Center;
+        _statusPill.VerticalAlignment = VerticalAlignment.Bottom;
+        _statusPill.Margin = new Thickness(12);
+
+        _isoChip = Chip(); _avChip = Chip(); _tvChip = Chip(); _wbChip = Chip();
+        _settingsStrip = new StackPanel
+        {
+            Orientation = Orientation.Horizontal, Spacing = 6, IsVisible = false, VerticalAlignment = VerticalAlignment.Center,
+            Children =
+            {
+                SettingChip("ISO", "iso", _isoChip), SettingChip("F", "av", _avChip),
+                SettingChip(Loc.T("Shutter"), "tv", _tvChip), SettingChip("WB", "wb", _wbChip),
+            },
+        };
+
+        _shutterFill = new Border { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+        _shutter = new Button
+        {
+            Width = 72, Height = 72, Padding = new Thickness(0), CornerRadius = new CornerRadius(36),
+            Background = Brushes.Transparent, BorderBrush = Brushes.White, BorderThickness = new Thickness(3),
+            HorizontalContentAlignment = HorizontalAlignment.Center, VerticalContentAlignment = VerticalAlignment.Center,
+            Content = _shutterFill,
+        };
+        ToolTip.SetTip(_shutter, Loc.T("Shutter"));
+        _shutter.Click += OnShutterClicked;
+        _liveToggle = IconBtn("sf.video.fill", 18, () => OnLiveToggle(null, new RoutedEventArgs()));
+        ToolTip.SetTip(_liveToggle, Loc.T("Live view on/off"));
+        _lastThumb = new Image { Width = 56, Height = 56, Stretch = Stretch.UniformToFill };
+        _lastThumbBtn = new Button { IsVisible = false, Padding = new Thickness(0), Content = _lastThumb };
+        ToolTip.SetTip(_lastThumbBtn, Loc.T("Add to tray"));
+        _lastThumbBtn.Click += OnShowLastShotClicked;
+
+        _photoMode = new RadioButton { Classes = { "segment" }, GroupName = "canonMode", IsChecked = true, Content = ModeContent("sf.camera.fill", Loc.T("Photo")) };
+        _videoMode = new RadioButton { Classes = { "segment" }, GroupName = "canonMode", Content = ModeContent("sf.video.fill", Loc.T("Movie")) };
+        _photoMode.IsCheckedChanged += OnModeChanged;
+        _videoMode.IsCheckedChanged += OnVideoModeChanged;
+
+        _filmstrip = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Margin = new Thickness(8) };
+        _filmstripScroll = new ScrollViewer
+        {
+            IsVisible = false, Content = _filmstrip, Background = Dim(25),
+            HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,
+            VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled,
+        };
+
+        var connectBtn = IconBtn("sf.gearshape", 16, OnConnectClicked);
+        ToolTip.SetTip(connectBtn, Loc.T("Connect…"));
+        var closeBtn = IconBtn("sf.xmark.circle.fill", 16, OnCloseRequested);
+        var topBar = new DockPanel { Margin = new Thickness(10, 6) };
+        DockPanel.SetDock(closeBtn, Dock.Right);
+        DockPanel.SetDock(connectBtn, Dock.Right);
+        DockPanel.SetDock(_autoTray, Dock.Right);
+        topBar.Children.Add(closeBtn);
+        topBar.Children.Add(connectBtn);
+        topBar.Children.Add(_autoTray);
+        topBar.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, Children = { _modelPill, _settingsStrip } });
+
+        var controls = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto,*"), Margin = new Thickness(12, 8) };
+        var leftCtl = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, VerticalAlignment = VerticalAlignment.Center, Children = { _lastThumbBtn, _liveToggle } };
+        var modes = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center, Children = { _photoMode, _videoMode } };
+        Grid.SetColumn(_shutter, 1);
+        Grid.SetColumn(modes, 2);
+        controls.Children.Add(leftCtl);
+        controls.Children.Add(_shutter);
+        controls.Children.Add(modes);
+
+        var stage = new Panel { Children = { _live, _statusPill, _notConnected } };
+        Content = new DockPanel { Children = { Top(topBar), Bottom(_filmstripScroll), Bottom(controls), stage } };
+
+        StyleModeSegments();
+        SyncAutoTrayLook();
+        SyncUi();
+        _cam.StateChanged += OnStateChanged;
+        _cam.CaptureDownloaded += OnCaptureDownloaded;
+        _previewTimer = new DispatcherTimer(TimeSpan.FromMilliseconds(50), DispatcherPriority.Background, OnPreviewTick);
+        _previewTimer.Start();
+        KeyDown += OnWindowKeyDown;
+        Closed += OnClosedEvent;
+        Opened += OnInitialized;
+    }
+
+    private static Control Bottom(Control c) { DockPanel.SetDock(c, Dock.Bottom); return c; }
+
     public static void Open(Window owner)
     {
         if (_open is not null) { _open.Activate(); return; }

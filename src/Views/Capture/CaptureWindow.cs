@@ -51,6 +51,76 @@ public sealed class CaptureWindow : Window
     private string? _lastCapturedPath;
     private bool _busy;
 
+    private CaptureWindow()
+    {
+        _state = AppState.Shared;
+        Title = Loc.T("Capture");
+        Width = 960; Height = 640; MinWidth = 560; MinHeight = 400;
+        Background = Brushes.Black;
+
+        _cameraPicker = new ComboBox { MinWidth = 200, IsVisible = false, VerticalAlignment = VerticalAlignment.Center };
+        _cameraPicker.SelectionChanged += (_, _) => OnPickCamera();
+        _preview = new Image { Stretch = Stretch.Uniform };
+        _recordTime = new TextBlock { Foreground = Brushes.White, FontWeight = FontWeight.SemiBold };
+        _recordPill = new Border
+        {
+            IsVisible = false, Margin = new Thickness(12), Padding = new Thickness(10, 4),
+            CornerRadius = new CornerRadius(999), Background = new SolidColorBrush(Color.FromRgb(0xE5, 0x39, 0x35)),
+            HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top,
+            Child = _recordTime,
+        };
+        _status = new TextBlock
+        {
+            IsVisible = false, Margin = new Thickness(12), Foreground = Brushes.White,
+            HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom,
+        };
+        _photoMode = Segment("sf.camera.fill", Loc.T("Photo"), true);
+        _videoMode = Segment("sf.video.fill", Loc.T("Video"), false);
+        _photoMode.IsCheckedChanged += (_, _) => UpdateCaptureButton();
+        _autoTray = new ToggleButton { IsChecked = LocalCameraService.AutoTrayEnabled, Content = Icon("sf.tray.and.arrow.down", 16) };
+        ToolTip.SetTip(_autoTray, Loc.T("Add captures to the tray automatically"));
+        _autoTray.IsCheckedChanged += (_, _) =>
+        {
+            LocalCameraService.AutoTrayEnabled = _autoTray.IsChecked == true;
+            LocalCameraService.PersistPrefs();
+            SyncAutoTrayLook();
+        };
+        _capture = new Button { Padding = new Thickness(18, 8), CornerRadius = new CornerRadius(8), MinWidth = 140 };
+        _capture.Click += async (_, _) => await OnCaptureAsync();
+        _thumb = new Image { Width = 56, Height = 56, Stretch = Stretch.UniformToFill };
+        _thumbBtn = new Button { IsVisible = false, Padding = new Thickness(0), Content = _thumb };
+        ToolTip.SetTip(_thumbBtn, Loc.T("Add to tray"));
+        _thumbBtn.Click += (_, _) => AddLastToTray();
+
+        var bar = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto,*"), Background = Dim(40), Height = 76 };
+        var left = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(12, 0), Children = { _thumbBtn }, VerticalAlignment = VerticalAlignment.Center };
+        var center = new StackPanel
+        {
+            Orientation = Orientation.Horizontal, Spacing = 14, VerticalAlignment = VerticalAlignment.Center,
+            Children = { new StackPanel { Orientation = Orientation.Horizontal, Children = { _photoMode, _videoMode } }, _capture },
+        };
+        var right = new StackPanel
+        {
+            Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Thickness(12, 0),
+            HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center,
+            Children = { _cameraPicker, _autoTray },
+        };
+        Grid.SetColumn(center, 1);
+        Grid.SetColumn(right, 2);
+        bar.Children.Add(left);
+        bar.Children.Add(center);
+        bar.Children.Add(right);
+        DockPanel.SetDock(bar, Dock.Bottom);
+        var stage = new Panel { Children = { _preview, _recordPill, _status } };
+        Content = new DockPanel { Children = { bar, stage } };
+
+        UpdateCaptureButton();
+        SyncAutoTrayLook();
+        Opened += async (_, _) => await InitCamerasAsync();
+        Closed += (_, _) => Teardown();
+        KeyDown += (_, e) => { if (e.Key == Key.Escape) Close(); };
+    }
+
     public static void Open(Window owner)
     {
         // A second Open while the window is up only brings the existing one forward instead of

@@ -49,6 +49,23 @@ public sealed class SendToPilotWindow : Window
     /// </summary>
     private bool _uploading;
 
+    public SendToPilotWindow()
+    {
+        _state = AppState.Shared;
+        Title = Loc.T("Send to Pilot");
+        Width = 440;
+        Height = 440;
+        CanResize = false;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        Content = Build();
+        SyncCompanies();
+        SyncTray();
+        KeyDown += OnKeyDown;
+        Closing += (_, e) => { if (_uploading) e.Cancel = true; };
+        _state.Tray.CollectionChanged += SyncStateSubscription;
+        Closed += (_, _) => _state.Tray.CollectionChanged -= SyncStateSubscription;
+    }
+
     private static SolidColorBrush Dim(byte a) => new(Color.FromArgb(a, 128, 128, 128));
 
     private static Control Hr() => new Rectangle { Height = 1, Fill = Dim(51) };

@@ -276,6 +276,76 @@ public sealed class TemplateManagerWindow : Window
 
     // ── Layout ─────────────────────────────────────────────────────
 
+    public TemplateManagerWindow()
+    {
+        _state = AppState.Shared;
+        Title = Loc.T("Metadata Templates");
+        Width = 520; Height = 560; MinWidth = 420; MinHeight = 360;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+
+        _createBtn = new Button { Content = Loc.T("Create from Selection"), FontSize = 12 };
+        _createBtn.Click += OnCreate;
+        _syncBtn = new Button { Content = Loc.T("Sync from Pilot"), FontSize = 12, IsVisible = _state.PilotDefaultCompanyId is not null };
+        _syncBtn.Click += OnSyncClicked;
+        _editBtn = new Button { Content = Loc.T("Edit…"), FontSize = 12 };
+        _editBtn.Click += OnEditClicked;
+        _applyBtn = new Button { Content = Loc.T("Apply to Selection"), FontSize = 12, IsDefault = true };
+        _applyBtn.Click += OnApply;
+        var close = new Button { Content = Loc.T("Close"), FontSize = 12 };
+        close.Click += OnClose;
+
+        _list = new ListBox
+        {
+            ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<MetadataTemplate>((t, _) => new StackPanel
+            {
+                Spacing = 1, Margin = new Thickness(2),
+                Children =
+                {
+                    new TextBlock { Text = t?.Name, FontSize = 13, FontWeight = FontWeight.Medium },
+                    new TextBlock { Text = t?.Summary, FontSize = 10, Foreground = Dim(170), TextTrimming = TextTrimming.CharacterEllipsis },
+                },
+            }),
+        };
+        _list.DoubleTapped += OnListDoubleTapped;
+        _list.SelectionChanged += OnSelectionChanged;
+        // Tunnel plus handled-too: the list items take the press for selection first.
+        _list.AddHandler(PointerPressedEvent, OnListPointerPressed, RoutingStrategies.Tunnel | RoutingStrategies.Bubble, true);
+
+        _empty = new StackPanel
+        {
+            Spacing = 8, VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center,
+            Children =
+            {
+                new TextBlock { Text = Loc.T("No templates yet"), FontSize = 15, HorizontalAlignment = HorizontalAlignment.Center },
+                new TextBlock { Text = Loc.T("Select a photo and choose Create from Selection."), FontSize = 11, Foreground = Dim(170), HorizontalAlignment = HorizontalAlignment.Center },
+            },
+        };
+        _status = new TextBlock { FontSize = 11, Foreground = Dim(200), Margin = new Thickness(12, 0, 12, 8), IsVisible = false };
+
+        var top = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Margin = new Thickness(12), Children = { _createBtn, _syncBtn } };
+        var bottom = new StackPanel
+        {
+            Orientation = Orientation.Horizontal, Spacing = 6, Margin = new Thickness(12),
+            HorizontalAlignment = HorizontalAlignment.Right, Children = { _editBtn, _applyBtn, close },
+        };
+        Content = new DockPanel
+        {
+            Children =
+            {
+                Docked(top, Dock.Top),
+                Docked(bottom, Dock.Bottom),
+                Docked(_status, Dock.Bottom),
+                new Grid { Margin = new Thickness(12, 0), Children = { _list, _empty } },
+            },
+        };
+
+        KeyDown += OnKeyDown;
+        Closed += OnClosed;
+        _state.PropertyChanged += OnStateChanged;
+        Reload();
+    }
+
+
     private void OnKeyDown(object? sender, Avalonia.Input.KeyEventArgs e)
     {
         if (e.Key == Avalonia.Input.Key.Escape) Close();

@@ -56,6 +56,29 @@ public sealed partial class KeywordsVocabularyWindow : Window
     /// </summary>
     private readonly HashSet<int> _expandedNodes = [];
 
+    private KeywordsVocabularyWindow(Action<VocabPolicy.Result>? sink)
+    {
+        _sink = sink;
+        _vocab = VocabularyStore.Shared;
+        _state = AppState.Shared;
+        Title = Loc.T("Keywords Vocabulary");
+        Width = 560; Height = 640; MinWidth = 420; MinHeight = 400;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+
+        _targetChip = new TextBlock { FontSize = 11, VerticalAlignment = VerticalAlignment.Center };
+        _query = new TextBox { Watermark = Loc.T("Search keywords"), FontSize = 13, BorderThickness = new Thickness(0), Background = Brushes.Transparent };
+        _query.TextChanged += OnQueryTextChanged;
+        _content = new StackPanel { Spacing = 6, Margin = new Thickness(12, 10) };
+        _status = new TextBlock { FontSize = 11, Margin = new Thickness(12, 6), Foreground = Dim(0xCC), TextWrapping = TextWrapping.Wrap, IsVisible = false };
+        _root = new DockPanel();
+        Content = _root;
+
+        _vocab.Changed += OnVocabChanged;
+        Closed += OnWindowClosed;
+        KeyDown += OnWindowKeyDown;
+        RebuildAll();
+    }
+
     public static void Open(Window owner, VocabularyStore.ApplyTarget target = VocabularyStore.ApplyTarget.Keywords)
     {
         // A second Open retargets and raises the existing window instead of creating another one.

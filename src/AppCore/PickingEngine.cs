@@ -1,0 +1,29 @@
+using System.ComponentModel;
+using JalraVex.Models;
+using JalraVex.Services;
+
+namespace JalraVex.AppCore;
+
+/// <summary>
+/// Writes every pick/reject/clear of a library asset into its file (XMP Label) as it happens,
+/// whichever view made it. Values loaded from the file itself are set before an asset joins the
+/// library, so reading never writes back.
+/// </summary>
+public static class PickingEngine
+{
+    public static void Attach(AppState state)
+    {
+        foreach (var a in state.Assets) a.PropertyChanged += OnAssetChanged;
+        state.Assets.CollectionChanged += (_, e) =>
+        {
+            if (e.OldItems is not null) foreach (MediaAsset a in e.OldItems) a.PropertyChanged -= OnAssetChanged;
+            if (e.NewItems is not null) foreach (MediaAsset a in e.NewItems) a.PropertyChanged += OnAssetChanged;
+        };
+    }
+
+    private static void OnAssetChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(MediaAsset.PickStatus) && sender is MediaAsset a)
+            _ = MetadataWriter.WritePickStatusAsync(a, a.PickStatus);
+    }
+}

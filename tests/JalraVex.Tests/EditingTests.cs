@@ -1,0 +1,203 @@
+using System.Diagnostics;
+using System.Security.Cryptography;
+using Avalonia;
+using Avalonia.Headless.XUnit;
+using JalraVex.AppCore;
+using JalraVex.Models;
+using JalraVex.Services;
+using SkiaSharp;
+using Xunit;
+
+namespace JalraVex.Tests;
+
+/// <summary>Photo edits (rotate, crop, undo, save a copy), video trim through ffmpeg, and the
+/// transcription availability rule.</summary>
+public class EditingTests
+{
+    static string TempDir()
+    {
+        var d = Path.Combine(Path.GetTempPath(), "jalravex-edit-" + Guid.NewGuid().ToString("N")[..8]);
+        Directory.CreateDirectory(d);
+        return d;
+    }
+
+    /// <summary>A 600×400 JPEG whose top-left quarter is red and the rest blue.</summary>
+    static string MakeJpeg(string dir)
+    {
+        using var bmp = new SKBitmap(600, 400);
+        using (var c = new SKCanvas(bmp))
+        {
+            c.Clear(SKColors.Blue);
+            c.DrawRect(0, 0, 300, 200, new SKPaint { Color = SKColors.Red });
+        }
+        var path = Path.Combine(dir, "photo.jpg");
+        using var data = bmp.Encode(SKEncodedImageFormat.Jpeg, 95);
+        File.WriteAllBytes(path, data.ToArray());
+        return path;
+    }
+
+    static MediaAsset Select(string path, AssetType type)
+    {
+        var s = AppState.Shared;
+        foreach (var a in s.Assets) a.IsSelected = false;
+        var asset = new MediaAsset
+        {
+            FilePath = path, Filename = Path.GetFileName(path),
+            FileExtension = Path.GetExtension(path).TrimStart('.'), Type = type, IsSelected = true,
+        };
+        s.Assets.Add(asset);
+        return asset;
+    }
+
+    [AvaloniaFact]
+    public async Task Rotate_crop_and_save_a_copy_writes_the_edited_size_and_leaves_the_original()
+    {
+        var dir = TempDir();
+        var path = MakeJpeg(dir);
+        var before = SHA256.HashData(File.ReadAllBytes(path));
+        var asset = Select(path, AssetType.Photo);
+        var edit = AppState.Shared.EditingState;
+        try
+        {
+            EditingActions.RotateBy(90);                       // 400×600 now
+            EditingActions.ToggleCrop();
+            Assert.True(edit.IsCropping);
+            EditingActions.PendingCrop = new Rect(0, 0, 0.5, 0.5);
+            EditingActions.ApplyCrop();
+            Assert.False(edit.IsCropping);
+            await EditingActions.SaveCopyAsAsync(null);
+
+            var copy = Path.Combine(dir, "photo_edit.jpg");
+            using (var saved = SKBitmap.Decode(copy))
+            {
+                Assert.Equal(200, saved.Width);
+                Assert.Equal(300, saved.Height);
+            }
+            Assert.Equal(before, SHA256.HashData(File.ReadAllBytes(path)));
+
+            // Undo returns to the state before the crop (rotated, uncropped); redo brings it back.
+            edit.Undo();
+            Assert.Null(edit.CropRect);
+            Assert.Equal(90, edit.RotationDegrees);
+            edit.Redo();
+            Assert.Equal(new Rect(0, 0, 0.5, 0.5), edit.CropRect);
+
+            // Escape while cropping drops the new frame and keeps the committed one.
+            EditingActions.ToggleCrop();
+            EditingActions.PendingCrop = new Rect(0.2, 0.2, 0.3, 0.3);
+            EditingActions.CancelCrop();
+            Assert.Equal(new Rect(0, 0, 0.5, 0.5), edit.CropRect);
+        }
+        finally
+        {
+            AppState.Shared.Assets.Remove(asset);
+            EditingActions.SyncTarget();
+            Directory.Delete(dir, true);
+        }
+    }
+
+    [AvaloniaFact]
+    public void A_crop_turns_with_the_image_and_renders_the_same_pixels()
+    {
+        var dir = TempDir();
+        var path = MakeJpeg(dir);
+        var asset = Select(path, AssetType.Photo);
+        var edit = AppState.Shared.EditingState;
+        try
+        {
+            EditingActions.SyncTarget();
+            // Crop the red quarter, then turn the photo right: the frame follows the red area.
+            EditingActions.ToggleCrop();
+            EditingActions.PendingCrop = new Rect(0, 0, 0.5, 0.5);
+            EditingActions.ApplyCrop();
+            EditingActions.RotateBy(90);
+            Assert.Equal(new Rect(0.5, 0, 0.5, 0.5), edit.CropRect);
+
+            using var src = ImageProcessingService.Decode(path)!;
+            using var outp = ImageProcessingService.Render(src, edit.Snapshot());
+            Assert.Equal((200, 300), (outp.Width, outp.Height));
+            var mid = outp.GetPixel(100, 150);
+            Assert.True(mid.Red > 200 && mid.Blue < 60, $"expected red, got {mid}");
+
+            // Turning back left restores the original frame exactly.
+            EditingActions.RotateBy(-90);
+            Assert.Equal(new Rect(0, 0, 0.5, 0.5), edit.CropRect);
+            Assert.Equal(0, edit.RotationDegrees);
+        }
+        finally
+        {
+            AppState.Shared.Assets.Remove(asset);
+            EditingActions.SyncTarget();
+            Directory.Delete(dir, true);
+        }
+    }
+
+    [Fact]
+    public void Undo_keeps_eight_steps_and_a_new_edit_drops_redo()
+    {
+        var e = new EditingState();
+        for (int i = 1; i <= 10; i++) { e.PushUndo(); e.Exposure = i; }
+        int undos = 0;
+        while (e.CanUndo) { e.Undo(); undos++; }
+        Assert.Equal(8, undos);
+        Assert.Equal(2, e.Exposure);                 // the two oldest states fell off
+
+        e.Redo();
+        Assert.True(e.CanRedo);
+        e.PushUndo(); e.Exposure = 42;
+        Assert.False(e.CanRedo);
+
+        // Reset clears history, so undo cannot reach the pre-reset state.
+        e.Reset();
+        Assert.False(e.CanUndo);
+        Assert.False(e.HasEdits);
+    }
+
+    [AvaloniaFact]
+    public async Task Trim_of_seconds_one_to_two_writes_a_one_second_file()
+    {
+        Assert.NotNull(ThumbnailService.FfmpegPath);
+        var dir = TempDir();
+        var clip = Path.Combine(dir, "clip.mp4");
+        var ff = Process.Start(new ProcessStartInfo(ThumbnailService.FfmpegPath!,
+            ["-hide_banner", "-loglevel", "error", "-y", "-f", "lavfi", "-i", "testsrc=size=160x120:rate=25",
+             "-f", "lavfi", "-i", "sine=frequency=440", "-t", "3", "-c:v", "libx264", "-pix_fmt", "yuv420p",
+             "-c:a", "aac", clip]))!;
+        await ff.WaitForExitAsync();
+        try
+        {
+            var length = new FileInfo(clip).Length;
+            Assert.InRange(await VideoService.GetDurationAsync(clip), 2.9, 3.1);
+
+            var result = await VideoService.TrimAsync(clip, 1, 2);
+            Assert.Equal(Path.Combine(dir, "clip_trim.mp4"), result.OutputPath);
+            Assert.InRange(result.Duration, 0.9, 1.15);
+            Assert.Equal(length, new FileInfo(clip).Length);
+
+            // A second trim does not overwrite the first; an empty range is refused.
+            Assert.Equal(Path.Combine(dir, "clip_trim2.mp4"), (await VideoService.TrimAsync(clip, 0, 1)).OutputPath);
+            await Assert.ThrowsAsync<ArgumentException>(() => VideoService.TrimAsync(clip, 2, 2));
+
+            var frames = await VideoService.ExtractTrimFramesAsync(clip, 3, 4, CancellationToken.None);
+            Assert.Equal(4, frames.Count);
+        }
+        finally { Directory.Delete(dir, true); }
+    }
+
+    [Fact]
+    public async Task Transcription_without_the_model_is_unavailable_and_names_the_missing_file()
+    {
+        var old = Environment.GetEnvironmentVariable("FTX_WHISPER_MODEL");
+        var missing = Path.Combine(Path.GetTempPath(), "no-such-dir", "ggml-base.bin");
+        Environment.SetEnvironmentVariable("FTX_WHISPER_MODEL", missing);
+        try
+        {
+            Assert.False(VideoService.TranscriptionAvailable);
+            Assert.Contains(missing, VideoService.TranscriptionUnavailableReason);
+            var ex = await Assert.ThrowsAsync<InvalidOperationException>(
+                () => VideoService.TranscribeAsync("any.mp4", _ => { }, CancellationToken.None));
+            Assert.Contains("Whisper model", ex.Message);
+        }
+        finally { Environment.SetEnvironmentVariable("FTX_WHISPER_MODEL", old); }
+    }
+}

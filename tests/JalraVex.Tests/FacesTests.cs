@@ -1,0 +1,267 @@
+using System.Diagnostics;
+using System.Text.Json;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using JalraVex.AppCore;
+using JalraVex.Models;
+using JalraVex.Services.Faces;
+using JalraVex.Views.AirFaces;
+using SkiaSharp;
+using Xunit;
+
+namespace JalraVex.Tests;
+
+/// <summary>Face Lab (J37–J40): SCRFD decoding, detection on the stand-in models, clustering, IPTC tagging.</summary>
+public class FacesTests
+{
+    // ── helpers ──────────────────────────────────────────────────────
+
+    private static readonly object ModelGate = new();
+
+    /// <summary>Writes the stand-in models next to the test binaries (stubs/make-face-models.py).</summary>
+    private static void EnsureModels([System.Runtime.CompilerServices.CallerFilePath] string here = "")
+    {
+        lock (ModelGate)
+        {
+            var dir = Path.Combine(AppContext.BaseDirectory, "Assets", "Models");
+            if (File.Exists(Path.Combine(dir, "ScrfdDet10g.onnx")) && File.Exists(Path.Combine(dir, "ArcFaceW600kR50.onnx"))) return;
+            var root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "..", ".."));
+            using var p = Process.Start("/usr/bin/python3", [Path.Combine(root, "stubs", "make-face-models.py"), dir])!;
+            p.WaitForExit();
+            Assert.Equal(0, p.ExitCode);
+        }
+    }
+
+    /// <summary>A grey photo with one face-like disc (skin, two eyes, a mouth) of the given diameter.</summary>
+    private static string MakePhoto(string dir, string name, SKColor skin, float cx = 400, float cy = 300, float d = 160)
+    {
+        using var bmp = new SKBitmap(800, 600);
+        using (var canvas = new SKCanvas(bmp))
+        using (var paint = new SKPaint { IsAntialias = true })
+        {
+            canvas.Clear(new SKColor(128, 128, 128));
+            paint.Color = skin;
+            canvas.DrawCircle(cx, cy, d / 2, paint);
+            paint.Color = new SKColor(40, 30, 30);
+            canvas.DrawCircle(cx - d * 0.17f, cy - d * 0.1f, d * 0.05f, paint);
+            canvas.DrawCircle(cx + d * 0.17f, cy - d * 0.1f, d * 0.05f, paint);
+            canvas.DrawRect(cx - d * 0.14f, cy + d * 0.22f, d * 0.28f, d * 0.04f, paint);
+        }
+        var path = Path.Combine(dir, name);
+        using var data = bmp.Encode(SKEncodedImageFormat.Jpeg, 92);
+        File.WriteAllBytes(path, data.ToArray());
+        return path;
+    }
+
+    private static string TempDir()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "faces-tests-" + Guid.NewGuid().ToString("N")[..8]);
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    private static JsonElement ReadTags(string path)
+    {
+        var psi = new ProcessStartInfo("exiftool", ["-j", "-IPTC:all", path]) { RedirectStandardOutput = true };
+        using var p = Process.Start(psi)!;
+        var json = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        return JsonDocument.Parse(json).RootElement[0].Clone();
+    }
+
+    private static string[] List(JsonElement tags, string name) =>
+        !tags.TryGetProperty(name, out var v) ? []
+        : v.ValueKind == JsonValueKind.Array ? v.EnumerateArray().Select(e => e.ToString()).ToArray()
+        : [v.ToString()];
+
+    /// <summary>Runs the given mapping with the user's face-tag-mapping.json restored afterwards.</summary>
+    private static async Task WithMapping(FaceTagMappingConfig cfg, Func<Task> body)
+    {
+        var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "JalraVex", "face-tag-mapping.json");
+        var saved = File.Exists(file) ? File.ReadAllText(file) : null;
+        cfg.Save();
+        try { await body(); }
+        finally { if (saved is null) File.Delete(file); else File.WriteAllText(file, saved); }
+    }
+
+    // ── J37: Face Lab from the toolbar's entry point ─────────────────
+
+    [AvaloniaFact]
+    public async Task FaceLab_DetectsClustersAndNamingWritesKeyword()
+    {
+        EnsureModels();
+        var dir = TempDir();
+        var path = MakePhoto(dir, "portrait.jpg", new SKColor(224, 172, 140));
+        var asset = new MediaAsset { FilePath = path, Filename = "portrait.jpg", Type = AssetType.Photo };
+        var owner = new Window();
+        owner.Show();
+        AppState.Shared.PilotConnected = true;
+        FaceLabWindow? lab = null;
+        try
+        {
+            await WithMapping(new FaceTagMappingConfig { OnlyIfEmpty = true }, async () =>
+            {
+                FaceLab.OpenFor(asset, owner);
+                lab = owner.OwnedWindows.OfType<FaceLabWindow>().Single();
+                FaceCluster? cluster = null;
+                for (int i = 0; i < 300 && cluster is null; i++)
+                {
+                    Dispatcher.UIThread.RunJobs();
+                    cluster = FaceState.Shared.FaceClusters.FirstOrDefault(c => c.Faces.Any(f => f.SourcePath == path));
+                    await Task.Delay(20);
+                }
+                Assert.NotNull(cluster);
+                Assert.Equal("scrfd", cluster!.Faces[0].DetectionMethod);
+
+                cluster.BeginNamingCommand.Execute(null);
+                cluster.NameInput = "Anna Ruiz";
+                cluster.SaveEditCommand.Execute(null);
+                Assert.True(cluster.ModeConfirmed);
+                string[] keywords = [];
+                for (int i = 0; i < 300 && !keywords.Contains("Anna Ruiz"); i++)
+                {
+                    Dispatcher.UIThread.RunJobs();
+                    await Task.Delay(20);
+                    if (i % 10 == 9) keywords = List(ReadTags(path), "Keywords");
+                }
+                Assert.Contains("Anna Ruiz", keywords);
+                Assert.Contains("Anna Ruiz", asset.IptcKeywords);
+            });
+        }
+        finally
+        {
+            lab?.Close();
+            owner.Close();
+            AppState.Shared.PilotConnected = false;
+        }
+    }
+
+    // ── SCRFD decoding ───────────────────────────────────────────────
+
+    [Fact]
+    public void Scrfd_DecodesStridesAndAnchorsAndSuppressesOverlaps()
+    {
+        // Nine outputs of a 640×640 input: scores, box distances, keypoints for strides 8/16/32.
+        var outs = new List<float[]>();
+        foreach (var n in new[] { 1, 4, 10 })
+            foreach (var s in new[] { 8, 16, 32 })
+                outs.Add(new float[(640 / s) * (640 / s) * 2 * n]);
+        void Put(int si, int x, int y, int anchor, float score, float dist)
+        {
+            int s = new[] { 8, 16, 32 }[si], k = (y * (640 / s) + x) * 2 + anchor;
+            outs[si][k] = score;
+            for (int j = 0; j < 4; j++) outs[3 + si][k * 4 + j] = dist;
+            float[] kps = [-1, -1, 1, -1, 0, 0, -1, 1, 1, 1];
+            for (int j = 0; j < 10; j++) outs[6 + si][k * 10 + j] = kps[j];
+        }
+        Put(1, 10, 8, 0, 0.9f, 2);    // stride 16, centre (160,128), box ±32
+        Put(1, 10, 8, 1, 0.8f, 2);    // same place, second anchor: suppressed
+        Put(0, 20, 16, 0, 0.7f, 4);   // stride 8, centre (160,128), same box: suppressed
+        Put(2, 15, 15, 1, 0.6f, 1);   // stride 32, centre (480,480), box ±32
+        Put(0, 5, 5, 0, 0.2f, 2);     // under the threshold
+
+        var dets = ScrfdDetector.Nms(ScrfdDetector.Decode(outs, 0.35f, 0.5f), 0.4f);
+
+        Assert.Equal(2, dets.Count);
+        Assert.Equal(0.9f, dets[0].Score);
+        Assert.Equal(new SKRect(256, 192, 384, 320), dets[0].Bbox);        // source = input / 0.5
+        Assert.Equal(new SKPoint(288, 224), dets[0].Landmarks.LeftEye);
+        Assert.Equal(new SKPoint(352, 288), dets[0].Landmarks.RightMouthCorner);
+        Assert.Equal(new SKRect(896, 896, 1024, 1024), dets[1].Bbox);
+    }
+
+    // ── Detection and clustering on the stand-in models ──────────────
+
+    [Fact]
+    public async Task Detection_NeedsPilotThenFindsFacesThatClusterByLikeness()
+    {
+        EnsureModels();
+        var dir = TempDir();
+        var a1 = MakePhoto(dir, "a1.jpg", new SKColor(224, 172, 140));
+        var a2 = MakePhoto(dir, "a2.jpg", new SKColor(224, 172, 140), cx: 240, cy: 200);
+        var b = MakePhoto(dir, "b.jpg", new SKColor(150, 95, 70));
+        File.WriteAllBytes(Path.Combine(dir, "empty.jpg"), SKImage.FromBitmap(new SKBitmap(64, 64)).Encode().ToArray());
+
+        await Assert.ThrowsAsync<PilotLoginRequiredException>(() => FaceDetectionService.DetectFacesInFileAsync(a1));
+        AppState.Shared.PilotConnected = true;
+        try
+        {
+            var faces = await FaceDetectionService.DetectFacesInFolderAsync(dir);
+            Assert.Equal(3, faces.Count);
+            var f = faces.Single(x => x.SourcePath == a1);
+            // The 160 px disc at (400,300) is the stride-16 window: 8×16 input px = 160 source px.
+            Assert.Equal(400, f.TightBbox.MidX, 1.0);
+            Assert.Equal(300, f.TightBbox.MidY, 1.0);
+            Assert.Equal(160, f.TightBbox.Width, 1.0);
+            Assert.True(f.CropData.Length > 0);
+
+            var clusters = FaceDetectionService.Cluster(faces);
+            Assert.Equal(2, clusters.Count);
+            Assert.Equal(new[] { a1, a2 }, clusters[0].Faces.Select(x => x.SourcePath).Order());
+            Assert.Equal(b, clusters[1].Faces.Single().SourcePath);
+        }
+        finally { AppState.Shared.PilotConnected = false; }
+    }
+
+    [Fact]
+    public void Cluster_JoinsAtThresholdAndSkipsEmptyFaceprints()
+    {
+        // Unit vectors at a chosen cosine to e0.
+        static DetectedFace Face(float cos, int axis = 1)
+        {
+            var v = new float[ArcFaceEmbedder.EmbeddingDim];
+            v[0] = cos;
+            v[axis] = MathF.Sqrt(1 - cos * cos);
+            return new DetectedFace
+            {
+                SourcePath = "x.jpg", CropData = [], SourceImageData = [], SourceImageWidth = 1, SourceImageHeight = 1,
+                FacePrint = ArcFaceEmbedder.PackEmbedding(v), DetectionMethod = "scrfd", TightBbox = default, Bbox = default,
+            };
+        }
+        var empty = new DetectedFace
+        {
+            SourcePath = "x.jpg", CropData = [], SourceImageData = [], SourceImageWidth = 1, SourceImageHeight = 1,
+            FacePrint = [], DetectionMethod = "scrfd", TightBbox = default, Bbox = default,
+        };
+        var seed = Face(1);
+        var near = Face(0.45f);          // ≥ 0.42: joins
+        var far = Face(0.40f, axis: 2);  // < 0.42 to the seed and to the moved centroid: new cluster
+
+        var clusters = FaceDetectionService.Cluster([seed, empty, near, far], 0.42f);
+
+        Assert.Equal(2, clusters.Count);
+        Assert.Equal(new[] { seed, near }, clusters[0].Faces);
+        Assert.Equal(new[] { far }, clusters[1].Faces);
+        Assert.DoesNotContain(clusters, c => c.Faces.Contains(empty));
+    }
+
+    // ── PeopleTagging per mapping ────────────────────────────────────
+
+    [Fact]
+    public async Task PeopleTagging_KeepsFileValuesAndFillsFieldsPerMapping()
+    {
+        var dir = TempDir();
+        var path = MakePhoto(dir, "tagged.jpg", new SKColor(224, 172, 140));
+        using (var p = Process.Start("exiftool", ["-overwrite_original", "-IPTC:Keywords=Beach", "-IPTC:Caption-Abstract=Sunset", path])!)
+            p.WaitForExit();
+        var asset = new MediaAsset { FilePath = path, Filename = "tagged.jpg", Type = AssetType.Photo };
+        var cfg = new FaceTagMappingConfig
+        {
+            WriteToKeywords = true, WriteToSupplementalCategories = false, WriteToHeadline = false,
+            WriteToTitle = true, TitleTemplate = "{firstname}", WriteToCaption = true, OnlyIfEmpty = true,
+        };
+
+        await WithMapping(cfg, async () =>
+        {
+            Assert.True(await PeopleTagging.AddNameAsync(asset, "Anna Ruiz"));
+            Assert.True(await PeopleTagging.AddNameAsync(asset, " Li Wei "));
+        });
+
+        var tags = ReadTags(path);
+        Assert.Equal(new[] { "Anna Ruiz", "Beach", "Li Wei" }, List(tags, "Keywords"));
+        Assert.Equal("Anna, Li", tags.GetProperty("ObjectName").GetString());   // refilled: it held our own text
+        Assert.Equal("Sunset", tags.GetProperty("Caption-Abstract").GetString()); // only if empty: kept
+        Assert.Empty(List(tags, "SupplementalCategories"));
+    }
+}

@@ -1,0 +1,116 @@
+using System.Runtime.CompilerServices;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using JalraVex.AppCore;
+using JalraVex.Localization;
+using JalraVex.Services;
+using JalraVex.Views;
+using Xunit;
+
+namespace JalraVex.Tests;
+
+public class ShellTests
+{
+    /// <summary>Every test run gets its own settings folder (settings.json, error.log, logs),
+    /// so no test reads or overwrites the user's own configuration.</summary>
+    [ModuleInitializer]
+    internal static void IsolateAppData()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "jalravex-tests-" + Environment.ProcessId);
+        // Created up front: GetFolderPath returns "" for a folder that does not exist.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(root, "config")).FullName);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(root, "data")).FullName);
+    }
+
+    [Fact]
+    public void Loc_formats_only_when_arguments_are_given_and_reports_rtl()
+    {
+        // Texts with literal braces (rename tokens) must pass through untouched.
+        Assert.Equal("Tokens: {original}  {n}", Loc.T("Tokens: {original}  {n}"));
+        Assert.Equal("Saved 3/4 — see log", Loc.T("Saved {0}/{1} — see log", 3, 4));
+
+        Loc.Initialize("ar");
+        Assert.True(Loc.IsRtl);
+        Loc.Initialize("system");
+        Assert.False(Loc.IsRtl);
+    }
+
+    [AvaloniaFact]
+    public void Main_window_starts_with_styled_toolbar_and_keeps_layout_across_restart()
+    {
+        // A sidebar width below its 200 minimum falls back to the minimum.
+        var s = SettingsService.Load();
+        s.WinW = 1000; s.WinH = 700; s.WinX = 10; s.WinY = 20;
+        s.SidebarWidth = 120; s.DetailWidth = 320;
+        SettingsService.Save(s);
+
+        var w = new MainWindow();
+        // MainWindow's own AppState is the one every view shares.
+        Assert.Same(AppState.Shared, w.DataContext);
+        w.Show();
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal(1000, w.Width);
+        var columns = w.FindControl<Grid>("Columns")!;
+        Assert.Equal(200, columns.ColumnDefinitions[0].Width.Value);
+        Assert.Equal(320, columns.ColumnDefinitions[4].Width.Value);
+
+        // The shared control styles are applied: a mode segment carries the pill template.
+        var seg = w.GetVisualDescendants().OfType<RadioButton>().First(r => r.Name == "SegGrid");
+        Assert.Contains(seg.GetVisualDescendants(), v => v is Border { Name: "PillBorder" });
+        Assert.NotNull(w.FindControl<SourcePanelView>("SourcePanel"));
+        Assert.Contains(w.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "No Photos" && t.IsEffectivelyVisible);
+
+        columns.ColumnDefinitions[0].Width = new GridLength(260);
+        w.Close();
+
+        var saved = SettingsService.Load();
+        Assert.Equal(260, saved.SidebarWidth);
+        Assert.Equal(320, saved.DetailWidth);
+        Assert.Equal(1000, saved.WinW);
+        Assert.Equal(700, saved.WinH);
+    }
+
+    [AvaloniaFact]
+    public void Help_menu_opens_the_About_window()
+    {
+        var w = new MainWindow();
+        w.Show();
+        var help = NativeMenu.GetMenu(w)!.Items.OfType<NativeMenuItem>().Single(i => i.Header == "Help");
+        var about = help.Menu!.Items.OfType<NativeMenuItem>().Single();
+        ((INativeMenuItemExporterEventsImplBridge)about).RaiseClicked();
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Contains(w.OwnedWindows, o => o is AboutWindow { IsVisible: true });
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public void Crop_keys_are_taken_before_mode_keys_even_in_a_text_box()
+    {
+        var w = new MainWindow();
+        w.Show();
+        var state = AppState.Shared;
+        state.DisplayMode = Models.DisplayMode.Full;
+
+        // Escape while cropping cancels the crop and stays in Full (not back to Grid).
+        state.EditingState.IsCropping = true;
+        w.KeyPressQwerty(PhysicalKey.Escape, RawInputModifiers.None);
+        Console.WriteLine($"DBG focused={w.FocusManager?.GetFocusedElement()} mode={state.DisplayMode} crop={state.EditingState.IsCropping} same={ReferenceEquals(state, w.DataContext)}");
+        Assert.False(state.EditingState.IsCropping);
+        Assert.Equal(Models.DisplayMode.Full, state.DisplayMode);
+
+        // Return commits the crop even while a text field has focus.
+        var search = w.GetVisualDescendants().OfType<TextBox>().First(t => t.Name == "SearchBox");
+        search.Focus();
+        state.EditingState.IsCropping = true;
+        w.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        Assert.False(state.EditingState.IsCropping);
+        w.Close();
+    }
+}
