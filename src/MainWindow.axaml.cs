@@ -33,12 +33,11 @@ public partial class MainWindow : Window
         Closing += (_, _) => _state.FlushDirtyMetadataAsync();   // commit pending metadata edits to disk
         // Also flushed whenever the window loses focus, not only on close.
         Deactivated += (_, _) => _state.FlushDirtyMetadataAsync();
-        // Crop commit/cancel: TextBoxes consume Enter and Escape in bubble, so the crop keys must
-        // be intercepted on the way down, before a focused edit field sees them. Registered
-        // before OnKeyDown so a crop's Escape cancels the crop instead of leaving for Grid.
-        AddHandler(KeyDownEvent, OnTunnelKeyDown, Avalonia.Interactivity.RoutingStrategies.Tunnel);
         // Tunnel stage so hotkeys work even while a TextBox has focus
         AddHandler(KeyDownEvent, OnKeyDown, Avalonia.Interactivity.RoutingStrategies.Tunnel);
+        // Crop commit/cancel: TextBoxes consume Enter and Escape in bubble, so the crop keys must
+        // be intercepted on the way down, before a focused edit field sees them.
+        AddHandler(KeyDownEvent, OnTunnelKeyDown, Avalonia.Interactivity.RoutingStrategies.Tunnel);
 
         var openTpl = Environment.GetEnvironmentVariable("FTX_TPL");
         // FTX_TEMPLATE_WINDOW wins over FTX_TEMPLATES, and that capture run closes the window when

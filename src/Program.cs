@@ -12,9 +12,10 @@ class Program
     [STAThread]
     public static void Main(string[] args)
     {
-        // On a fresh Linux account ~/.config may not exist yet; GetFolderPath then returns "" and
-        // settings, logs and caches would land in the working directory. Create it first.
+        // On a fresh Linux account ~/.config or ~/Pictures may not exist yet; GetFolderPath then
+        // returns "" and settings, logs and the library would land in the working directory.
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create);
+        Environment.GetFolderPath(Environment.SpecialFolder.MyPictures, Environment.SpecialFolderOption.Create);
         // Früh auf FTX_UI_LANG reagieren — vor jeglichem Avalonia-Fenster.
         // Fehler werden bewusst still geschluckt.
         try

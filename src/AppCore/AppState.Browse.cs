@@ -71,6 +71,10 @@ public partial class AppState
             // Changed outside with nothing pending here: show and read the new version.
             a.Thumbnail = null;
             a.MetadataLoaded = false;
+            if (AssetFor(new FileInfo(a.FilePath)) is not { } disk) continue;
+            PickingEngine.Loading = true;
+            (a.Rating, a.ColorLabel, a.PickStatus) = (disk.Rating, disk.ColorLabel, disk.PickStatus);
+            PickingEngine.Loading = false;
         }
         foreach (var a in added) Assets.Add(a);
         AfterScan();
@@ -128,7 +132,7 @@ public partial class AppState
     }
 
     /// <summary>The listable files directly in <paramref name="folder"/>, minus the paths in <paramref name="skip"/>.</summary>
-    internal static List<MediaAsset> ScanFolder(string folder, HashSet<string> skip) =>
+    public static List<MediaAsset> ScanFolder(string folder, HashSet<string> skip) =>
         new DirectoryInfo(folder).EnumerateFiles()
             .Where(fi => !skip.Contains(fi.FullName))
             .Select(AssetFor).OfType<MediaAsset>().ToList();
@@ -317,6 +321,7 @@ public partial class AppState
         StatusFilename = cur?.Filename;
         StatusDimensions = cur is { PixelWidth: > 0 } ? $"{cur.PixelWidth} × {cur.PixelHeight}" : null;
         StatusFileSize = cur?.FileSizeDisplay;
+        _ = ShowC2paAsync(cur);
         SelectionVersion++;
     }
 

@@ -6,11 +6,14 @@ namespace JalraVex.AppCore;
 
 /// <summary>
 /// Writes every pick/reject/clear of a library asset into its file (XMP Label) as it happens,
-/// whichever view made it. Values loaded from the file itself are set before an asset joins the
-/// library, so reading never writes back.
+/// whichever view made it. Values read from the file itself are set before an asset joins the
+/// library, or under <see cref="Loading"/>, so reading never writes back.
 /// </summary>
 public static class PickingEngine
 {
+    /// <summary>Set while values read from a file are put on its asset, so they aren't written back.</summary>
+    [ThreadStatic] internal static bool Loading;
+
     public static void Attach(AppState state)
     {
         foreach (var a in state.Assets) a.PropertyChanged += OnAssetChanged;
@@ -23,7 +26,7 @@ public static class PickingEngine
 
     private static void OnAssetChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName == nameof(MediaAsset.PickStatus) && sender is MediaAsset a)
+        if (e.PropertyName == nameof(MediaAsset.PickStatus) && sender is MediaAsset a && !Loading)
             _ = MetadataWriter.WritePickStatusAsync(a, a.PickStatus);
     }
 }

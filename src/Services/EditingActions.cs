@@ -203,6 +203,8 @@ public static class EditingActions
         int gen = ++_renderGen;
         var asset = LocalPhoto;
         if (asset == null) { E.AdjustedImage = null; return; }
+        // Only Edit and Full mode show the photo; the browser views need no render.
+        if (S.DisplayMode is not (DisplayMode.Edit or DisplayMode.Full)) return;
         var snap = E.Snapshot();
         bool cropping = E.IsCropping;
         var source = await ThumbnailService.EnsureDecodablePathAsync(asset);

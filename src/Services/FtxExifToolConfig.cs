@@ -35,9 +35,8 @@ public static class FtxExifToolConfig
         }
         sb.Append(");\n1;\n");
 
-        // Without a home folder (ApplicationData empty) the config goes to the temp folder.
-        var baseDir = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-        var path = Path.Combine(baseDir.Length > 0 ? baseDir : Path.GetTempPath(), "JalraVex", "ftx-exiftool.config");
+        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
+            "JalraVex", "ftx-exiftool.config");
         lock (Gate)
         {
             try

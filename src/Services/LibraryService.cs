@@ -17,11 +17,12 @@ namespace JalraVex.Services
     {
         /// <summary>
         /// Resolved on every read, so the path follows the current user's Pictures folder rather
-        /// than being cached.
+        /// than being cached. DoNotVerify: a Pictures folder that doesn't exist yet is still named
+        /// (and created on the first add) instead of giving "" and a folder under the working directory.
         /// </summary>
         public static string Root =>
             Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.MyPictures),
+                Environment.GetFolderPath(Environment.SpecialFolder.MyPictures, Environment.SpecialFolderOption.DoNotVerify),
                 "FTX Library");
 
         public static string EnsureRoot()

@@ -154,6 +154,8 @@ public static class PilotApiClient
     {
         try
         {
+            // The IPTC fields go along, so they are read first when nothing has shown them yet.
+            if (!asset.MetadataLoaded && !asset.IsRemote) await MetadataService.ReadMetadataAsync(asset);
             await using var file = File.OpenRead(asset.FilePath);
             using var form = new MultipartFormDataContent();
             var fileContent = new StreamContent(file);

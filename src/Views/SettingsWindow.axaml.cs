@@ -301,10 +301,10 @@ public partial class SettingsWindow : Window
         {
             C2paEnrollBtn.IsEnabled = false;
             C2paStatusText.Text = Loc.T("Enrolling…");
-            // A failure message goes into the detail text. RefreshC2paStatus runs afterwards in
-            // every case and decides whether the button is enabled again.
+            // RefreshC2paStatus runs in every case and decides whether the button is enabled
+            // again; a failure message goes into the detail text after it, so it stays shown.
             try { await C2paProvisioner.EnrollAsync(); }
-            catch (Exception ex) { C2paDetail.Text = ex.Message; }
+            catch (Exception ex) { RefreshC2paStatus(); C2paDetail.Text = ex.Message; return; }
             RefreshC2paStatus();
         };
         C2paResetBtn.Click += (_, _) =>

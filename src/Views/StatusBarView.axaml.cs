@@ -35,6 +35,9 @@ public partial class StatusBarView : UserControl
         SizeLabel.IsVisible = _state.StatusFileSize is not null;
         SizeLabel.Text = _state.StatusFileSize ?? "";
 
+        C2paLabel.IsVisible = _state.StatusC2pa is not null;
+        C2paLabel.Text = _state.StatusC2pa ?? "";
+
         StatusMessage.Text = _state.StatusMessage ?? "";
         // A whitespace-only message hides the block rather than leaving an empty gap.
         StatusMessage.IsVisible = !string.IsNullOrWhiteSpace(_state.StatusMessage);

@@ -38,14 +38,13 @@ public class EditingTests
 
     static MediaAsset Select(string path, AssetType type)
     {
-        var s = AppState.Shared;
-        foreach (var a in s.Assets) a.IsSelected = false;
         var asset = new MediaAsset
         {
             FilePath = path, Filename = Path.GetFileName(path),
             FileExtension = Path.GetExtension(path).TrimStart('.'), Type = type, IsSelected = true,
         };
-        s.Assets.Add(asset);
+        // First in the list, so it is the selected asset the actions pick up.
+        AppState.Shared.Assets.Insert(0, asset);
         return asset;
     }
 

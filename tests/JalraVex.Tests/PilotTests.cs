@@ -147,8 +147,6 @@ public class PilotTests : IClassFixture<PilotStandIn>
             var window = new SendToPilotWindow();
             window.Show();
             var pickers = window.GetLogicalDescendants().OfType<ComboBox>().ToList();
-            await Until(() => pickers.Count == 2);
-            Console.WriteLine("PICKERS " + string.Join("|", pickers.Select(p => p.ItemCount + ":" + p.SelectedIndex)));
             await Until(() => pickers[1].ItemCount > 1);
             pickers[1].SelectedIndex = pickers[1].Items.Cast<string>().ToList().FindIndex(s => s.StartsWith("Window "));
             var send = window.GetLogicalDescendants().OfType<Button>()

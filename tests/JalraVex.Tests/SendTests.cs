@@ -65,7 +65,6 @@ public class SendTests
     static async Task RunSendAsync(params ExportDestination[] dests)
     {
         var state = AppState.Shared;
-        state.AutoSendEnabled = false;
         state.Destinations.Clear();
         foreach (var d in dests) state.Destinations.Add(d);
         var run = SendService.SendTrayAsync();
@@ -91,6 +90,7 @@ public class SendTests
                 try { using var c = new TcpClient("127.0.0.1", port); break; } catch (SocketException) { await Task.Delay(100); }
             }
             var state = AppState.Shared;
+            state.AutoSendEnabled = false;   // the tray watcher would start its own run
             state.Tray.Clear();
             state.AutoClearTray = false;
             var a = Photo(dir, "a.jpg");
@@ -124,6 +124,7 @@ public class SendTests
     public async Task A_down_ftp_server_and_an_unknown_type_fail_the_items_instead_of_marking_them_sent()
     {
         var state = AppState.Shared;
+        state.AutoSendEnabled = false;
         state.Tray.Clear();
         state.AutoClearTray = true;
         var a = Photo(Scratch(), "c.jpg");
@@ -170,6 +171,7 @@ public class SendTests
     public void Moving_a_destination_up_keeps_the_new_order_across_a_reload()
     {
         var state = AppState.Shared;
+        state.Destinations.Clear();   // only these two get renumbered and saved
         var first = new ExportDestination { Name = "first-" + Guid.NewGuid() };
         var second = new ExportDestination { Name = "second-" + Guid.NewGuid() };
         state.AddDestination(first);

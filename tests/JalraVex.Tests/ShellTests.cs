@@ -16,15 +16,18 @@ namespace JalraVex.Tests;
 
 public class ShellTests
 {
-    /// <summary>Every test run gets its own settings folder (settings.json, error.log, logs),
-    /// so no test reads or overwrites the user's own configuration.</summary>
+    /// <summary>Every test run gets its own home (settings.json, logs, caches, the Pictures
+    /// library), so no test reads or overwrites the user's own files.</summary>
     [ModuleInitializer]
-    internal static void IsolateAppData()
+    internal static void IsolateHome()
     {
-        var root = Path.Combine(Path.GetTempPath(), "jalravex-tests-" + Environment.ProcessId);
+        var home = Path.Combine(Path.GetTempPath(), "jalravex-tests-" + Environment.ProcessId);
         // Created up front: GetFolderPath returns "" for a folder that does not exist.
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(root, "config")).FullName);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(root, "data")).FullName);
+        foreach (var dir in new[] { ".config", ".local/share", "Pictures" })
+            Directory.CreateDirectory(Path.Combine(home, dir));
+        Environment.SetEnvironmentVariable("HOME", home);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, ".local/share"));
     }
 
     [Fact]
@@ -34,7 +37,7 @@ public class ShellTests
         Assert.Equal("Tokens: {original}  {n}", Loc.T("Tokens: {original}  {n}"));
         Assert.Equal("Saved 3/4 — see log", Loc.T("Saved {0}/{1} — see log", 3, 4));
 
-        Loc.Initialize("ar");
+        Loc.Initialize("he");
         Assert.True(Loc.IsRtl);
         Loc.Initialize("system");
         Assert.False(Loc.IsRtl);
@@ -98,10 +101,10 @@ public class ShellTests
         var state = AppState.Shared;
         state.DisplayMode = Models.DisplayMode.Full;
 
-        // Escape while cropping cancels the crop and stays in Full (not back to Grid).
+        // Escape while cropping cancels the crop and stays in Full (not back to Grid): the crop
+        // handler, registered after the hotkey handler, runs first in the tunnel.
         state.EditingState.IsCropping = true;
         w.KeyPressQwerty(PhysicalKey.Escape, RawInputModifiers.None);
-        Console.WriteLine($"DBG focused={w.FocusManager?.GetFocusedElement()} mode={state.DisplayMode} crop={state.EditingState.IsCropping} same={ReferenceEquals(state, w.DataContext)}");
         Assert.False(state.EditingState.IsCropping);
         Assert.Equal(Models.DisplayMode.Full, state.DisplayMode);
 

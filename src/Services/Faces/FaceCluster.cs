@@ -41,18 +41,13 @@ public sealed partial class FaceCluster : ObservableObject
     private Bitmap? _bitmap;
 
     /// <summary>
-    /// Text of the name box. It announces a change only when the Save button's state flips (empty
-    /// ↔ not empty), so the card is not rebuilt under the user's typing on every key.
+    /// Text of the name box. It raises no change: a repaint would rebuild the card and replace the
+    /// box under the user's typing.
     /// </summary>
     public string NameInput
     {
         get => _nameInput;
-        set
-        {
-            bool could = CanSaveEdit;
-            _nameInput = value ?? "";
-            if (could != CanSaveEdit) OnPropertyChanged(nameof(CanSaveEdit));
-        }
+        set => _nameInput = value ?? "";
     }
 
     // ── Face Lab context (set by the window before RefreshDerived) ─────
@@ -147,7 +142,8 @@ public sealed partial class FaceCluster : ObservableObject
 
     public bool HasRosterOptions => RosterOptions.Count > 0;
 
-    public bool CanSaveEdit => _nameInput.Trim().Length > 0;
+    /// <summary>Save stays usable while editing; a blank name is simply not saved (see Confirm).</summary>
+    public bool CanSaveEdit => ModeEditing;
     public string SaveEditLabel => IsCorrecting ? Loc.T("Update") : Loc.T("Save");
 
     /// <summary>Pilot can only look at a face that has a crop (roster quick-adds have none).</summary>
@@ -225,10 +221,7 @@ public sealed partial class FaceCluster : ObservableObject
     }
 
     [RelayCommand]
-    private void SaveEdit()
-    {
-        if (CanSaveEdit) Confirm(NameInput);
-    }
+    private void SaveEdit() => Confirm(NameInput);
 
     [RelayCommand]
     private void CancelEdit()
@@ -267,7 +260,7 @@ public sealed partial class FaceCluster : ObservableObject
     private void AcceptAwsHint()
     {
         if (string.IsNullOrEmpty(AwsSuggestionName)) return;
-        NameInput = AwsSuggestionName;
+        NameInput = AwsSuggestionName!;
         IsEditing = true;
     }
 

@@ -25,7 +25,8 @@ public static class PeopleTagging
         name = name.Trim();
         if (name.Length == 0 || asset.IsRemote) return false;
         // The writer replaces whole fields from the asset, so the file's own values must be read first.
-        if (!asset.MetadataLoaded) await MetadataService.ReadMetadataAsync(asset);
+        bool late = !asset.MetadataLoaded;
+        if (late) await MetadataService.ReadMetadataAsync(asset);
         var cfg = FaceTagMappingConfig.Load();
 
         if (!Tagged.TryGetValue(asset.FilePath, out var names)) Tagged[asset.FilePath] = names = new List<string>();
@@ -50,6 +51,9 @@ public static class PeopleTagging
         if (cfg.WriteToCaption) asset.IptcCaption = Fill(asset.IptcCaption, cfg.CaptionTemplate);
         if (cfg.WriteToSpecialInstructions)
             asset.IptcInstructions = Fill(asset.IptcInstructions, cfg.SpecialInstructionsTemplate);
+
+        // Fields updated after AddName returned: let Face Lab re-check its roster pills.
+        if (late) FaceState.Shared.NotifyClustersChanged();
 
         await WriteGate.WaitAsync();
         try

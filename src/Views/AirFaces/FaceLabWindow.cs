@@ -67,10 +67,11 @@ public sealed class FaceLabWindow : Window
         _status = new TextBlock
         {
             FontSize = 11, Foreground = Dim(153), Margin = new Thickness(14, 0, 0, 0),
-            VerticalAlignment = VerticalAlignment.Center, Text = _faces.FaceStatusMessage ?? "",
+            VerticalAlignment = VerticalAlignment.Center,
         };
+        _status.Text = StatusText();
         _bboxView = new FaceBBoxView();
-        _rosterStrip = new StackPanel { Spacing = 2 };
+        _rosterStrip = new StackPanel { Spacing = 2, Margin = new Thickness(0, 0, 0, 16) };
         _cards = new StackPanel { Spacing = 10, Margin = new Thickness(12) };
 
         Title = Loc.T("Face Lab");
@@ -1022,12 +1023,15 @@ public sealed class FaceLabWindow : Window
     {
         // Status updates are posted because FaceState may raise the event off the UI thread.
         if (e.PropertyName == nameof(FaceState.FaceStatusMessage))
-            Avalonia.Threading.Dispatcher.UIThread.Post(() => _status.Text = _faces.FaceStatusMessage ?? "");
-        // The message is posted only when the flag becomes true. A later change back to false
-        // leaves the text in place until the next status message.
+            Avalonia.Threading.Dispatcher.UIThread.Post(() => _status.Text = StatusText());
+        // Once the flag is latched the banner stays, since every later identify fails the same way.
         if (e.PropertyName == nameof(FaceState.FacialRecognitionNotActive) && _faces.FacialRecognitionNotActive)
-            Avalonia.Threading.Dispatcher.UIThread.Post(() => _status.Text = Loc.T("Facial Recognition package not active on this company — ask your Pilot admin"));
+            Avalonia.Threading.Dispatcher.UIThread.Post(() => _status.Text = StatusText());
     }
+
+    private string StatusText() => _faces.FacialRecognitionNotActive
+        ? Loc.T("Facial Recognition package not active on this company — ask your Pilot admin")
+        : _faces.FaceStatusMessage ?? "";
 
     private void OnWindowClosed(object? sender, EventArgs e)
     {

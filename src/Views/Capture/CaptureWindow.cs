@@ -76,7 +76,7 @@ public sealed class CaptureWindow : Window
         };
         _photoMode = Segment("sf.camera.fill", Loc.T("Photo"), true);
         _videoMode = Segment("sf.video.fill", Loc.T("Video"), false);
-        _photoMode.IsCheckedChanged += (_, _) => UpdateCaptureButton();
+        _videoMode.IsCheckedChanged += (_, _) => UpdateCaptureButton();
         _autoTray = new ToggleButton { IsChecked = LocalCameraService.AutoTrayEnabled, Content = Icon("sf.tray.and.arrow.down", 16) };
         ToolTip.SetTip(_autoTray, Loc.T("Add captures to the tray automatically"));
         _autoTray.IsCheckedChanged += (_, _) =>

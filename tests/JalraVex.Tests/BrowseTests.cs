@@ -1,0 +1,237 @@
+using System.Diagnostics;
+using Avalonia.Headless.XUnit;
+using JalraVex.AppCore;
+using JalraVex.Models;
+using JalraVex.Services;
+using SkiaSharp;
+using Xunit;
+
+namespace JalraVex.Tests;
+
+public class BrowseTests
+{
+    private static string NewFolder()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "jalravex-browse-" + Guid.NewGuid().ToString("N")[..8]);
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    /// <summary>A small still: left half red, right half blue.</summary>
+    private static string Still(string dir, string name, int w = 60, int h = 40)
+    {
+        using var bmp = new SKBitmap(w, h);
+        using (var canvas = new SKCanvas(bmp))
+        {
+            canvas.Clear(SKColors.Blue);
+            canvas.DrawRect(0, 0, w / 2f, h, new SKPaint { Color = SKColors.Red });
+        }
+        var path = Path.Combine(dir, name);
+        using var data = bmp.Encode(name.EndsWith(".png") ? SKEncodedImageFormat.Png : SKEncodedImageFormat.Jpeg, 90);
+        File.WriteAllBytes(path, data.ToArray());
+        return path;
+    }
+
+    private static string ExifTool(params string[] args)
+    {
+        var psi = new ProcessStartInfo("exiftool") { RedirectStandardOutput = true };
+        foreach (var a in args) psi.ArgumentList.Add(a);
+        using var p = Process.Start(psi)!;
+        var output = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        return output.Trim();
+    }
+
+    private static MediaAsset Asset(string name, AssetType type = AssetType.Photo, long size = 0) =>
+        new() { Filename = name, FilePath = "/x/" + name, FileExtension = Path.GetExtension(name).TrimStart('.'), Type = type, FileSize = size };
+
+    [AvaloniaFact]
+    public async Task Open_folder_lists_media_with_their_file_flags_and_a_pick_lands_in_the_file()
+    {
+        var dir = NewFolder();
+        var jpg = Still(dir, "a.jpg");
+        var png = Still(dir, "b.png", 30, 30);
+        File.WriteAllText(Path.Combine(dir, "notes.txt"), "not media");
+        Still(dir, ".hidden.jpg");
+        ExifTool("-q", "-overwrite_original", "-XMP-xmp:Rating=3", "-XMP-xmp:Label=Red", jpg);
+
+        var state = new AppState();
+        PickingEngine.Attach(state);
+        await state.OpenFolderAsync(dir);
+
+        Assert.Equal(new[] { "a.jpg", "b.png" }, state.Assets.Select(a => a.Filename).OrderBy(n => n));
+        Assert.Equal(2, state.ViewAssets.Count);
+        Assert.Equal(2, state.TotalAssetCount);
+        var a = state.Assets.Single(x => x.Filename == "a.jpg");
+        Assert.Equal((3, ColorLabel.Red, 60, 40), (a.Rating, a.ColorLabel, a.PixelWidth, a.PixelHeight));
+
+        // P on the selection: PickingEngine writes XMP Label=Pick, and a new scan reads it back.
+        state.Select(state.Assets.Single(x => x.Filename == "b.png"));
+        state.SetPickOnSelection(PickStatus.Pick);
+        for (int i = 0; i < 100 && ExifTool("-s3", "-XMP-xmp:Label", png) != "Pick"; i++) await Task.Delay(100);
+        Assert.Equal(PickStatus.Pick, AppState.ScanFolder(dir, new()).Single(x => x.Filename == "b.png").PickStatus);
+    }
+
+    [AvaloniaFact]
+    public async Task Refresh_adds_new_files_takes_outside_changes_and_holds_files_with_pending_work()
+    {
+        var dir = NewFolder();
+        var clean = Still(dir, "clean.jpg");
+        var edited = Still(dir, "edited.jpg");
+        var state = new AppState();
+        await state.OpenFolderAsync(dir);
+        var editedAsset = state.Assets.Single(a => a.Filename == "edited.jpg");
+        editedAsset.IptcHeadline = "mine";
+        editedAsset.IsMetadataDirty = true;
+
+        ExifTool("-q", "-overwrite_original", "-XMP-xmp:Rating=4", clean, edited);
+        Still(dir, "new.png");
+        await state.RefreshCurrentFolderAddedAsync();
+
+        Assert.Equal(3, state.Assets.Count);
+        Assert.Equal(4, state.Assets.Single(a => a.Filename == "clean.jpg").Rating);
+        Assert.True(ExternalChangeGuard.IsHeld(editedAsset));
+        Assert.Equal(0, editedAsset.Rating);
+        ExternalChangeGuard.Release(editedAsset);
+    }
+
+    [Fact]
+    public void View_filters_search_and_sort()
+    {
+        var state = new AppState();
+        var b = Asset("b.jpg", size: 300);
+        b.Rating = 4; b.ColorLabel = ColorLabel.Red; b.PickStatus = PickStatus.Pick; b.IptcKeywords = "harbour, boat";
+        var a = Asset("a.jpg", size: 100);
+        a.Rating = 2; a.PickStatus = PickStatus.Reject;
+        var c = Asset("c.mp4", AssetType.Video, 200);
+        c.Rating = 5; c.SendStatus = SendStatus.Sent;
+        foreach (var x in new[] { b, a, c }) state.Assets.Add(x);
+        var view = state.ViewAssets;
+        string Names() => string.Join(",", view.Select(x => x.Filename));
+
+        state.SortField = SortField.FileSize;
+        state.SortAscending = true;
+        Assert.Equal("a.jpg,c.mp4,b.jpg", Names());
+        state.SortAscending = false;
+        Assert.Equal("b.jpg,c.mp4,a.jpg", Names());
+
+        state.FilterAssetType = AssetType.Photo;
+        Assert.Equal("b.jpg,a.jpg", Names());
+        state.FilterAssetType = null;
+        state.RatingFilter = 4;
+        Assert.Equal("b.jpg,c.mp4", Names());
+        state.HideSentPhotos = true;
+        Assert.Equal("b.jpg", Names());
+        state.RatingFilter = 0;
+        state.HideSentPhotos = false;
+        state.ColorLabelFilter = ColorLabel.Red;
+        Assert.Equal("b.jpg", Names());
+        state.ColorLabelFilter = ColorLabel.None;
+
+        // Both flag filters together show picks and rejects alike.
+        state.ShowRejectsOnly = true;
+        Assert.Equal("a.jpg", Names());
+        state.ShowPicksOnly = true;
+        Assert.Equal("b.jpg,a.jpg", Names());
+        state.ShowPicksOnly = state.ShowRejectsOnly = false;
+
+        state.SearchText = "HARBOUR";
+        Assert.Equal("b.jpg", Names());
+        Assert.Same(view, state.ViewAssets);
+    }
+
+    [Fact]
+    public void Selection_plain_toggle_additive_range_adjacent_and_all()
+    {
+        var state = new AppState();
+        var s = Enumerable.Range(0, 5).Select(i => Asset($"{i}.jpg")).ToArray();
+        foreach (var x in s) state.Assets.Add(x);
+        state.SortField = SortField.Filename;
+        state.SortAscending = true;
+        int[] Selected() => s.Select((x, i) => (x, i)).Where(t => t.x.IsSelected).Select(t => t.i).ToArray();
+
+        state.Select(s[0]);
+        state.Select(s[2], additive: true);
+        state.Select(s[2], additive: true);      // additive never removes
+        Assert.Equal(new[] { 0, 2 }, Selected());
+        state.Select(s[2], toggle: true);
+        Assert.Equal(new[] { 0 }, Selected());
+
+        state.Select(s[1]);
+        state.SelectRangeTo(s[3]);
+        Assert.Equal(new[] { 1, 2, 3 }, Selected());
+        state.SelectRangeTo(s[0]);               // same anchor, other direction
+        Assert.Equal(new[] { 0, 1 }, Selected());
+        Assert.Same(s[0], state.CurrentAsset);
+
+        state.Select(s[4]);
+        state.Select(s[1], additive: true);
+        state.Select(s[3], additive: true);
+        Assert.Equal(new[] { s[4], s[1], s[3] }, state.SelectionInClickOrder());
+        Assert.Equal(3, state.SelectedAssetCount);
+
+        state.SelectAdjacent(1);
+        Assert.Equal(new[] { 4 }, Selected());
+        state.SelectAdjacent(1);                 // clamps at the end
+        Assert.Equal(new[] { 4 }, Selected());
+        Assert.Equal("4.jpg", state.StatusFilename);
+
+        state.ToggleSelectAll();
+        Assert.Equal(5, state.SelectedAssetCount);
+        state.ToggleSelectAll();
+        Assert.Empty(Selected());
+        Assert.Null(state.CurrentAsset);
+        Assert.Null(state.StatusFilename);
+    }
+
+    [Fact]
+    public void Review_session_decides_forward_finishes_and_undoes_in_reverse()
+    {
+        var list = Enumerable.Range(0, 3).Select(i => Asset($"{i}.jpg")).ToList();
+        var session = new ReviewSession(list, 1);
+
+        session.Pick();
+        Assert.Equal((PickStatus.Pick, 2), (list[1].PickStatus, session.CurrentIndex));
+        session.Reject();
+        Assert.Null(session.CurrentAsset);                       // past the last: finished
+        Assert.Equal((1, 1), (session.PickCount, session.RejectCount));
+        session.Prev();
+        Assert.Same(list[2], session.CurrentAsset);
+
+        session.Undo();
+        Assert.Equal((PickStatus.None, 2), (list[2].PickStatus, session.CurrentIndex));
+        session.Undo();
+        Assert.Equal((PickStatus.None, 1), (list[1].PickStatus, session.CurrentIndex));
+        Assert.False(session.CanUndo);
+
+        session.SetRating(7);                                    // stays on the asset, clamped
+        Assert.Equal((5, true, 1), (list[1].Rating, list[1].IsMetadataDirty, session.CurrentIndex));
+        session.Undo();
+        Assert.Equal(0, list[1].Rating);
+
+        var empty = new ReviewSession(new List<MediaAsset>(), 0);
+        empty.Pick();
+        Assert.True(empty.IsEmpty);
+        Assert.Null(empty.CurrentAsset);
+        Assert.False(empty.CanUndo);
+    }
+
+    [AvaloniaFact]
+    public void Decoder_turns_exif_orientation_upright_scales_down_and_writes_the_cache_copy()
+    {
+        var dir = NewFolder();
+        var path = Still(dir, "turned.jpg");
+        ExifTool("-q", "-overwrite_original", "-Orientation=6", "-n", path);   // rotate 90° clockwise
+        var cache = Path.Combine(dir, "cache", "t.jpg");
+
+        using var full = ImageDecoder.DecodeOriented(path, 400, writeJpegTo: cache);
+        Assert.Equal((40, 60), (full!.PixelSize.Width, full.PixelSize.Height));
+        // The left (red) half of the stored pixels is the top after the turn.
+        using var upright = SKBitmap.Decode(cache);
+        Assert.True(upright.GetPixel(20, 5).Red > 200 && upright.GetPixel(20, 55).Blue > 200);
+
+        using var small = ImageDecoder.DecodeOriented(path, 20);
+        Assert.Equal((20, 30), (small!.PixelSize.Width, small.PixelSize.Height));
+        Assert.Null(ImageDecoder.DecodeOriented(Path.Combine(dir, "missing.jpg"), 400));
+    }
+}
