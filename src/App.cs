@@ -115,6 +115,7 @@ public class App : Application
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
             desktop.MainWindow = new MainWindow();
+            AppState.Shared.RestorePilotSession();
             // Must follow creating the window, since it sets that window's own flow direction.
             if (Loc.IsRtl) desktop.MainWindow.FlowDirection =
                         Avalonia.Media.FlowDirection.RightToLeft;

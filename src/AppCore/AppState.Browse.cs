@@ -42,6 +42,7 @@ public partial class AppState
     public async Task OpenFolderAsync(string path)
     {
         if (!Directory.Exists(path)) { StatusMessage = Loc.T("Folder not found: {0}", path); return; }
+        PilotStopBrowsing();
         // Edits made in the folder being left are written before its assets go.
         await FlushDirtyMetadataAsync();
         IsScanning = true;
@@ -128,7 +129,8 @@ public partial class AppState
     {
         _thumbCts?.Cancel();
         _thumbCts = new CancellationTokenSource();
-        ThumbnailService.QueueFolder(ViewAssets.ToList(), _thumbCts.Token);
+        // Tray items from other folders lose their bitmaps on a folder change too.
+        ThumbnailService.QueueFolder(ViewAssets.Concat(Tray).Distinct().ToList(), _thumbCts.Token);
     }
 
     /// <summary>The listable files directly in <paramref name="folder"/>, minus the paths in <paramref name="skip"/>.</summary>

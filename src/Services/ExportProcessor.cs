@@ -111,7 +111,6 @@ public static class ExportProcessor
                     Next(signed);
                     done.Add("C2PA signed");
                 }
-                else done.Add("unsigned");
             }
 
             string baseName = dest.RenameEnabled

@@ -105,7 +105,13 @@ namespace JalraVex.Views
                     Dispatcher.UIThread.Post(SyncFields);
             };
             _state.MetadataLoadedChanged += a => { if (ReferenceEquals(a, _current)) Dispatcher.UIThread.Post(SyncFields); };
-            PropertyChanged += (_, e) => { if (e.Property == IsVisibleProperty && IsVisible) SyncFields(); };
+            PropertyChanged += (_, e) =>
+            {
+                if (e.Property != IsVisibleProperty) return;
+                if (IsVisible) SyncFields();
+                // Hidden (grid/list): Cmd+S must not apply a batch staged for an older selection.
+                else { ActiveBatchApply = null; _batchKey = ""; }
+            };
             // Cmd+S inside a field: the main window leaves text boxes alone, so the save lands here.
             KeyDown += (_, e) =>
             {

@@ -129,7 +129,7 @@ class Store:
         self.templates = {
             1: [{"id": 101, "name": "Newsroom Default", "keyword_mode": "merge",
                  "fields": {"iptcByline": user_name, "credit": "Demo Newsroom", "copyright": "(c) Demo Newsroom",
-                            "city": "Berlin", "country": "Germany", "keywords": "news; press"}}],
+                            "city": "Berlin", "country": "Germany", "keywords": "news, press"}}],
             2: [{"id": 201, "name": "Agency Wire", "keyword_mode": "replace",
                  "fields": {"source": "Second Agency", "instructions": "No archive", "rating": "5"}}],
         }

@@ -42,6 +42,18 @@ public class BrowseTests
         return output.Trim();
     }
 
+    /// <summary>The shared state (other test classes read AppState.Shared, so none is replaced)
+    /// with an empty library and the view options at their defaults.</summary>
+    private static AppState Fresh()
+    {
+        var s = AppState.Shared;
+        s.ClearSelection();
+        s.Assets.Clear();
+        (s.SortField, s.SortAscending, s.FilterAssetType, s.HideSentPhotos) = (SortField.LastModified, false, null, false);
+        (s.RatingFilter, s.ColorLabelFilter, s.ShowPicksOnly, s.ShowRejectsOnly, s.SearchText) = (0, ColorLabel.None, false, false, "");
+        return s;
+    }
+
     private static MediaAsset Asset(string name, AssetType type = AssetType.Photo, long size = 0) =>
         new() { Filename = name, FilePath = "/x/" + name, FileExtension = Path.GetExtension(name).TrimStart('.'), Type = type, FileSize = size };
 
@@ -55,7 +67,7 @@ public class BrowseTests
         Still(dir, ".hidden.jpg");
         ExifTool("-q", "-overwrite_original", "-XMP-xmp:Rating=3", "-XMP-xmp:Label=Red", jpg);
 
-        var state = new AppState();
+        var state = Fresh();
         PickingEngine.Attach(state);
         await state.OpenFolderAsync(dir);
 
@@ -78,7 +90,7 @@ public class BrowseTests
         var dir = NewFolder();
         var clean = Still(dir, "clean.jpg");
         var edited = Still(dir, "edited.jpg");
-        var state = new AppState();
+        var state = Fresh();
         await state.OpenFolderAsync(dir);
         var editedAsset = state.Assets.Single(a => a.Filename == "edited.jpg");
         editedAsset.IptcHeadline = "mine";
@@ -98,7 +110,7 @@ public class BrowseTests
     [Fact]
     public void View_filters_search_and_sort()
     {
-        var state = new AppState();
+        var state = Fresh();
         var b = Asset("b.jpg", size: 300);
         b.Rating = 4; b.ColorLabel = ColorLabel.Red; b.PickStatus = PickStatus.Pick; b.IptcKeywords = "harbour, boat";
         var a = Asset("a.jpg", size: 100);
@@ -143,7 +155,7 @@ public class BrowseTests
     [Fact]
     public void Selection_plain_toggle_additive_range_adjacent_and_all()
     {
-        var state = new AppState();
+        var state = Fresh();
         var s = Enumerable.Range(0, 5).Select(i => Asset($"{i}.jpg")).ToArray();
         foreach (var x in s) state.Assets.Add(x);
         state.SortField = SortField.Filename;
@@ -224,14 +236,17 @@ public class BrowseTests
         ExifTool("-q", "-overwrite_original", "-Orientation=6", "-n", path);   // rotate 90° clockwise
         var cache = Path.Combine(dir, "cache", "t.jpg");
 
+        // The headless renderer fakes bitmap sizes, so the written cache copies are measured.
         using var full = ImageDecoder.DecodeOriented(path, 400, writeJpegTo: cache);
-        Assert.Equal((40, 60), (full!.PixelSize.Width, full.PixelSize.Height));
-        // The left (red) half of the stored pixels is the top after the turn.
+        Assert.NotNull(full);
         using var upright = SKBitmap.Decode(cache);
+        Assert.Equal((40, 60), (upright.Width, upright.Height));
+        // The left (red) half of the stored pixels is the top after the turn.
         Assert.True(upright.GetPixel(20, 5).Red > 200 && upright.GetPixel(20, 55).Blue > 200);
 
-        using var small = ImageDecoder.DecodeOriented(path, 20);
-        Assert.Equal((20, 30), (small!.PixelSize.Width, small.PixelSize.Height));
+        using var small = ImageDecoder.DecodeOriented(path, 20, writeJpegTo: cache + ".small.jpg");
+        using var smallCopy = SKBitmap.Decode(cache + ".small.jpg");
+        Assert.Equal((20, 30), (smallCopy.Width, smallCopy.Height));
         Assert.Null(ImageDecoder.DecodeOriented(Path.Combine(dir, "missing.jpg"), 400));
     }
 }

@@ -10,12 +10,8 @@ namespace JalraVex.Tests;
 /// and the Canon CCAPI client against the stand-in camera server.</summary>
 public class CaptureTests
 {
-    static string StubPath(params string[] parts)
-    {
-        var dir = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(dir, "stubs"))) dir = Path.GetDirectoryName(dir)!;
-        return Path.Combine([dir, "stubs", .. parts]);
-    }
+    static string StubPath(string part, [System.Runtime.CompilerServices.CallerFilePath] string here = "") =>
+        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "..", "..", "stubs", part));
 
     static int FreePort()
     {
@@ -47,7 +43,7 @@ public class CaptureTests
     public async Task Canon_connects_changes_iso_and_downloads_a_new_shot()
     {
         int port = FreePort();
-        using var server = Process.Start(new ProcessStartInfo("python3", [StubPath("canon-camera", "canon_camera.py"), port.ToString()])
+        using var server = Process.Start(new ProcessStartInfo("python3", [StubPath("canon-camera/canon_camera.py"), port.ToString()])
             { RedirectStandardOutput = true })!;
         try
         {

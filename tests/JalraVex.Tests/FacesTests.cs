@@ -5,6 +5,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using JalraVex.AppCore;
 using JalraVex.Models;
+using JalraVex.Services;
 using JalraVex.Services.Faces;
 using JalraVex.Views.AirFaces;
 using SkiaSharp;
@@ -12,9 +13,18 @@ using Xunit;
 
 namespace JalraVex.Tests;
 
-/// <summary>Face Lab (J37–J40): SCRFD decoding, detection on the stand-in models, clustering, IPTC tagging.</summary>
-public class FacesTests
+/// <summary>Tests that sign in to the Pilot stand-in or flip AppState.PilotConnected run one at a time.</summary>
+[CollectionDefinition("Pilot session")]
+public class PilotSessionCollection { }
+
+/// <summary>Face Lab (J37–J40): SCRFD decoding, detection on the stand-in models, clustering, IPTC tagging, Pilot identify.</summary>
+[Collection("Pilot session")]
+public class FacesTests : IClassFixture<PilotStandIn>
 {
+    private readonly PilotStandIn _pilot;
+
+    public FacesTests(PilotStandIn pilot) => _pilot = pilot;
+
     // ── helpers ──────────────────────────────────────────────────────
 
     private static readonly object ModelGate = new();
@@ -133,6 +143,49 @@ public class FacesTests
         {
             lab?.Close();
             owner.Close();
+            AppState.Shared.PilotConnected = false;
+        }
+    }
+
+    // ── J40: identify and save through the Pilot stand-in ────────────
+
+    [AvaloniaFact]
+    public async Task Identify_ShowsPackageBannerOn402AndMatchesSavedPerson()
+    {
+        var token = Guid.NewGuid().ToString("N");
+        await _pilot.AdminAsync("tokens", new { token });
+        PilotApiClient.Token = token;
+        AppState.Shared.PilotConnected = true;
+        var faces = FaceState.Shared;
+        faces.InvalidateSiteCache();
+        var cluster = new FaceCluster { Id = "j40-" + token[..6] };
+        cluster.Faces.Add(new DetectedFace
+        {
+            SourcePath = "/nowhere/p.jpg", CropData = Guid.NewGuid().ToByteArray(), SourceImageData = [],
+            SourceImageWidth = 10, SourceImageHeight = 10, FacePrint = new byte[2048], DetectionMethod = "scrfd",
+            TightBbox = new SKRect(1, 1, 5, 5), Bbox = new SKRect(0, 0, 6, 6),
+        });
+        faces.FaceClusters.Add(cluster);
+        try
+        {
+            await _pilot.AdminAsync("faces", new { active = false });
+            await faces.IdentifyUnknownFacesAsync(allowAws: false);
+            Assert.True(faces.FacialRecognitionNotActive);
+            Assert.Null(cluster.IdentifiedName);
+
+            await _pilot.AdminAsync("faces", new { active = true });
+            cluster.IdentifiedName = "Anna Ruiz";
+            await faces.PushFaceCorrectionAsync(cluster);
+            Assert.NotNull(cluster.IdentifiedPersonId);
+            cluster.IdentifiedName = null;
+            await faces.IdentifyUnknownFacesAsync(allowAws: false);
+            Assert.Equal("Anna Ruiz", cluster.IdentifiedName);
+            Assert.Equal("local", cluster.IdentificationSource);
+        }
+        finally
+        {
+            faces.FaceClusters.Remove(cluster);
+            PilotApiClient.Token = null;
             AppState.Shared.PilotConnected = false;
         }
     }

@@ -51,6 +51,7 @@ public sealed class PilotStandIn : IDisposable
     public void Dispose() => _server.Kill();
 }
 
+[Collection("Pilot session")]
 public class PilotTests : IClassFixture<PilotStandIn>
 {
     private readonly PilotStandIn _pilot;
@@ -87,7 +88,10 @@ public class PilotTests : IClassFixture<PilotStandIn>
             using var data = bmp.Encode(SKEncodedImageFormat.Jpeg, 80);
             File.WriteAllBytes(path, data.ToArray());
         }
-        return new MediaAsset { FilePath = path, Filename = name, FileExtension = "jpg", Type = AssetType.Photo, IptcCaption = caption };
+        // The caption lives in the file only: the upload reads what nothing has shown yet.
+        using (var p = Process.Start("exiftool", new[] { "-q", "-overwrite_original", "-IPTC:Caption-Abstract=" + caption, path })!)
+            p.WaitForExit();
+        return new MediaAsset { FilePath = path, Filename = name, FileExtension = "jpg", Type = AssetType.Photo };
     }
 
     [AvaloniaFact]

@@ -15,6 +15,8 @@ using Xunit;
 
 namespace JalraVex.Tests;
 
+// Shares the Pilot token and FTX_PILOT_URL with the other Pilot tests, so it never runs beside them.
+[Collection("Pilot session")]
 public class SettingsC2paTests
 {
     /// <summary>Puts the c2patool stand-in where C2paManager's own search looks (next to the
@@ -112,6 +114,10 @@ public class SettingsC2paTests
         File.WriteAllBytes(tampered, bytes);
         Assert.Equal(C2paStatus.Invalid, (await C2paManager.ReadAsync(tampered)).Status);
         Assert.False((await C2paManager.ReadAsync(Path.Combine(dir, "a.jpg"))).HasManifest);
+
+        // A human composite carries no AI signal, so it reads as a human edit.
+        var composite = SignWithStandIn(Directory.CreateTempSubdirectory("c2pa-read").FullName, "compositeCapture");
+        Assert.Equal(C2paStatus.HumanEdited, (await C2paManager.ReadAsync(composite)).Status);
     }
 
     [Fact]

@@ -5,6 +5,9 @@ using System.Threading.Tasks;
 using JalraVex.Models;
 using JalraVex.Services;
 using JalraVex.Services.Vocabulary;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using Xunit;
 
 namespace JalraVex.Tests;
@@ -108,5 +111,26 @@ public class TemplateVocabularyTests
         await MetadataService.ReadMetadataAsync(r);
         Assert.Equal("Places, Europe, Norway, Bergen", r.IptcKeywords);
         Assert.Equal("Places|Europe|Norway|Bergen", r.IptcHierarchicalSubject);
+    }
+    [AvaloniaFact]
+    public void NamePrompt_RefusesBlankName_ReturnsTrimmedName()
+    {
+        var owner = new Window();
+        owner.Show();
+        var task = JalraVex.Views.Templates.TemplateNamePrompt.AskAsync(owner, "Save as Template", "msg");
+        Dispatcher.UIThread.RunJobs();
+        var dlg = owner.OwnedWindows.Single();
+        var panel = (StackPanel)dlg.Content!;
+        var box = panel.Children.OfType<TextBox>().Single();
+        var save = ((StackPanel)panel.Children.Last()).Children.OfType<Button>().Last();
+        box.Text = "   ";
+        Dispatcher.UIThread.RunJobs();
+        Assert.False(save.IsEnabled);
+        box.Text = " Regatta ";
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(save.IsEnabled);
+        save.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("Regatta", task.Result);
     }
 }

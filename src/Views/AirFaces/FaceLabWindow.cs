@@ -61,9 +61,6 @@ public sealed class FaceLabWindow : Window
         _chipFaces = new TextBlock { FontSize = 10, FontWeight = FontWeight.SemiBold };
         _chipConfirmed = new TextBlock { FontSize = 10, FontWeight = FontWeight.SemiBold };
         _chipIgnored = new TextBlock { FontSize = 10, FontWeight = FontWeight.SemiBold };
-        ToolTip.SetTip(_chipFaces, Loc.T("Faces on this photo"));
-        ToolTip.SetTip(_chipConfirmed, Loc.T("Confirmed"));
-        ToolTip.SetTip(_chipIgnored, Loc.T("Skipped"));
         _status = new TextBlock
         {
             FontSize = 11, Foreground = Dim(153), Margin = new Thickness(14, 0, 0, 0),
@@ -71,6 +68,7 @@ public sealed class FaceLabWindow : Window
         };
         _status.Text = StatusText();
         _bboxView = new FaceBBoxView();
+        // The bottom margin makes up for the roster ScrollViewer leaving its padding out of its height.
         _rosterStrip = new StackPanel { Spacing = 2, Margin = new Thickness(0, 0, 0, 16) };
         _cards = new StackPanel { Spacing = 10, Margin = new Thickness(12) };
 
