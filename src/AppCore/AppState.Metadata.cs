@@ -37,7 +37,7 @@ public partial class AppState
         {
             _exitHooked = true;
             // A flush started while the main window closes must reach the files before exit.
-            AppDomain.CurrentDomain.ProcessExit += (_, _) => _flushChain.Wait(TimeSpan.FromSeconds(30));
+            AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { _flushChain.Wait(TimeSpan.FromSeconds(30)); } catch (AggregateException) { } };
         }
         // The writes run off the UI thread so they finish even after the window has closed.
         _flushChain = _flushChain.ContinueWith(_ => Task.Run(() => WriteAllAsync(dirty, cfg))).Unwrap();

@@ -111,9 +111,12 @@ public static class MetadataService
         a.Rating = int.TryParse(One("XMP-xmp:Rating"), out var r) ? Math.Clamp(r, 0, 5) : 0;
         // One XMP Label carries Pick/Reject or the colour label.
         var label = One("XMP-xmp:Label");
+        // Read from the file, so PickingEngine doesn't write it back.
+        JalraVex.AppCore.PickingEngine.Loading = true;
         a.PickStatus = label.Equals("Pick", StringComparison.OrdinalIgnoreCase) ? PickStatus.Pick
                      : label.Equals("Reject", StringComparison.OrdinalIgnoreCase) ? PickStatus.Reject
                      : PickStatus.None;
+        JalraVex.AppCore.PickingEngine.Loading = false;
         if (a.PickStatus == PickStatus.None)
             a.ColorLabel = Enum.TryParse<ColorLabel>(label, true, out var c) ? c : ColorLabel.None;
         a.MetadataLoaded = true;

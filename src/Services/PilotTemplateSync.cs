@@ -42,7 +42,7 @@ public static class PilotTemplateSync
                 // counted once per template that carries it.
                 ignored += ApplyFields(tpl, pt.Fields);
                 // Any KeywordMode other than "replace" (in any case), including null or an unknown
-                // word, falls back to Merge.
+                // word, falls back to Append.
                 tpl.Mode = string.Equals(pt.KeywordMode, "replace", StringComparison.OrdinalIgnoreCase)
                     ? TemplateKeywordMode.Replace
                     : TemplateKeywordMode.Append;

@@ -39,10 +39,8 @@ namespace JalraVex.Views
         private bool _syncingFields;
         private Button? _batchApplyBtn;
 
-        // Layout parts. The image area (ImageHost with PreviewImage) is left plain for the
-        // editing tools to draw into.
+        // Layout parts. The image area (ImageHost) holds the photo editing view.
         private readonly Grid ImageHost = new();
-        private readonly Image PreviewImage = new() { Stretch = Stretch.Uniform };
         private readonly ItemsControl Filmstrip = new();
         private readonly Border EditorPane = new();
         private readonly TextBlock FileNameText = new() { FontSize = 13, FontWeight = FontWeight.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center };
@@ -57,7 +55,6 @@ namespace JalraVex.Views
             FSublocation = Box(), FState = Box(), FCountry = Box(), FCountryCode = Box(), FInstructions = Box(true),
             FTransmissionRef = Box(), FCategories = Box(), FUrgency = Box(), FEditStatus = Box();
         private readonly IptcTagsField FKeywords = new() { ShowVocabulary = true }, FSupCats = new() { ShowVocabulary = true };
-        private string? _previewPath;
 
         private static TextBox Box(bool multiline = false) => multiline
             ? new TextBox { Classes = { "iptc" }, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, Height = 60 }
@@ -75,7 +72,6 @@ namespace JalraVex.Views
                 HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,
                 VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled,
             };
-            ImageHost.Children.Add(PreviewImage);
             ImageHost.Children.Add(new PhotoEditView());
             var left = new DockPanel();
             DockPanel.SetDock(strip, Dock.Bottom);
@@ -227,7 +223,6 @@ namespace JalraVex.Views
             SyncPickReject();
             EnsureCustomValuesLoaded(_current);
             SyncCustomFields();
-            SyncPreview();
             if (_current is { MetadataLoaded: false, IsRemote: false } asset)
                 _ = LoadAndResyncAsync(asset);
         }
@@ -236,23 +231,6 @@ namespace JalraVex.Views
         {
             await MetadataService.ReadMetadataAsync(asset);
             if (ReferenceEquals(asset, _current) && asset.MetadataLoaded) SyncFields();
-        }
-
-        // The photo itself: thumbnail at once, then the file decoded at screen size.
-        private void SyncPreview()
-        {
-            var asset = _current;
-            if (asset?.FilePath == _previewPath) return;
-            _previewPath = asset?.FilePath;
-            PreviewImage.Source = asset?.Thumbnail;
-            if (asset is null || asset.IsRemote || asset.IsVideo) return;
-            var path = asset.FilePath;
-            _ = Task.Run(() =>
-            {
-                Bitmap? bmp = null;
-                try { bmp = ImageDecoder.DecodeOriented(path, 2048); } catch (Exception) { }
-                Dispatcher.UIThread.Post(() => { if (bmp != null && _previewPath == path) PreviewImage.Source = bmp; });
-            });
         }
 
         // A filmstrip press selects that photo alone.

@@ -43,7 +43,8 @@ public class BrowseTests
     }
 
     /// <summary>The shared state (other test classes read AppState.Shared, so none is replaced)
-    /// with an empty library and the view options at their defaults.</summary>
+    /// with an empty library and the view options at their defaults; views may be bound to it, so
+    /// the tests using it run on the UI thread.</summary>
     private static AppState Fresh()
     {
         var s = AppState.Shared;
@@ -107,7 +108,7 @@ public class BrowseTests
         ExternalChangeGuard.Release(editedAsset);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public void View_filters_search_and_sort()
     {
         var state = Fresh();
@@ -152,7 +153,7 @@ public class BrowseTests
         Assert.Same(view, state.ViewAssets);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public void Selection_plain_toggle_additive_range_adjacent_and_all()
     {
         var state = Fresh();

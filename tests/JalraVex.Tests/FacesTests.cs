@@ -13,12 +13,15 @@ using Xunit;
 
 namespace JalraVex.Tests;
 
-/// <summary>Tests that sign in to the Pilot stand-in or flip AppState.PilotConnected run one at a time.</summary>
-[CollectionDefinition("Pilot session")]
-public class PilotSessionCollection { }
+/// <summary>
+/// These tests flip AppState.PilotConnected and point FTX_PILOT_URL at their own stand-in, so they run
+/// alone, after the parallel test classes.
+/// </summary>
+[CollectionDefinition("Faces alone", DisableParallelization = true)]
+public class FacesAloneCollection { }
 
 /// <summary>Face Lab (J37–J40): SCRFD decoding, detection on the stand-in models, clustering, IPTC tagging, Pilot identify.</summary>
-[Collection("Pilot session")]
+[Collection("Faces alone")]
 public class FacesTests : IClassFixture<PilotStandIn>
 {
     private readonly PilotStandIn _pilot;

@@ -2,6 +2,9 @@ using Avalonia;
 using Avalonia.Headless;
 
 [assembly: AvaloniaTestApplication(typeof(JalraVex.Tests.TestApp))]
+// One AppState.Shared and one UI thread for every test: window tests replace the shared state, so
+// tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace JalraVex.Tests;
 
