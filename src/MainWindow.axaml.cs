@@ -167,12 +167,7 @@ public partial class MainWindow : Window
             Item(OperatingSystem.IsMacOS() ? Loc.T("Show in Finder") : Loc.T("Show in Explorer"), () =>
             {
                 var a = _state.Assets.FirstOrDefault(a2 => a2.IsSelected); if (a == null) return;
-                try
-                {
-                    if (OperatingSystem.IsMacOS()) System.Diagnostics.Process.Start("/usr/bin/open", ["-R", a.FilePath]);
-                    else System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", "/select,\"" + a.FilePath + "\""));
-                }
-                catch { }
+                Views.UnifiedGridView.RevealInFileManager(a);
             }),
             new NativeMenuItemSeparator(),
             Item(Loc.T("Rotate Left"), () => EditingActions.RotateBy(-90), "Cmd+OemOpenBrackets"),

@@ -421,7 +421,7 @@ public partial class UnifiedGridView : UserControl
         _state.ScanMessage = Loc.T("Template '{0}' saved", name);
     }
 
-    private static void RevealInFileManager(MediaAsset asset)
+    internal static void RevealInFileManager(MediaAsset asset)
     {
         try
         {

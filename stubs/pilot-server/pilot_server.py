@@ -196,8 +196,16 @@ class Handler(BaseHTTPRequestHandler):
     def body(self):
         # Read once, so every answer leaves the connection ready for the next request.
         if getattr(self, "_raw", None) is None:
-            n = int(self.headers.get("Content-Length") or 0)
-            self._raw = self.rfile.read(n) if n else b""
+            if self.headers.get("Transfer-Encoding", "").lower() == "chunked":
+                parts = []
+                while (size := int(self.rfile.readline().split(b";")[0], 16)) > 0:
+                    parts.append(self.rfile.read(size))
+                    self.rfile.readline()
+                self.rfile.readline()
+                self._raw = b"".join(parts)
+            else:
+                n = int(self.headers.get("Content-Length") or 0)
+                self._raw = self.rfile.read(n) if n else b""
         return self._raw
 
     def json_body(self):
