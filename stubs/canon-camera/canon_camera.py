@@ -69,6 +69,8 @@ def new_content(prefix, ext, args):
 
 
 class Handler(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"   # keep-alive, as a camera's server answers
+
     def log_message(self, *a):
         pass
 
@@ -165,5 +167,6 @@ class Handler(BaseHTTPRequestHandler):
 
 if __name__ == "__main__":
     port = int(sys.argv[1]) if len(sys.argv) > 1 else 8080
+    server = ThreadingHTTPServer(("127.0.0.1", port), Handler)
     print(f"Stand-in Canon camera on http://127.0.0.1:{port}{API}", flush=True)
-    ThreadingHTTPServer(("127.0.0.1", port), Handler).serve_forever()
+    server.serve_forever()

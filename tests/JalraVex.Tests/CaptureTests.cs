@@ -10,18 +10,6 @@ namespace JalraVex.Tests;
 /// and the Canon CCAPI client against the stand-in camera server.</summary>
 public class CaptureTests
 {
-    static string StubPath(string part, [System.Runtime.CompilerServices.CallerFilePath] string here = "") =>
-        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "..", "..", "stubs", part));
-
-    static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     [Fact]
     public async Task Webcam_lists_the_camera_previews_and_saves_a_photo_into_the_library()
     {
@@ -42,8 +30,8 @@ public class CaptureTests
     [Fact]
     public async Task Canon_connects_changes_iso_and_downloads_a_new_shot()
     {
-        int port = FreePort();
-        using var server = Process.Start(new ProcessStartInfo("python3", [StubPath("canon-camera/canon_camera.py"), port.ToString()])
+        int port = TestEnv.FreePort();
+        using var server = Process.Start(new ProcessStartInfo("python3", [TestEnv.Stub("canon-camera/canon_camera.py"), port.ToString()])
             { RedirectStandardOutput = true })!;
         try
         {
@@ -79,7 +67,7 @@ public class CaptureTests
     public async Task Canon_connect_to_a_closed_port_fails_with_a_status()
     {
         var cam = new CanonCcapiService();
-        Assert.False(await cam.ConnectAsync("127.0.0.1", FreePort()));
+        Assert.False(await cam.ConnectAsync("127.0.0.1", TestEnv.FreePort()));
         Assert.False(cam.IsConnected);
         Assert.Contains("Couldn't connect", cam.Status);
     }

@@ -33,14 +33,13 @@ public class FacesTests : IClassFixture<PilotStandIn>
     private static readonly object ModelGate = new();
 
     /// <summary>Writes the stand-in models next to the test binaries (stubs/make-face-models.py).</summary>
-    private static void EnsureModels([System.Runtime.CompilerServices.CallerFilePath] string here = "")
+    private static void EnsureModels()
     {
         lock (ModelGate)
         {
             var dir = Path.Combine(AppContext.BaseDirectory, "Assets", "Models");
             if (File.Exists(Path.Combine(dir, "ScrfdDet10g.onnx")) && File.Exists(Path.Combine(dir, "ArcFaceW600kR50.onnx"))) return;
-            var root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "..", ".."));
-            using var p = Process.Start("/usr/bin/python3", [Path.Combine(root, "stubs", "make-face-models.py"), dir])!;
+            using var p = Process.Start("/usr/bin/python3", [TestEnv.Stub("make-face-models.py"), dir])!;
             p.WaitForExit();
             Assert.Equal(0, p.ExitCode);
         }

@@ -24,13 +24,10 @@ public sealed class PilotStandIn : IDisposable
     public string Url { get; }
     private static readonly HttpClient Http = new();
 
-    public PilotStandIn() : this(null) { }
-
-    private PilotStandIn(string? _, [System.Runtime.CompilerServices.CallerFilePath] string source = "")
+    public PilotStandIn()
     {
-        var dir = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(source)!, "..", ".."));
         var psi = new ProcessStartInfo("python3") { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var a in new[] { Path.Combine(dir, "stubs", "pilot-server", "pilot_server.py"), "--port", "0" })
+        foreach (var a in new[] { TestEnv.Stub("pilot-server/pilot_server.py"), "--port", "0" })
             psi.ArgumentList.Add(a);
         _server = Process.Start(psi)!;
         _server.ErrorDataReceived += (_, _) => { };

@@ -53,15 +53,6 @@ public class SendTests
         return output;
     }
 
-    static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     static async Task RunSendAsync(params ExportDestination[] dests)
     {
         var state = AppState.Shared;
@@ -79,7 +70,7 @@ public class SendTests
         var dir = Scratch();
         var outDir = Path.Combine(dir, "out");
         var ftpRoot = Directory.CreateDirectory(Path.Combine(dir, "ftp")).FullName;
-        int port = FreePort();
+        int port = TestEnv.FreePort();
         using var ftp = Process.Start(new ProcessStartInfo("/usr/bin/python3",
             ["-m", "pyftpdlib", "-i", "127.0.0.1", "-p", port.ToString(), "-w", "-d", ftpRoot, "-u", "user", "-P", "pass"])
             { RedirectStandardError = true })!;
@@ -131,7 +122,7 @@ public class SendTests
         state.Tray.Add(a);
 
         await RunSendAsync(
-            new ExportDestination { Name = "Down", Type = DestinationType.Ftp, FtpHost = "127.0.0.1", FtpPort = FreePort(), FtpUsername = "u", FtpPassword = "p" },
+            new ExportDestination { Name = "Down", Type = DestinationType.Ftp, FtpHost = "127.0.0.1", FtpPort = TestEnv.FreePort(), FtpUsername = "u", FtpPassword = "p" },
             new ExportDestination { Name = "Odd", Type = (DestinationType)99 });
 
         Assert.Equal(SendStatus.Failed, a.SendStatus);

@@ -22,16 +22,11 @@ public class SettingsC2paTests
     /// <summary>Puts the c2patool stand-in where C2paManager's own search looks (next to the
     /// executable), before anything resolves the tool.</summary>
     [ModuleInitializer]
-    internal static void PlaceToolStandIn() => PlaceToolStandIn(null);
-
-    private static void PlaceToolStandIn(string? _, [CallerFilePath] string source = "")
+    internal static void PlaceToolStandIn()
     {
-        var dir = new DirectoryInfo(Path.GetDirectoryName(source)!);
-        while (dir != null && !File.Exists(Path.Combine(dir.FullName, "stubs", "c2patool", "c2patool"))) dir = dir.Parent;
-        if (dir == null) return;
         var target = Path.Combine(AppContext.BaseDirectory, "c2patool", "c2patool");
         Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-        File.Copy(Path.Combine(dir.FullName, "stubs", "c2patool", "c2patool"), target, overwrite: true);
+        File.Copy(TestEnv.Stub("c2patool/c2patool"), target, overwrite: true);
         File.SetUnixFileMode(target, (UnixFileMode)0b111_101_101);
     }
 

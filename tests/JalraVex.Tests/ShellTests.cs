@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
@@ -80,15 +79,27 @@ public class ShellTests
     }
 
     [AvaloniaFact]
-    public void Help_menu_opens_the_About_window()
+    public void Menus_reach_their_handlers()
     {
         var w = new MainWindow();
         w.Show();
-        var help = NativeMenu.GetMenu(w)!.Items.OfType<NativeMenuItem>().Single(i => i.Header == "Help");
-        var about = help.Menu!.Items.OfType<NativeMenuItem>().Single();
-        ((INativeMenuItemExporterEventsImplBridge)about).RaiseClicked();
-        Dispatcher.UIThread.RunJobs();
+        var menus = NativeMenu.GetMenu(w)!.Items.OfType<NativeMenuItem>().ToList();
+        Assert.Equal(new[] { "File", "View", "Photo", "Help" }, menus.Select(m => m.Header));
+        void Click(string menu, string item)
+        {
+            var entry = menus.Single(m => m.Header == menu).Menu!.Items.OfType<NativeMenuItem>().Single(i => i.Header == item);
+            ((INativeMenuItemExporterEventsImplBridge)entry).RaiseClicked();
+            Dispatcher.UIThread.RunJobs();
+        }
 
+        Click("View", "List");
+        Assert.Equal(Models.DisplayMode.List, AppState.Shared.DisplayMode);
+
+        // Without a selection the template command says so in the status line the bar shows.
+        Click("Photo", "Save Selection as Template…");
+        Assert.Equal("Select a photo first", AppState.Shared.StatusMessage);
+
+        Click("Help", "About JalraVex");
         Assert.Contains(w.OwnedWindows, o => o is AboutWindow { IsVisible: true });
         w.Close();
     }
