@@ -83,6 +83,22 @@ public partial class AppState
         StatusMessage = held > 0
             ? Loc.T("{0} new · {1} changed on disk while edited here", added.Count, held)
             : Loc.T("{0} new", added.Count);
+        if (held > 0) await ResolveHeldAsync();
+    }
+
+    /// <summary>Asks, for each file ExternalChangeGuard holds, whether the disk copy or the edits
+    /// made here win. Dismissing the question keeps the edits, so nothing is lost unasked.</summary>
+    private async Task ResolveHeldAsync()
+    {
+        if (Application.Current?.ApplicationLifetime is not Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime { MainWindow: { } owner }) return;
+        foreach (var a in Assets.Where(ExternalChangeGuard.IsHeld).ToList())
+        {
+            bool useDisk = await Views.Templates.TemplateNamePrompt.ChooseAsync(owner, Loc.T("Changed on Disk"),
+                Loc.T("{0} was changed by another program while it had unsaved edits here.", a.Filename),
+                Loc.T("Use Disk Version"), Loc.T("Keep My Edits"));
+            if (useDisk) ExternalChangeGuard.UseDisk(a);
+            else await ExternalChangeGuard.KeepMineAsync(a);
+        }
     }
 
     /// <summary>FTX_RESTORE=1: reopens the last folder, its selected file, the tray and the view.</summary>

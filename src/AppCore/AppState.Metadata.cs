@@ -28,7 +28,8 @@ public partial class AppState
     /// </summary>
     public Task FlushDirtyMetadataAsync()
     {
-        var dirty = Assets.Where(a => a.IsMetadataDirty && !a.IsRemote).ToList();
+        // A file held for an outside change waits for the user's answer (ExternalChangeGuard).
+        var dirty = Assets.Where(a => a.IsMetadataDirty && !a.IsRemote && !ExternalChangeGuard.IsHeld(a)).ToList();
         if (dirty.Count == 0) return _flushChain;
         // Cleared up front so a second flush (focus loss right after Cmd+S) doesn't write again.
         foreach (var a in dirty) a.IsMetadataDirty = false;

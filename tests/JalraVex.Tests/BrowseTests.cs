@@ -105,7 +105,13 @@ public class BrowseTests
         Assert.Equal(4, state.Assets.Single(a => a.Filename == "clean.jpg").Rating);
         Assert.True(ExternalChangeGuard.IsHeld(editedAsset));
         Assert.Equal(0, editedAsset.Rating);
-        ExternalChangeGuard.Release(editedAsset);
+
+        // A held file waits for the user's answer: a flush leaves it, "keep mine" writes it.
+        await state.FlushDirtyMetadataAsync();
+        Assert.DoesNotContain("mine", ExifTool("-s3", "-XMP-dc:Title", "-IPTC:ObjectName", "-XMP-photoshop:Headline", edited));
+        await ExternalChangeGuard.KeepMineAsync(editedAsset);
+        Assert.False(ExternalChangeGuard.IsHeld(editedAsset));
+        Assert.Contains("mine", ExifTool("-s3", "-XMP-photoshop:Headline", edited));
     }
 
     [AvaloniaFact]

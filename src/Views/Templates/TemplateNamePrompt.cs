@@ -8,7 +8,7 @@ using JalraVex.Localization;
 
 namespace JalraVex.Views.Templates;
 
-/// <summary>Small modal prompts of the template workflow: ask for a name, confirm a delete.</summary>
+/// <summary>Small modal prompts: ask for a name, confirm a delete, choose between two answers.</summary>
 public static class TemplateNamePrompt
 {
     /// <summary>The trimmed name, or null when cancelled. OK stays disabled while the name is blank.</summary>
@@ -21,6 +21,15 @@ public static class TemplateNamePrompt
         ok.Click += (_, _) => { var n = (box.Text ?? "").Trim(); if (n.Length > 0) dlg.Close(n); };
         dlg.Opened += (_, _) => box.Focus();
         return await dlg.ShowDialog<string?>(owner);
+    }
+
+    /// <summary>True when the confirm choice is taken; Cancel and Escape answer false.</summary>
+    public static async Task<bool> ChooseAsync(Window owner, string title, string message, string confirmText, string cancelText)
+    {
+        var confirm = new Button { Content = confirmText, Padding = new Thickness(16, 4) };
+        var dlg = Dialog(title, message, null, confirm, cancelText);
+        confirm.Click += (_, _) => dlg.Close(true);
+        return await dlg.ShowDialog<bool>(owner);
     }
 
     public static async Task<bool> ConfirmDeleteAsync(Window owner, string title, string message)
