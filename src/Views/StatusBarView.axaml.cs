@@ -42,7 +42,9 @@ public partial class StatusBarView : UserControl
         // A whitespace-only message hides the block rather than leaving an empty gap.
         StatusMessage.IsVisible = !string.IsNullOrWhiteSpace(_state.StatusMessage);
 
-        ScanProgress.IsVisible = _state.IsScanning;
+        // The scan message also carries short notices (template saved, send result) outside a scan.
+        ScanProgress.IsVisible = _state.IsScanning || !string.IsNullOrEmpty(_state.ScanMessage);
+        ScanBar.IsVisible = _state.IsScanning;
         ScanLabel.Text = _state.ScanMessage ?? "";
 
         TotalCount.Text   = _state.TotalAssetCount.ToString();
