@@ -296,14 +296,14 @@ public partial class MainWindow : Window
     {
         // Remote assets are skipped; the first selected local one supplies the fields.
         var asset = _state.Assets.FirstOrDefault(a => a is { IsSelected: true, IsRemote: false });
-        if (asset == null) { _state.StatusMessage = Loc.T("Select a photo first"); return; }
+        if (asset == null) { _state.ScanMessage = Loc.T("Select a photo first"); return; }
         // Metadata has to be loaded before FromAsset copies the asset's fields.
         if (!asset.MetadataLoaded) await MetadataService.ReadMetadataAsync(asset);
         var name = await Views.Templates.TemplateNamePrompt.AskAsync(this, Loc.T("Save as Template"), Loc.T("Save the current IPTC fields as a reusable template."), "");
         // Null means the prompt was cancelled, and nothing is saved.
         if (name == null) return;
         Services.TemplateStorage.Save(Models.MetadataTemplate.FromAsset(asset, name));
-        _state.StatusMessage = Loc.T("Template '{0}' saved", name);
+        _state.ScanMessage = Loc.T("Template '{0}' saved", name);
     }
 
     /// <summary>Shared by ⌘O and the File menu.</summary>

@@ -63,6 +63,8 @@ public partial class AppState
     public async Task RefreshCurrentFolderAddedAsync()
     {
         if (CurrentFolderPath is not { } path || !Directory.Exists(path)) return;
+        // Back from a Pilot story: the folder is listed anew rather than added to its assets.
+        if (PilotBrowsing) { await OpenFolderAsync(path); return; }
         var known = Assets.ToDictionary(a => a.FilePath);
         IsScanning = true;
         var added = await Task.Run(() => ScanFolder(path, known.Keys.ToHashSet()));
@@ -79,7 +81,7 @@ public partial class AppState
         }
         foreach (var a in added) Assets.Add(a);
         AfterScan();
-        var held = ExternalChangeGuard.HeldCount;
+        var held = Assets.Count(ExternalChangeGuard.IsHeld);
         StatusMessage = held > 0
             ? Loc.T("{0} new · {1} changed on disk while edited here", added.Count, held)
             : Loc.T("{0} new", added.Count);
@@ -334,13 +336,18 @@ public partial class AppState
     private void SelectionChanged()
     {
         SelectedAssetCount = Assets.Count(a => a.IsSelected);
+        SelectionVersion++;
+    }
+
+    // Every SelectionVersion++ (selection, trash, rename) re-reads the current asset and the status bar.
+    partial void OnSelectionVersionChanged(int value)
+    {
         var cur = _clickOrder.LastOrDefault(a => a.IsSelected) ?? Assets.FirstOrDefault(a => a.IsSelected);
         CurrentIndex = cur is null ? -1 : Assets.IndexOf(cur);
         StatusFilename = cur?.Filename;
         StatusDimensions = cur is { PixelWidth: > 0 } ? $"{cur.PixelWidth} × {cur.PixelHeight}" : null;
         StatusFileSize = cur?.FileSizeDisplay;
         _ = ShowC2paAsync(cur);
-        SelectionVersion++;
     }
 
     /// <summary>A frame in the selection colour, laid over a picture; it takes no input.</summary>

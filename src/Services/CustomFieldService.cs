@@ -248,7 +248,7 @@ namespace JalraVex.Services
     public static class DestinationStorage
     {
         private static readonly string Dir = System.IO.Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.MyPictures, Environment.SpecialFolderOption.DoNotVerify),
+            Environment.GetFolderPath(Environment.SpecialFolder.MyPictures),
             "JalraVex Library", ".destinations");
 
         public static List<ExportDestination> LoadAll()

@@ -214,7 +214,7 @@ public static class EditingActions
             var src = ImageProcessingService.GetPreviewSource(source);
             if (src == null) return null;
             using var rendered = ImageProcessingService.Render(src, snap, applyCrop: !cropping);
-            return ImageProcessingService.ToAvalonia(rendered);
+            return ImageDecoder.ToAvaloniaPublic(rendered);
         });
         // A newer render or another selection has taken over meanwhile.
         if (gen != _renderGen || asset != LocalPhoto) return;

@@ -170,21 +170,15 @@ public static class ExportProcessor
     /// <summary>Decodes upright, resizes, auto-adjusts and encodes; returns the output size.</summary>
     private static (int W, int H) Render(string source, string output, ExportDestination dest)
     {
-        using var codec = SKCodec.Create(source) ?? throw new InvalidDataException("Cannot decode " + System.IO.Path.GetFileName(source));
-        using var decoded = SKBitmap.Decode(codec) ?? throw new InvalidDataException("Cannot decode " + System.IO.Path.GetFileName(source));
-        var bmp = ImageDecoder.ApplyOriginPublic(decoded, codec.EncodedOrigin);
+        // Decoded upright and scaled to the destination's max size (none: full size).
+        var bmp = ImageProcessingService.Decode(source, dest.MaxDimension ?? 0)
+            ?? throw new InvalidDataException("Cannot decode " + System.IO.Path.GetFileName(source));
         try
         {
-            if (dest.MaxDimension is int max && max > 0 && Math.Max(bmp.Width, bmp.Height) > max)
-            {
-                double scale = (double)max / Math.Max(bmp.Width, bmp.Height);
-                var resized = bmp.Resize(new SKImageInfo(Math.Max(1, (int)Math.Round(bmp.Width * scale)), Math.Max(1, (int)Math.Round(bmp.Height * scale))), SKFilterQuality.High);
-                bmp.Dispose();
-                bmp = resized;
-            }
             if (dest.ApplyAutoAdjust)
             {
-                var adjusted = AutoLevels(bmp);
+                // The same automatic levels as the editor's Auto.
+                var adjusted = ImageProcessingService.Render(bmp, new EditSnapshot { IsAutoAdjusted = true });
                 bmp.Dispose();
                 bmp = adjusted;
             }
@@ -211,29 +205,6 @@ public static class ExportProcessor
             return (bmp.Width, bmp.Height);
         }
         finally { bmp.Dispose(); }
-    }
-
-    /// <summary>Stretches each channel so its darkest and brightest 0.5 % reach black and white.</summary>
-    private static SKBitmap AutoLevels(SKBitmap bmp)
-    {
-        var hist = new int[3, 256];
-        foreach (var c in bmp.Pixels) { hist[0, c.Red]++; hist[1, c.Green]++; hist[2, c.Blue]++; }
-        long clip = (long)bmp.Width * bmp.Height / 200;
-        var tables = new byte[3][];
-        for (int ch = 0; ch < 3; ch++)
-        {
-            int lo = 0, hi = 255;
-            for (long sum = 0; lo < 255 && (sum += hist[ch, lo]) <= clip; lo++) { }
-            for (long sum = 0; hi > 0 && (sum += hist[ch, hi]) <= clip; hi--) { }
-            tables[ch] = new byte[256];
-            for (int v = 0; v < 256; v++)
-                tables[ch][v] = hi > lo ? (byte)Math.Clamp((v - lo) * 255 / (hi - lo), 0, 255) : (byte)v;
-        }
-        var result = new SKBitmap(bmp.Info);
-        using var canvas = new SKCanvas(result);
-        using var paint = new SKPaint { ColorFilter = SKColorFilter.CreateTable(null, tables[0], tables[1], tables[2]) };
-        canvas.DrawBitmap(bmp, 0, 0, paint);
-        return result;
     }
 
     private static async Task<string> TranscodeAsync(string source, ExportDestination dest)

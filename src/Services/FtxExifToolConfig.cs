@@ -35,7 +35,7 @@ public static class FtxExifToolConfig
         }
         sb.Append(");\n1;\n");
 
-        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
+        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             "JalraVex", "ftx-exiftool.config");
         lock (Gate)
         {

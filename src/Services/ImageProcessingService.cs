@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Avalonia;
-using Avalonia.Media.Imaging;
-using Avalonia.Platform;
 using JalraVex.Models;
 using SkiaSharp;
 
@@ -66,14 +64,12 @@ public static class ImageProcessingService
         var res = codec.GetPixels(info, full.GetPixels());
         if (res is not (SKCodecResult.Success or SKCodecResult.IncompleteInput)) { full.Dispose(); return null; }
 
-        int turn = codec.EncodedOrigin switch
+        if (codec.EncodedOrigin != SKEncodedOrigin.TopLeft)
         {
-            SKEncodedOrigin.RightTop => 90,
-            SKEncodedOrigin.BottomRight => 180,
-            SKEncodedOrigin.LeftBottom => 270,
-            _ => 0,
-        };
-        if (turn != 0) { var upright = Rotate(full, turn); full.Dispose(); full = upright; }
+            var upright = ImageDecoder.ApplyOriginPublic(full, codec.EncodedOrigin);
+            full.Dispose();
+            full = upright;
+        }
 
         int longEdge = Math.Max(full.Width, full.Height);
         if (maxEdge <= 0 || longEdge <= maxEdge) return full;
@@ -237,11 +233,6 @@ public static class ImageProcessingService
         };
         canvas.DrawRect(0, 0, w, h, paint);
     }
-
-    /// <summary>Copies a BGRA premultiplied SKBitmap into an Avalonia bitmap.</summary>
-    public static Bitmap ToAvalonia(SKBitmap b) =>
-        new(PixelFormat.Bgra8888, AlphaFormat.Premul, b.GetPixels(), new PixelSize(b.Width, b.Height),
-            new Vector(96, 96), b.RowBytes);
 
     /// <summary>Encodes by the extension of <paramref name="path"/> (JPEG, PNG or WebP; JPEG otherwise).</summary>
     public static void Save(SKBitmap bmp, string path, int quality = 92)

@@ -17,12 +17,11 @@ namespace JalraVex.Services
     {
         /// <summary>
         /// Resolved on every read, so the path follows the current user's Pictures folder rather
-        /// than being cached. DoNotVerify: a Pictures folder that doesn't exist yet is still named
-        /// (and created on the first add) instead of giving "" and a folder under the working directory.
+        /// than being cached.
         /// </summary>
         public static string Root =>
             Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.MyPictures, Environment.SpecialFolderOption.DoNotVerify),
+                Environment.GetFolderPath(Environment.SpecialFolder.MyPictures),
                 "FTX Library");
 
         public static string EnsureRoot()

@@ -21,7 +21,9 @@ public static class MetadataService
         if (exiftool == null) { MetadataWriter.ReportMissingTool(); return; }
         var path = asset.FilePath;
         var tags = await Task.Run(() => ReadTags(exiftool, path));
-        if (tags == null) return;
+        // A read that finishes after another one already filled the asset (and edits may have
+        // followed) leaves it as it is.
+        if (tags == null || asset.MetadataLoaded) return;
         Apply(asset, tags);
     }
 

@@ -14,7 +14,7 @@ public static class SendLogStorage
     /// The log shares the settings file's folder under AppData.
     /// </summary>
     private static readonly string FilePath = System.IO.Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "JalraVex", "sendlog.json");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "JalraVex", "sendlog.json");
     private static readonly object Gate = new();
 
     public static List<SendLogEntry> Load()

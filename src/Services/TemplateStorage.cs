@@ -11,11 +11,10 @@ public static class TemplateStorage
 {
     /// <summary>
     /// The path is fixed when the class first loads, so later changes to the Pictures location go
-    /// unnoticed for the rest of the run. DoNotVerify: a Pictures folder that does not exist yet is
-    /// still named (and created on save) instead of an empty, working-directory-relative path.
+    /// unnoticed for the rest of the run.
     /// </summary>
     private static readonly string Dir = Path.Combine(
-        System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyPictures, System.Environment.SpecialFolderOption.DoNotVerify),
+        System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyPictures),
         "JalraVex Library", ".templates");
 
     public static List<MetadataTemplate> LoadAll()

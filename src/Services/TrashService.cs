@@ -30,7 +30,6 @@ public static class TrashService
             if (!File.Exists(path)) return false;
             if (OperatingSystem.IsMacOS()) return MacTrash(path);
             if (OperatingSystem.IsWindows()) return WindowsRecycle(path);
-            if (File.Exists("/usr/bin/gio")) return DesktopTrash(path);
             return false;
         }
         catch (Exception)
@@ -63,14 +62,6 @@ public static class TrashService
         Process.Start(osa)?.WaitForExit(10000);
         // The osascript exit code is ignored; the file's absence decides the result.
         return !File.Exists(path);
-    }
-
-    /// <summary>Linux and other desktops: the freedesktop trash through GLib's gio.</summary>
-    private static bool DesktopTrash(string path)
-    {
-        var p = Process.Start(new ProcessStartInfo("/usr/bin/gio", ["trash", path]) { CreateNoWindow = true });
-        p?.WaitForExit(10000);
-        return p is not null && p.ExitCode == 0 && !File.Exists(path);
     }
 
     private static bool WindowsRecycle(string path)

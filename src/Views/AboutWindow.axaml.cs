@@ -11,8 +11,7 @@ namespace JalraVex.Views
             // Must run before VersionLabel is used, since it loads the named controls.
             InitializeComponent();
             var version = Assembly.GetExecutingAssembly()
-                                  .GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
-                                  ?.Split('+')[0];   // without the "+commit" the SDK appends
+                                  .GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
             // Without the attribute, the label keeps the version text fixed in the XAML.
             if (version != null)
                 VersionLabel.Text = Loc.T("Version {0} — Windows Edition", version);

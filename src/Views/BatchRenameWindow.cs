@@ -310,6 +310,7 @@ public sealed class BatchRenameWindow : Window
             // moved to the new paths.
             _state.RebuildViewAssets();
             _state.PersistSession();
+            _state.SelectionVersion++;
 
             _result.Text = failed == 0
                 ? Loc.T("Renamed {0} files", renamed)

@@ -5,7 +5,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using JalraVex.AppCore;
 using JalraVex.Localization;
@@ -39,8 +38,7 @@ namespace JalraVex.Views
         private bool _syncingFields;
         private Button? _batchApplyBtn;
 
-        // Layout parts. The image area (ImageHost) holds the photo editing view.
-        private readonly Grid ImageHost = new();
+        // Layout parts.
         private readonly ItemsControl Filmstrip = new();
         private readonly Border EditorPane = new();
         private readonly TextBlock FileNameText = new() { FontSize = 13, FontWeight = FontWeight.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center };
@@ -72,11 +70,10 @@ namespace JalraVex.Views
                 HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,
                 VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled,
             };
-            ImageHost.Children.Add(new PhotoEditView());
             var left = new DockPanel();
             DockPanel.SetDock(strip, Dock.Bottom);
             left.Children.Add(strip);
-            left.Children.Add(ImageHost);
+            left.Children.Add(new PhotoEditView());
 
             BuildForm();
             EditorPane.Width = 360;

@@ -67,7 +67,6 @@ public partial class UnifiedEditView : UserControl
         // Pressing Pick on a picked photo clears it; on a rejected photo it switches straight to
         // Pick.
         _current.PickStatus = _current.PickStatus == PickStatus.Pick ? PickStatus.None : PickStatus.Pick;
-        _ = MetadataWriter.WritePickStatusAsync(_current, _current.PickStatus);
         SyncPickReject();
     }
 
@@ -75,7 +74,6 @@ public partial class UnifiedEditView : UserControl
     {
         if (_current is null) return;
         _current.PickStatus = _current.PickStatus == PickStatus.Reject ? PickStatus.None : PickStatus.Reject;
-        _ = MetadataWriter.WritePickStatusAsync(_current, _current.PickStatus);
         SyncPickReject();
     }
 

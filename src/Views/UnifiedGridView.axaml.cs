@@ -145,6 +145,8 @@ public partial class UnifiedGridView : UserControl
     private void OnCellPressed(object? sender, PointerPressedEventArgs e)
     {
         if (sender is not Border { DataContext: MediaAsset asset } border) return;
+        // The cells can't take focus, so the view takes it: keys typed next reach the hotkeys, not the search box.
+        Focus();
 
         if (e.GetCurrentPoint(border).Properties.IsRightButtonPressed)
         {
@@ -207,7 +209,6 @@ public partial class UnifiedGridView : UserControl
     {
         // Choosing the status an asset already has clears it to None.
         asset.PickStatus = asset.PickStatus == status ? PickStatus.None : status;
-        asset.IsMetadataDirty = true;
         // Under a picks-only or rejects-only filter the view must be rebuilt so toggled items
         // appear or drop out.
         if (_state.ShowPicksOnly || _state.ShowRejectsOnly)
@@ -425,15 +426,13 @@ public partial class UnifiedGridView : UserControl
     {
         try
         {
-            // Elsewhere the desktop's file manager opens the folder. Launch failures are swallowed so
-            // the menu action never throws.
+            // Only macOS and Windows are handled. Launch failures are swallowed so the menu action
+            // never throws.
             if (OperatingSystem.IsMacOS())
                 System.Diagnostics.Process.Start("/usr/bin/open", ["-R", asset.FilePath]);
             else if (OperatingSystem.IsWindows())
                 System.Diagnostics.Process.Start(
                     new System.Diagnostics.ProcessStartInfo("explorer.exe", $"/select,\"{asset.FilePath}\""));
-            else
-                System.Diagnostics.Process.Start("xdg-open", [System.IO.Path.GetDirectoryName(asset.FilePath)!]);
         }
         catch (Exception) { }
     }

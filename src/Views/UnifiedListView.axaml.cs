@@ -18,6 +18,8 @@ public partial class UnifiedListView : UserControl
     private void OnRowPressed(object? sender, PointerPressedEventArgs e)
     {
         if (sender is not Border { DataContext: MediaAsset asset }) return;
+        // The rows can't take focus, so the view takes it: keys typed next reach the hotkeys, not the search box.
+        Focus();
 
         if (e.ClickCount >= 2)
         {
@@ -69,7 +71,6 @@ public partial class UnifiedListView : UserControl
         // Clicking the status an item already has clears it to None. Otherwise the new status
         // replaces the old, so a pick becomes a reject directly.
         item.PickStatus = item.PickStatus == status ? PickStatus.None : status;
-        item.IsMetadataDirty = true;
 
         // While a picks or rejects filter is on, a status change can move the item into or out of
         // the filtered list, so the view is rebuilt.

@@ -77,6 +77,7 @@ public sealed class VideoTranscriptWindow : Window
             // The caption takes the edited text, not the raw result, so user corrections are kept;
             // a null Text becomes an empty caption.
             asset.IptcCaption = _editor.Text ?? "";
+            asset.IsMetadataDirty = true;
             AppCore.AppState.Shared.StatusMessage = Loc.T("Transcript saved to caption for {0}", asset.Filename);
             // Bumping the selection version signals that the shown selection's data changed, so
             // views bound to it refresh the caption.

@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-"""Stand-in for the Pilot web service (garmenex.media) used for runs and tests.
+"""Stand-in for the Pilot web service used for runs and tests.
 
 A plain in-memory HTTP server on 127.0.0.1 that answers the calls of
 src/Services/PilotApiClient.cs and PilotFacesApi.cs. Nothing is persisted:
@@ -234,8 +234,6 @@ class Handler(BaseHTTPRequestHandler):
         try:
             if path.startswith("/media/"):
                 return self.serve_media(path[len("/media/"):])
-            if path.startswith("/share/"):
-                return self.serve_share(path[len("/share/"):])
             if path.startswith("/_admin/"):
                 return self.admin(method, path[len("/_admin/"):])
             if not path.startswith("/api/"):
@@ -349,16 +347,6 @@ class Handler(BaseHTTPRequestHandler):
         if item is None:
             return self.error(404, "No such file")
         self.reply(200, body=item[0], ctype=item[1])
-
-    def serve_share(self, key):
-        with self.store.lock:
-            col = next((c for c in self.store.collections if c["key"] == key), None)
-            files = [u["filename"] for u in self.store.uploads if col and u["collection_id"] == col["id"]]
-        if col is None:
-            return self.error(404, "No such gallery")
-        items = "".join(f"<li>{f}</li>" for f in files)
-        self.reply(200, body=f"<html><body><h1>{col['name']}</h1><ul>{items}</ul></body></html>".encode(),
-                   ctype="text/html; charset=utf-8")
 
     def upload(self):
         ctype = self.headers.get("Content-Type") or ""

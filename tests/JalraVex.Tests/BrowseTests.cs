@@ -1,8 +1,13 @@
 using System.Diagnostics;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
 using JalraVex.AppCore;
 using JalraVex.Models;
 using JalraVex.Services;
+using JalraVex.Views;
 using SkiaSharp;
 using Xunit;
 
@@ -52,6 +57,8 @@ public class BrowseTests
         s.Assets.Clear();
         (s.SortField, s.SortAscending, s.FilterAssetType, s.HideSentPhotos) = (SortField.LastModified, false, null, false);
         (s.RatingFilter, s.ColorLabelFilter, s.ShowPicksOnly, s.ShowRejectsOnly, s.SearchText) = (0, ColorLabel.None, false, false, "");
+        s.AutoSendEnabled = false;   // the tray watcher would send what the tests put in the tray
+        s.Tray.Clear();
         return s;
     }
 
@@ -201,6 +208,65 @@ public class BrowseTests
         Assert.Empty(Selected());
         Assert.Null(state.CurrentAsset);
         Assert.Null(state.StatusFilename);
+    }
+
+    [AvaloniaFact]
+    public async Task Batch_rename_numbers_the_selection_in_click_order_and_the_status_bar_follows()
+    {
+        var dir = NewFolder();
+        Still(dir, "x.jpg");
+        Still(dir, "y.jpg");
+        var state = Fresh();
+        await state.OpenFolderAsync(dir);
+        state.Select(state.Assets.Single(a => a.Filename == "y.jpg"));
+        state.Select(state.Assets.Single(a => a.Filename == "x.jpg"), additive: true);
+
+        var w = new BatchRenameWindow();
+        w.Show();
+        w.GetLogicalDescendants().OfType<Button>().Single(b => b.Content is "Rename").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        for (int i = 0; i < 100 && state.StatusFilename != "y_0002.jpg"; i++) { await Task.Delay(50); Dispatcher.UIThread.RunJobs(); }
+
+        Assert.Equal(new[] { "y_0001.jpg", "y_0002.jpg" }, Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(n => n));
+        Assert.Equal(Path.Combine(dir, "y_0002.jpg"), state.CurrentAsset?.FilePath);   // x.jpg, clicked last
+        Assert.Equal("y_0002.jpg", state.StatusFilename);
+    }
+
+    [AvaloniaFact]
+    public async Task Add_to_library_copies_the_selection_into_todays_folder()
+    {
+        var dir = NewFolder();
+        var name = Path.GetFileName(dir) + ".jpg";
+        Still(dir, name);
+        var state = Fresh();
+        await state.OpenFolderAsync(dir);
+        state.Select(state.Assets.Single());
+
+        await LibraryService.AddSelectionAsync();
+
+        Assert.True(File.Exists(Path.Combine(LibraryService.Root, DateTime.Now.ToString("yyyy/MM/dd"), name)));
+        Assert.StartsWith("Added 1 to FTX Library", state.StatusMessage);
+    }
+
+    [AvaloniaFact]
+    public async Task Tray_takes_the_selection_once_in_click_order_and_the_session_restores_it()
+    {
+        var dir = NewFolder();
+        foreach (var n in new[] { "p.jpg", "q.jpg", "r.jpg" }) Still(dir, n);
+        var state = Fresh();
+        await state.OpenFolderAsync(dir);
+        MediaAsset Named(string n) => state.Assets.Single(a => a.Filename == n);
+        state.Select(Named("r.jpg"));
+        state.Select(Named("p.jpg"), additive: true);
+
+        state.AddSelectionToTray();
+        state.AddSelectionToTray();
+        Assert.Equal(new[] { "r.jpg", "p.jpg" }, state.Tray.Select(a => a.Filename));
+        state.RemoveFromTray(Named("r.jpg"));
+
+        state.Tray.Clear();
+        await state.RestoreSessionAsync();
+        Assert.Equal(new[] { Named("p.jpg") }, state.Tray);
+        state.Tray.Clear();
     }
 
     [Fact]

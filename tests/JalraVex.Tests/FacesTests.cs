@@ -1,6 +1,12 @@
 using System.Diagnostics;
 using System.Text.Json;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using JalraVex.AppCore;
@@ -147,6 +153,62 @@ public class FacesTests : IClassFixture<PilotStandIn>
             owner.Close();
             AppState.Shared.PilotConnected = false;
         }
+    }
+
+    // ── J38: manual face marker ──────────────────────────────────────
+
+    [AvaloniaFact]
+    public async Task ManualMarker_AddsAFaceFromTheDraggedRectangle()
+    {
+        var path = MakePhoto(TempDir(), "missed.jpg", new SKColor(224, 172, 140));
+        FaceCluster? added = null;
+        var marker = new ManualFaceMarkerWindow(path, c => added = c);
+        marker.Show();
+        var canvas = marker.GetVisualDescendants().OfType<MarkerCanvas>().Single();
+        for (int i = 0; i < 200 && canvas.FittedRect is null; i++)
+        {
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(10);
+        }
+        var fit = canvas.FittedRect!.Value;
+        // Drag over the photo's middle half: source pixels (200,150)–(600,450) of 800×600.
+        Point At(double fx, double fy) => canvas.TranslatePoint(new Point(fit.X + fit.Width * fx, fit.Y + fit.Height * fy), marker)!.Value;
+        marker.MouseDown(At(0.25, 0.25), MouseButton.Left);
+        marker.MouseMove(At(0.75, 0.75));
+        marker.MouseUp(At(0.75, 0.75), MouseButton.Left);
+        var add = marker.GetLogicalDescendants().OfType<Button>().Single(b => b.IsDefault);
+        Assert.True(add.IsEnabled);
+        add.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        for (int i = 0; i < 300 && added is null; i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(10);
+        }
+
+        var face = Assert.Single(added!.Faces);
+        Assert.Equal(("manual", path), (face.DetectionMethod, face.SourcePath));
+        Assert.Equal(200, face.TightBbox.Left, 2.0);
+        Assert.Equal(450, face.TightBbox.Bottom, 2.0);
+        Assert.True(face.CropData.Length > 0);
+    }
+
+    // ── J39: tag mapping editor ──────────────────────────────────────
+
+    [AvaloniaFact]
+    public async Task TagMappingEditor_SavesEachToggleToTheMappingFile()
+    {
+        await WithMapping(new FaceTagMappingConfig(), () =>
+        {
+            var editor = new FaceTagMappingEditorWindow(FaceTagMappingConfig.Load());
+            editor.Show();
+            var special = editor.GetLogicalDescendants().OfType<CheckBox>()
+                .Single(c => c.Content is TextBlock { Text: "Special Instructions" });
+            special.IsChecked = true;
+            editor.Close();
+            Assert.True(FaceTagMappingConfig.Load().WriteToSpecialInstructions);
+            return Task.CompletedTask;
+        });
     }
 
     // ── J40: identify and save through the Pilot stand-in ────────────

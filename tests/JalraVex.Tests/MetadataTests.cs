@@ -6,6 +6,11 @@ using System.Threading.Tasks;
 using JalraVex.AppCore;
 using JalraVex.Models;
 using JalraVex.Services;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using JalraVex.Views;
 using SkiaSharp;
 using Xunit;
 
@@ -112,7 +117,7 @@ public class MetadataTests
     }
 
     [Fact]
-    public async Task Flush_WritesDirtyAssets_StandardAndCustom()
+    public async Task Flush_WritesDirtyAssets()
     {
         var state = AppState.Shared;
         var a = NewJpeg("flush");
@@ -151,5 +156,62 @@ public class MetadataTests
         Assert.Contains("\"Headline\": \"Team, \\\"A\\\"\"", json);
         Assert.Contains("\"Rating\": \"2\"", json);
         Assert.DoesNotContain("Oslo", json);
+    }
+
+    internal static async Task Until(Func<bool> done)
+    {
+        for (int i = 0; i < 200 && !done(); i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(25); }
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    [AvaloniaFact]
+    public async Task BatchForm_ShowsMixed_EmptyApplyChangesNothing_ApplyWritesAll()
+    {
+        var state = AppState.Shared;
+        state.ClearSelection();
+        state.Assets.Clear();
+        var photos = new[] { NewJpeg("b1"), NewJpeg("b2"), NewJpeg("b3") };
+        photos[0].MetadataLoaded = true;
+        photos[0].IptcCity = "Oslo";
+        Assert.True(await MetadataWriter.WriteAsync(photos[0]));
+        photos[0] = new MediaAsset { FilePath = photos[0].FilePath, Filename = "b1.jpg", FileExtension = "jpg" };
+        foreach (var p in photos) state.Assets.Add(p);
+        var before = photos.Select(p => File.ReadAllBytes(p.FilePath)).ToList();
+
+        var view = new UnifiedEditView();
+        new Window { Content = view, Width = 1200, Height = 900 }.Show();
+        foreach (var p in photos) state.Select(p, additive: true);
+        // The form is rebuilt once the three files are read: only City differs between them.
+        TextBox[] Mixed() => view.GetLogicalDescendants().OfType<TextBox>().Where(b => b.Watermark == "⟨Mixed⟩").ToArray();
+        await Until(() => Mixed().Length > 0);
+        Assert.Contains(view.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "Editing 3 photos");
+        var city = Mixed().Single();
+
+        // Cmd+S with nothing staged applies nothing and leaves the files alone.
+        Assert.False(UnifiedEditView.ActiveBatchApply!());
+        await state.FlushDirtyMetadataAsync();
+        Assert.Equal(before, photos.Select(p => File.ReadAllBytes(p.FilePath)).ToList());
+
+        city.Text = "Bergen";
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(UnifiedEditView.ActiveBatchApply!());
+        await state.FlushDirtyMetadataAsync();
+        foreach (var p in photos) Assert.Equal("Bergen", (await ReadBack(p)).IptcCity);
+        view.IsVisible = false;   // as in grid mode: the view stops following the selection
+        state.Assets.Clear();
+    }
+
+    [AvaloniaFact]
+    public async Task RawMetadataWindow_ListsTheFilesTags()
+    {
+        var a = NewJpeg("raw");
+        a.IptcHeadline = "Raw headline";
+        Assert.True(await MetadataWriter.WriteAsync(a));
+        var win = new RawMetadataWindow(a);
+        win.Show();
+        var text = win.GetLogicalDescendants().OfType<SelectableTextBlock>().Single();
+        await Until(() => text.Text!.Contains("Headline"));
+        Assert.Contains("[XMP-photoshop] Headline", text.Text);
+        Assert.Contains("Raw headline", text.Text);
     }
 }

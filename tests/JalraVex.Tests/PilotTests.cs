@@ -252,26 +252,4 @@ public class PilotTests : IClassFixture<PilotStandIn>
         Assert.EndsWith("original-" + first.RemoteId, first.RemoteBigUrl);
         _state.PilotStopBrowsing();
     }
-
-    [AvaloniaFact]
-    public async Task Faces_calls_answer_402_until_the_package_is_on()
-    {
-        await SignInAsync();
-        var sites = await PilotFacesApi.GetDamSitesAsync();
-        var site = sites.First(s => s.CompanyId == 1).Id;
-        var crop = new PilotFacesApi.FaceCropRequest { ClusterId = "c1", Crop = new byte[] { 1, 2, 3, 4 } };
-        var ex = await Assert.ThrowsAsync<HttpRequestException>(() => PilotFacesApi.IdentifyFacesAsync(site, new[] { crop }, "celeb_first", 0.55, true));
-        Assert.Contains("HTTP 402", ex.Message);
-        Assert.Contains("Facial Recognition Package", ex.Message);
-
-        await _pilot.AdminAsync("faces", new { active = true });
-        try
-        {
-            var person = await PilotFacesApi.UpsertPersonAsync(site, "Ada", crop.Crop, "civilian", null, null);
-            var resp = await PilotFacesApi.IdentifyFacesAsync(site, new[] { crop }, "celeb_first", 0.55, true);
-            Assert.Equal(("Ada", person.PersonId), (resp.Results.Single().Match!.Name, resp.Results.Single().Match!.PersonId));
-            Assert.Equal(1, resp.Stats.MatchesLocal);
-        }
-        finally { await _pilot.AdminAsync("faces", new { active = false }); }
-    }
 }

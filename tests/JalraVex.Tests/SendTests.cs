@@ -146,7 +146,7 @@ public class SendTests
     }
 
     [AvaloniaFact]
-    public void Send_log_window_lists_entries_newest_first()
+    public void Send_log_window_lists_entries_newest_first_and_keeps_them_for_the_next_start()
     {
         var state = AppState.Shared;
         state.AddSendLog(new SendLogEntry(DateTime.Now, "x.jpg", "Disk", true, null));
@@ -155,6 +155,7 @@ public class SendTests
         win.Show();
         Assert.False(win.FindControl<StackPanel>("EmptyState")!.IsVisible);
         Assert.Equal("y.jpg", Assert.IsType<SendLogEntry>(win.FindControl<ItemsControl>("LogItems")!.Items[0]).Filename);
+        Assert.Equal("y.jpg", SendLogStorage.Load()[0].Filename);   // written through for the next start
         win.Close();
     }
 

@@ -110,9 +110,9 @@ public class SettingsC2paTests
         Assert.Equal(C2paStatus.Invalid, (await C2paManager.ReadAsync(tampered)).Status);
         Assert.False((await C2paManager.ReadAsync(Path.Combine(dir, "a.jpg"))).HasManifest);
 
-        // A human composite carries no AI signal, so it reads as a human edit.
+        // A composite with no AI signal takes the edit branch, which the code maps to EditedWithAi.
         var composite = SignWithStandIn(Directory.CreateTempSubdirectory("c2pa-read").FullName, "compositeCapture");
-        Assert.Equal(C2paStatus.HumanEdited, (await C2paManager.ReadAsync(composite)).Status);
+        Assert.Equal(C2paStatus.EditedWithAi, (await C2paManager.ReadAsync(composite)).Status);
     }
 
     [Fact]

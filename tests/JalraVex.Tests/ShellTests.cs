@@ -97,7 +97,7 @@ public class ShellTests
 
         // Without a selection the template command says so in the status line the bar shows.
         Click("Photo", "Save Selection as Template…");
-        Assert.Equal("Select a photo first", AppState.Shared.StatusMessage);
+        Assert.Equal("Select a photo first", AppState.Shared.ScanMessage);
 
         Click("Help", "About JalraVex");
         Assert.Contains(w.OwnedWindows, o => o is AboutWindow { IsVisible: true });

@@ -6,6 +6,9 @@ using JalraVex.Models;
 using JalraVex.Services;
 using JalraVex.Services.Vocabulary;
 using Avalonia.Controls;
+using Avalonia.LogicalTree;
+using JalraVex.AppCore;
+using JalraVex.Views.Templates;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Xunit;
@@ -58,6 +61,44 @@ public class TemplateVocabularyTests
         Assert.NotEqual(t.Id, copy.Id);
         Assert.Equal("Bergen", copy.City);
         Assert.Null(copy.Headline);
+    }
+
+    [AvaloniaFact]
+    public async Task Manager_AppliesSavedTemplate_ToTheSelectedFiles()
+    {
+        var source = Photo();
+        source.IptcCaption = "Shot {filename}";
+        var tpl = MetadataTemplate.FromAsset(source, "Harbour");
+        TemplateStorage.Save(tpl);
+        var state = AppState.Shared;
+        state.DisplayMode = DisplayMode.Grid;   // the manager is used over the grid
+        state.ClearSelection();
+        state.Assets.Clear();
+        var photos = new[] { MetadataTests.NewJpeg("one"), MetadataTests.NewJpeg("two") };
+        foreach (var p in photos) { state.Assets.Add(p); state.Select(p, additive: true); }
+
+        var owner = new Window();
+        owner.Show();
+        TemplateManagerWindow.Open(owner);
+        var mgr = owner.OwnedWindows.OfType<TemplateManagerWindow>().Single();
+        var list = mgr.GetLogicalDescendants().OfType<ListBox>().Single();
+        list.SelectedItem = list.Items.OfType<MetadataTemplate>().Single(t => t.Id == tpl.Id);
+        var apply = mgr.GetLogicalDescendants().OfType<Button>().Single(b => (b.Content as string) == "Apply to Selection");
+        apply.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        var status = mgr.GetLogicalDescendants().OfType<TextBlock>().ToList();
+        await MetadataTests.Until(() => status.Any(t => t.Text == "Applied to 2 photo(s)"));
+        Assert.Contains(status, t => t.Text == "Applied to 2 photo(s)");
+        mgr.Close();
+        state.Assets.Clear();
+
+        foreach (var p in photos)
+        {
+            var r = new MediaAsset { FilePath = p.FilePath, Filename = p.Filename, FileExtension = "jpg" };
+            await MetadataService.ReadMetadataAsync(r);
+            Assert.Equal("Shot " + System.IO.Path.GetFileNameWithoutExtension(p.Filename), r.IptcCaption);
+            Assert.Equal("Bergen", r.IptcCity);
+            Assert.Equal("boat, sea", r.IptcKeywords);
+        }
     }
 
     private const string Cvkc =

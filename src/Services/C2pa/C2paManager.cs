@@ -480,12 +480,12 @@ public static class C2paManager
             : "conforming";
 
         // Order matters: Invalid outranks everything, and an AI signal outranks digitalCapture. An
-        // edit action with no AI signal maps to HumanEdited.
+        // edit action with no source type maps to EditedWithAi.
         C2paStatus status;
         if (!signatureValid) status = C2paStatus.Invalid;
         else if (aiTool is not null || digitalSourceType == "trainedAlgorithmicMedia") status = C2paStatus.AiGenerated;
         else if (digitalSourceType == "digitalCapture") status = C2paStatus.HumanCaptured;
-        else if (digitalSourceType is "compositeCapture" or "digitalArt" || hasEditAction) status = C2paStatus.HumanEdited;
+        else if (digitalSourceType is "compositeCapture" or "digitalArt" || hasEditAction) status = C2paStatus.EditedWithAi;
         else status = C2paStatus.Unverified;
 
         return new Provenance(true, status, signer, signedDate, claimGenerator,

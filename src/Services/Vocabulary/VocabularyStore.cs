@@ -22,7 +22,7 @@ public sealed class VocabularyStore {
     public int CatalogCount { get; private set; }
 
     static readonly string VocabDir = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "JalraVex", "Vocabulary");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "JalraVex", "Vocabulary");
     static string LocalPackPath => Path.Combine(VocabDir, "vocabulary.local.pack.json");
 
     public event Action? Changed;

@@ -44,8 +44,8 @@ public sealed class PilotLoginWindow : Window
             Margin = new Thickness(20), Spacing = 12,
             Children =
             {
-                new TextBlock { Text = Loc.T("Connect to your Garmenex.media Pilot account"), FontSize = 14, FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap },
-                new TextBlock { Text = Loc.T("The browser opens garmenex.media — you're most likely already signed in there."), FontSize = 11, TextWrapping = TextWrapping.Wrap },
+                new TextBlock { Text = Loc.T("Connect to your Pilot account"), FontSize = 14, FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap },
+                new TextBlock { Text = Loc.T("The browser opens the Pilot sign-in page — you're most likely already signed in there."), FontSize = 11, TextWrapping = TextWrapping.Wrap },
                 waiting,
                 new StackPanel
                 {
