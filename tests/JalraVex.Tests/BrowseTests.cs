@@ -37,16 +37,6 @@ public class BrowseTests
         return path;
     }
 
-    private static string ExifTool(params string[] args)
-    {
-        var psi = new ProcessStartInfo("exiftool") { RedirectStandardOutput = true };
-        foreach (var a in args) psi.ArgumentList.Add(a);
-        using var p = Process.Start(psi)!;
-        var output = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
-        return output.Trim();
-    }
-
     /// <summary>The shared state (other test classes read AppState.Shared, so none is replaced)
     /// with an empty library and the view options at their defaults; views may be bound to it, so
     /// the tests using it run on the UI thread.</summary>
@@ -73,7 +63,7 @@ public class BrowseTests
         var png = Still(dir, "b.png", 30, 30);
         File.WriteAllText(Path.Combine(dir, "notes.txt"), "not media");
         Still(dir, ".hidden.jpg");
-        ExifTool("-q", "-overwrite_original", "-XMP-xmp:Rating=3", "-XMP-xmp:Label=Red", jpg);
+        TestEnv.ExifTool("-q", "-overwrite_original", "-XMP-xmp:Rating=3", "-XMP-xmp:Label=Red", jpg);
 
         var state = Fresh();
         PickingEngine.Attach(state);
@@ -88,7 +78,7 @@ public class BrowseTests
         // P on the selection: PickingEngine writes XMP Label=Pick, and a new scan reads it back.
         state.Select(state.Assets.Single(x => x.Filename == "b.png"));
         state.SetPickOnSelection(PickStatus.Pick);
-        for (int i = 0; i < 100 && ExifTool("-s3", "-XMP-xmp:Label", png) != "Pick"; i++) await Task.Delay(100);
+        for (int i = 0; i < 100 && TestEnv.ExifTool("-s3", "-XMP-xmp:Label", png) != "Pick"; i++) await Task.Delay(100);
         Assert.Equal(PickStatus.Pick, AppState.ScanFolder(dir, new()).Single(x => x.Filename == "b.png").PickStatus);
     }
 
@@ -104,7 +94,7 @@ public class BrowseTests
         editedAsset.IptcHeadline = "mine";
         editedAsset.IsMetadataDirty = true;
 
-        ExifTool("-q", "-overwrite_original", "-XMP-xmp:Rating=4", clean, edited);
+        TestEnv.ExifTool("-q", "-overwrite_original", "-XMP-xmp:Rating=4", clean, edited);
         Still(dir, "new.png");
         await state.RefreshCurrentFolderAddedAsync();
 
@@ -115,10 +105,10 @@ public class BrowseTests
 
         // A held file waits for the user's answer: a flush leaves it, "keep mine" writes it.
         await state.FlushDirtyMetadataAsync();
-        Assert.DoesNotContain("mine", ExifTool("-s3", "-XMP-dc:Title", "-IPTC:ObjectName", "-XMP-photoshop:Headline", edited));
+        Assert.DoesNotContain("mine", TestEnv.ExifTool("-s3", "-XMP-dc:Title", "-IPTC:ObjectName", "-XMP-photoshop:Headline", edited));
         await ExternalChangeGuard.KeepMineAsync(editedAsset);
         Assert.False(ExternalChangeGuard.IsHeld(editedAsset));
-        Assert.Contains("mine", ExifTool("-s3", "-XMP-photoshop:Headline", edited));
+        Assert.Contains("mine", TestEnv.ExifTool("-s3", "-XMP-photoshop:Headline", edited));
     }
 
     [AvaloniaFact]
@@ -306,7 +296,7 @@ public class BrowseTests
     {
         var dir = NewFolder();
         var path = Still(dir, "turned.jpg");
-        ExifTool("-q", "-overwrite_original", "-Orientation=6", "-n", path);   // rotate 90° clockwise
+        TestEnv.ExifTool("-q", "-overwrite_original", "-Orientation=6", "-n", path);   // rotate 90° clockwise
         var cache = Path.Combine(dir, "cache", "t.jpg");
 
         // The headless renderer fakes bitmap sizes, so the written cache copies are measured.

@@ -34,7 +34,7 @@ public class SendTests
             using var data = bmp.Encode(SKEncodedImageFormat.Jpeg, 90);
             File.WriteAllBytes(path, data.ToArray());
         }
-        Exif("-overwrite_original", "-GPSLatitude=48.1", "-GPSLatitudeRef=N", "-GPSLongitude=11.5", "-GPSLongitudeRef=E",
+        TestEnv.ExifTool("-overwrite_original", "-GPSLatitude=48.1", "-GPSLatitudeRef=N", "-GPSLongitude=11.5", "-GPSLongitudeRef=E",
              "-IPTC:ObjectName=Harbour", path);
         return new MediaAsset
         {
@@ -43,15 +43,6 @@ public class SendTests
         };
     }
 
-    static string Exif(params string[] args)
-    {
-        var psi = new ProcessStartInfo("exiftool") { RedirectStandardOutput = true };
-        foreach (var a in args) psi.ArgumentList.Add(a);
-        using var p = Process.Start(psi)!;
-        var output = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
-        return output;
-    }
 
     static async Task RunSendAsync(params ExportDestination[] dests)
     {
@@ -99,7 +90,7 @@ public class SendTests
             Assert.Equal(new[] { "2024-05-06_Harbour_7.jpg", "2024-05-06_Harbour_8.jpg" }, sent);
             using (var codec = SKCodec.Create(Path.Combine(outDir, sent[0])))
                 Assert.Equal((600, 400), (codec.Info.Width, codec.Info.Height));
-            var tags = Exif("-s", "-G1", Path.Combine(outDir, sent[0]));
+            var tags = TestEnv.ExifTool("-s", "-G1", Path.Combine(outDir, sent[0]));
             Assert.DoesNotContain("GPS", tags);
             Assert.Contains("Harbour", tags);   // other metadata stays
 

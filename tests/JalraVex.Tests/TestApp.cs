@@ -31,4 +31,15 @@ public static class TestEnv
         l.Stop();
         return port;
     }
+
+    /// <summary>Runs exiftool (Debian) and returns what it printed, trimmed.</summary>
+    public static string ExifTool(params string[] args)
+    {
+        var psi = new System.Diagnostics.ProcessStartInfo("exiftool") { RedirectStandardOutput = true };
+        foreach (var a in args) psi.ArgumentList.Add(a);
+        using var p = System.Diagnostics.Process.Start(psi)!;
+        var output = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        return output.Trim();
+    }
 }
