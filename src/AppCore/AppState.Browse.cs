@@ -110,7 +110,7 @@ public partial class AppState
         ThumbnailSize = Math.Clamp(s.ThumbnailSize, 80, 400);
         if (s.LastFolder is { } folder && Directory.Exists(folder)) await OpenFolderAsync(folder);
         foreach (var file in s.TrayFiles ?? new List<string>())
-            if (File.Exists(file) && Tray.All(t => t.FilePath != file)) AddBrowsableToTray(file);
+            if (File.Exists(file) && Tray.All(t => t.FilePath != file)) AddBrowsableToTray(file, send: false);
         if (Assets.FirstOrDefault(a => a.FilePath == s.LastFile) is { } last) Select(last);
         if (Enum.TryParse<DisplayMode>(s.DisplayMode, out var mode)) DisplayMode = mode;
     }
@@ -192,8 +192,13 @@ public partial class AppState
                     case QuickTimeTrackHeaderDirectory q when q.TryGetInt32(QuickTimeTrackHeaderDirectory.TagWidth, out var qw) && qw > 0 && q.TryGetInt32(QuickTimeTrackHeaderDirectory.TagHeight, out var qh):
                         a.PixelWidth = qw; a.PixelHeight = qh; break;
                     // Orientations 5–8 turn the picture a quarter, so its upright size is swapped.
-                    case ExifIfd0Directory i0 when i0.TryGetInt32(ExifDirectoryBase.TagOrientation, out var turn):
-                        quarterTurn = turn >= 5; break;
+                    case ExifIfd0Directory i0:
+                        if (i0.TryGetInt32(ExifDirectoryBase.TagOrientation, out var turn)) quarterTurn = turn >= 5;
+                        // A TIFF's pixel size stands only here (a RAW's IFD0 may be its small preview).
+                        if (a.PixelWidth == 0 && a.FileExtension.ToLowerInvariant() is "tif" or "tiff"
+                            && i0.TryGetInt32(ExifDirectoryBase.TagImageWidth, out var tw) && i0.TryGetInt32(ExifDirectoryBase.TagImageHeight, out var th))
+                            (a.PixelWidth, a.PixelHeight) = (tw, th);
+                        break;
                     case ExifSubIfdDirectory e when e.TryGetDateTime(ExifDirectoryBase.TagDateTimeOriginal, out var taken):
                         a.Created = taken; break;
                     case XmpDirectory x:
@@ -363,7 +368,10 @@ public partial class AppState
     /// <summary>P/X/U and the toolbar: the flag of every selected asset (PickingEngine writes it to the file).</summary>
     public void SetPickOnSelection(PickStatus status)
     {
-        foreach (var a in Assets.Where(a => a.IsSelected)) a.PickStatus = status;
+        var selected = Assets.Where(a => a.IsSelected).ToList();
+        // The same flag on a selection that already has it all clears it (the toolbar's second click).
+        if (status != PickStatus.None && selected.Count > 0 && selected.All(a => a.PickStatus == status)) status = PickStatus.None;
+        foreach (var a in selected) a.PickStatus = status;
         if (ShowPicksOnly || ShowRejectsOnly) RebuildViewAssets();
         SelectionVersion++;
     }
@@ -394,12 +402,12 @@ public partial class AppState
         var add = SelectionInClickOrder().Where(a => !Tray.Contains(a)).ToList();
         foreach (var a in add) Tray.Add(a);
         StatusMessage = Loc.T("Added {0} to the tray", add.Count);
-        PersistSession();
+        if (add.Count > 0) AutoSendAdded();
     }
 
     /// <summary>A file from outside the browser (a capture, a restored tray): into the tray, and
-    /// into the library too when it lies in the open folder.</summary>
-    public void AddBrowsableToTray(string path)
+    /// into the library too when it lies in the open folder. A restored tray is not sent.</summary>
+    public void AddBrowsableToTray(string path, bool send = true)
     {
         var asset = Assets.FirstOrDefault(a => a.FilePath == path);
         if (asset is null)
@@ -414,13 +422,10 @@ public partial class AppState
             }
             _ = ThumbnailService.LoadThumbnailAsync(asset);
         }
-        if (!Tray.Contains(asset)) Tray.Add(asset);
-        PersistSession();
+        if (Tray.Contains(asset)) return;
+        Tray.Add(asset);
+        if (send) AutoSendAdded();
     }
 
-    public void RemoveFromTray(MediaAsset asset)
-    {
-        Tray.Remove(asset);
-        PersistSession();
-    }
+    public void RemoveFromTray(MediaAsset asset) => Tray.Remove(asset);
 }

@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using System.Collections.Specialized;
 using Avalonia.Threading;
 using JalraVex.Models;
 using JalraVex.Services;
@@ -64,17 +63,20 @@ public partial class AppState
             if (Destinations[i].SortOrder != i) { Destinations[i].SortOrder = i; DestinationStorage.Save(Destinations[i]); }
     }
 
-    /// <summary>The tray watcher: photos added to the tray are sent at once while auto-send is on.
-    /// The two tray toggles come from, and go back to, the settings file.</summary>
-    private void WatchTrayForAutoSend()
+    /// <summary>The tray watcher: every tray change is kept in the session. The two tray toggles
+    /// come from, and go back to, the settings file.</summary>
+    private void WatchTray()
     {
         var s = SettingsService.Load();
         (AutoSendEnabled, AutoClearTray) = (s.AutoSendEnabled, s.AutoClearTray);
-        Tray.CollectionChanged += (_, e) =>
-        {
-            if (AutoSendEnabled && e.Action == NotifyCollectionChangedAction.Add)
-                _ = SendService.SendTrayAsync(auto: true);
-        };
+        Tray.CollectionChanged += (_, _) => PersistSession();
+    }
+
+    /// <summary>While auto-send is on, photos just added to the tray are sent at once, all of
+    /// one addition in one pass.</summary>
+    private void AutoSendAdded()
+    {
+        if (AutoSendEnabled) _ = SendService.SendTrayAsync(auto: true);
     }
 
     partial void OnAutoSendEnabledChanged(bool value) { var s = SettingsService.Load(); s.AutoSendEnabled = value; SettingsService.Save(s); }

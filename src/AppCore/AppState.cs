@@ -18,7 +18,7 @@ public partial class AppState : ObservableObject
     public AppState()
     {
         _shared = this;
-        WatchTrayForAutoSend();
+        WatchTray();
     }
 
     // ── Library ───────────────────────────────────────────────────────────

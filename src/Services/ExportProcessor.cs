@@ -34,6 +34,8 @@ public static class ExportProcessor
 
     public static async Task<ExportResult> PrepareAsync(MediaAsset asset, ExportDestination dest, int index)
     {
+        // Rename tokens and the template read the photo's own fields ({title}), loaded once.
+        if (!asset.IsRemote && !asset.MetadataLoaded) await MetadataService.ReadMetadataAsync(asset);
         string path = asset.IsRemote ? await DownloadRemoteAsync(asset) : asset.FilePath;
         bool isTemp = asset.IsRemote;
         var done = new List<string>();

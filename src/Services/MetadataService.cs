@@ -110,7 +110,8 @@ public static class MetadataService
         a.IptcSupplementalCategories = string.Join(", ", Get("IPTC:SupplementalCategories", "XMP-photoshop:SupplementalCategories"));
         a.IptcHierarchicalSubject = string.Join("; ", Get("XMP-lr:HierarchicalSubject"));
 
-        a.Rating = int.TryParse(One("XMP-xmp:Rating"), out var r) ? Math.Clamp(r, 0, 5) : 0;
+        // A rating or colour label set before the read (grid menu) waits to be written: it stays.
+        if (!a.IsMetadataDirty) a.Rating = int.TryParse(One("XMP-xmp:Rating"), out var r) ? Math.Clamp(r, 0, 5) : 0;
         // One XMP Label carries Pick/Reject or the colour label.
         var label = One("XMP-xmp:Label");
         // Read from the file, so PickingEngine doesn't write it back.
@@ -119,7 +120,7 @@ public static class MetadataService
                      : label.Equals("Reject", StringComparison.OrdinalIgnoreCase) ? PickStatus.Reject
                      : PickStatus.None;
         JalraVex.AppCore.PickingEngine.Loading = false;
-        if (a.PickStatus == PickStatus.None)
+        if (a.PickStatus == PickStatus.None && !a.IsMetadataDirty)
             a.ColorLabel = Enum.TryParse<ColorLabel>(label, true, out var c) ? c : ColorLabel.None;
         a.MetadataLoaded = true;
     }

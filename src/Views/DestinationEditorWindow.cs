@@ -34,11 +34,23 @@ public partial class DestinationEditorWindow : Window
     /// </summary>
     public DestinationEditorWindow() : this(null!) { }
 
+    /// <summary>A new destination starts from Settings > Export defaults.</summary>
+    private static ExportDestination FromExportDefaults(SessionSettings s) => new()
+    {
+        Format = Enum.TryParse<ExportFormat>(s.ExportDefaultFormat, true, out var f) ? f : ExportFormat.Jpeg,
+        Quality = s.ExportDefaultQuality,
+        MaxDimension = s.ExportDefaultMaxDimension > 0 ? s.ExportDefaultMaxDimension : null,
+        IncludeMetadata = !s.ExportStripMetadata,
+        SignC2pa = s.ExportSignC2pa,
+        RenameEnabled = s.ExportRenamePattern != "{original}",
+        RenamePattern = s.ExportRenamePattern,
+    };
+
     public DestinationEditorWindow(ExportDestination? existing)
     {
         InitializeComponent();
 
-        _dest = existing ?? new ExportDestination();
+        _dest = existing ?? FromExportDefaults(SettingsService.Load());
         _type = _dest.Type;
         Title = existing == null ? Loc.T("New Destination") : Loc.T("Destination — {0}", _dest.Name);
         SaveButton.Content = existing == null ? Loc.T("Create") : Loc.T("Save");

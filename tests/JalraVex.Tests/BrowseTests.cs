@@ -80,6 +80,14 @@ public class BrowseTests
         state.SetPickOnSelection(PickStatus.Pick);
         for (int i = 0; i < 100 && TestEnv.ExifTool("-s3", "-XMP-xmp:Label", png) != "Pick"; i++) await Task.Delay(100);
         Assert.Equal(PickStatus.Pick, AppState.ScanFolder(dir, new()).Single(x => x.Filename == "b.png").PickStatus);
+        // The same flag again (the toolbar's second click) clears it in the file.
+        state.SetPickOnSelection(PickStatus.Pick);
+        for (int i = 0; i < 100 && TestEnv.ExifTool("-s3", "-XMP-xmp:Label", png) != ""; i++) await Task.Delay(100);
+        Assert.Equal(PickStatus.None, AppState.ScanFolder(dir, new()).Single(x => x.Filename == "b.png").PickStatus);
+
+        // A TIFF gives its size from IFD0.
+        Process.Start("ffmpeg", ["-loglevel", "error", "-f", "lavfi", "-i", "color=c=red:s=30x20", "-frames:v", "1", Path.Combine(dir, "c.tif")])!.WaitForExit();
+        Assert.Equal((30, 20), AppState.ScanFolder(dir, new()).Single(x => x.Filename == "c.tif") is var t ? (t.PixelWidth, t.PixelHeight) : default);
     }
 
     [AvaloniaFact]
@@ -253,9 +261,21 @@ public class BrowseTests
         Assert.Equal(new[] { "r.jpg", "p.jpg" }, state.Tray.Select(a => a.Filename));
         state.RemoveFromTray(Named("r.jpg"));
 
+        // The tray's clear badge is kept for the next start too.
+        var kept = SettingsService.Load().TrayFiles;
         state.Tray.Clear();
+        Assert.Empty(SettingsService.Load().TrayFiles!);
+
+        // Restoring the tray is not adding to it: auto-send sends nothing.
+        var s = SettingsService.Load();
+        s.TrayFiles = kept;
+        SettingsService.Save(s);
+        int logged = state.SendLog.Count;
+        state.AutoSendEnabled = true;
         await state.RestoreSessionAsync();
+        state.AutoSendEnabled = false;
         Assert.Equal(new[] { Named("p.jpg") }, state.Tray);
+        Assert.Equal(logged, state.SendLog.Count);
         state.Tray.Clear();
     }
 

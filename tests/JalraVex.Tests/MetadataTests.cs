@@ -93,6 +93,13 @@ public class MetadataTests
         Assert.Equal("Agency", r.IptcCredit);
         Assert.Equal(ColorLabel.Green, r.ColorLabel);
         Assert.Equal(PickStatus.None, r.PickStatus);
+
+        // A grid-menu rating and label waiting to be written outlast a read (IPTC mode) and reach the file.
+        var graded = new MediaAsset { FilePath = a.FilePath, Filename = a.Filename, FileExtension = "jpg", Rating = 2, ColorLabel = ColorLabel.Red, IsMetadataDirty = true };
+        await MetadataService.ReadMetadataAsync(graded);
+        Assert.True(await MetadataWriter.WriteAsync(graded));
+        var g = await ReadBack(a);
+        Assert.Equal((2, ColorLabel.Red, "Kept caption"), (g.Rating, g.ColorLabel, g.IptcCaption));
     }
 
     [Fact]

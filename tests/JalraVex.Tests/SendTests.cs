@@ -39,7 +39,7 @@ public class SendTests
         return new MediaAsset
         {
             FilePath = path, Filename = name, FileExtension = "jpg", Type = AssetType.Photo,
-            Created = new DateTime(2024, 5, 6), IptcObjectName = "Harbour",
+            Created = new DateTime(2024, 5, 6),   // the title is read from the file
         };
     }
 
@@ -103,6 +103,31 @@ public class SendTests
     }
 
     [AvaloniaFact]
+    public async Task Photos_added_to_the_tray_together_go_out_in_one_auto_send_pass()
+    {
+        var dir = Scratch();
+        var outDir = Path.Combine(dir, "out");
+        Photo(dir, "a.jpg");
+        Photo(dir, "b.jpg");
+        var state = AppState.Shared;
+        state.AutoSendEnabled = false;
+        state.Tray.Clear();
+        state.Destinations.Clear();
+        state.Destinations.Add(new ExportDestination { Name = "Auto", Type = DestinationType.Folder, FolderPath = outDir,
+            RenameEnabled = true, RenamePattern = "shot_{n}", SignC2pa = false });
+        await state.OpenFolderAsync(dir);
+        state.ToggleSelectAll();
+        state.AutoSendEnabled = true;
+        try
+        {
+            state.AddSelectionToTray();
+            for (int i = 0; i < 200 && (state.IsScanning || !Directory.Exists(outDir)); i++) { await Task.Delay(50); Dispatcher.UIThread.RunJobs(); }
+        }
+        finally { state.AutoSendEnabled = false; }
+        Assert.Equal(new[] { "shot_1.jpg", "shot_2.jpg" }, Directory.GetFiles(outDir).Select(Path.GetFileName).Order());
+    }
+
+    [AvaloniaFact]
     public async Task A_down_ftp_server_and_an_unknown_type_fail_the_items_instead_of_marking_them_sent()
     {
         var state = AppState.Shared;
@@ -134,6 +159,22 @@ public class SendTests
         win.FindControl<CheckBox>("FStripGps")!.IsChecked = true;
         win.FindControl<Button>("SaveButton")!.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
         Assert.Equal(("Web", 2048, true), (dest.Name, dest.MaxDimension, dest.StripGps));
+    }
+
+    [AvaloniaFact]
+    public async Task A_new_destination_starts_from_the_export_defaults_in_settings()
+    {
+        var s = SettingsService.Load();
+        (s.ExportDefaultFormat, s.ExportRenamePattern, s.ExportStripMetadata) = ("png", "web_{n}", true);
+        SettingsService.Save(s);
+        var owner = new Window();
+        owner.Show();
+        var win = new DestinationEditorWindow(null);
+        var result = win.ShowDialog<ExportDestination?>(owner);
+        win.FindControl<Button>("SaveButton")!.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        var d = (await result)!;
+        Assert.Equal((ExportFormat.Png, true, "web_{n}", false), (d.Format, d.RenameEnabled, d.RenamePattern, d.IncludeMetadata));
+        owner.Close();
     }
 
     [AvaloniaFact]
