@@ -45,6 +45,8 @@ public static class ThumbnailService
     /// </summary>
     private static readonly ConcurrentDictionary<Guid, byte> InFlight = new();
     public static readonly string? FfmpegPath = ResolveFfmpeg();
+    /// <summary>ffplay (shipped with ffmpeg), looked for where ffmpeg is.</summary>
+    public static readonly string? FfplayPath = ResolveFfmpeg("ffplay");
     public static readonly string? ExifToolPath = ResolveExifTool();
 
     private static readonly string DefaultCacheDir = Path.Combine(
@@ -415,11 +417,11 @@ public static class ThumbnailService
         catch { }
     }
 
-    private static string? ResolveFfmpeg()
+    private static string? ResolveFfmpeg(string tool = "ffmpeg")
     {
         string[] candidates = OperatingSystem.IsWindows()
-            ? [Path.Combine(AppContext.BaseDirectory, "ffmpeg", "ffmpeg.exe"), Path.Combine(AppContext.BaseDirectory, "ffmpeg.exe")]
-            : ["/opt/homebrew/bin/ffmpeg", "/usr/local/bin/ffmpeg", "/usr/bin/ffmpeg"];
+            ? [Path.Combine(AppContext.BaseDirectory, "ffmpeg", tool + ".exe"), Path.Combine(AppContext.BaseDirectory, tool + ".exe")]
+            : [$"/opt/homebrew/bin/{tool}", $"/usr/local/bin/{tool}", $"/usr/bin/{tool}"];
         foreach (var c in candidates)
             if (File.Exists(c)) return c;
         return null;

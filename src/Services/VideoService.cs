@@ -96,6 +96,16 @@ public static class VideoService
         return new TrimResult(output, await GetDurationAsync(output));
     }
 
+    /// <summary>Plays seconds [start, end] of the video in ffplay's window, which closes at the end.
+    /// Null when ffplay is not installed.</summary>
+    public static Process? PlayRange(string path, double start, double end)
+    {
+        if (ThumbnailService.FfplayPath is not { } ffplay) return null;
+        var inv = CultureInfo.InvariantCulture;
+        return Process.Start(new ProcessStartInfo(ffplay, ["-hide_banner", "-loglevel", "error", "-autoexit",
+            "-ss", start.ToString("0.###", inv), "-t", (end - start).ToString("0.###", inv), path]) { UseShellExecute = false });
+    }
+
     /// <summary>Transcribes the audio track: ffmpeg extracts 16 kHz mono WAV, Whisper.net turns it
     /// into text. Each recognised segment is reported through <paramref name="onPartial"/> as the
     /// text so far.</summary>

@@ -220,7 +220,7 @@ public partial class ToolbarView : UserControl
         RotateRightBtn.IsEnabled = photo || localVideo;
         TrimBtn.IsEnabled = localVideo;
         TranscribeBtn.IsEnabled = localVideo && Services.VideoService.TranscriptionAvailable;
-        // Disabled buttons don't show tooltips — the unavailable reason lives on the tip.
+        // The button shows its tip while disabled (ShowOnDisabled): the unavailable reason lives on it.
         ToolTip.SetTip(TranscribeBtn, Services.VideoService.TranscriptionAvailable
             ? Loc.T("Transcribe Audio (Alt+Ctrl+E)")
             : Loc.T("Transcribe Audio — {0}", Services.VideoService.TranscriptionUnavailableReason));

@@ -160,7 +160,7 @@ namespace JalraVex.Views
                 BorderThickness = new Thickness(0), Content = MakeIcon("sf.play.fill", 20, Brushes.White),
                 HorizontalContentAlignment = HorizontalAlignment.Center,
             };
-            // Playback starts at the chosen start point. The end point is not passed.
+            // Playback starts at the chosen start point; the host reads the end from EndSeconds.
             playBtn.Click += (_, _) => PlayRangeRequested?.Invoke(StartSeconds);
 
             _trimBtn = new Button

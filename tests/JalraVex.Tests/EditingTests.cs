@@ -1,10 +1,17 @@
 using System.Diagnostics;
 using System.Security.Cryptography;
 using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using JalraVex.AppCore;
 using JalraVex.Models;
 using JalraVex.Services;
+using JalraVex.Views;
 using SkiaSharp;
 using Xunit;
 
@@ -181,6 +188,48 @@ public class EditingTests
             Assert.Equal(4, frames.Count);
         }
         finally { Directory.Delete(dir, true); }
+    }
+
+    [AvaloniaFact]
+    public async Task Play_on_the_trim_bar_plays_the_chosen_range_in_ffplay()
+    {
+        var dir = TempDir();
+        var clip = Path.Combine(dir, "six.mp4");
+        await Process.Start(ThumbnailService.FfmpegPath!, ["-loglevel", "error", "-f", "lavfi", "-i", "testsrc=size=160x120:rate=25", "-t", "6", "-pix_fmt", "yuv420p", clip])!.WaitForExitAsync();
+        Environment.SetEnvironmentVariable("SDL_VIDEODRIVER", "dummy");   // ffplay without a screen or sound card
+        Environment.SetEnvironmentVariable("SDL_AUDIODRIVER", "dummy");
+        var asset = Select(clip, AssetType.Video);
+        var win = new Window { Width = 800, Height = 600, Content = new PhotoEditView() };
+        win.Show();
+        var edit = AppState.Shared.EditingState;
+        try
+        {
+            edit.IsTrimming = true;
+            for (int i = 0; i < 200 && edit.TrimDuration <= 0; i++) { await Task.Delay(25); Dispatcher.UIThread.RunJobs(); }
+            // Drag the handles to a quarter and three quarters of the strip: 1.5 s to 4.5 s.
+            var strip = win.GetVisualDescendants().OfType<Control>().Single(c => c.GetType().Name == "FilmstripControl");
+            Point At(double f) => strip.TranslatePoint(new Point(f * strip.Bounds.Width, strip.Bounds.Height / 2), win)!.Value;
+            foreach (var (from, to) in new[] { (0.0, 0.25), (1.0, 0.75) })
+            {
+                win.MouseDown(At(from), MouseButton.Left);
+                win.MouseMove(At(to));
+                win.MouseUp(At(to), MouseButton.Left);
+            }
+            Assert.Equal((1.5, 4.5), (Math.Round(edit.TrimStartTime, 1), Math.Round(edit.TrimEndTime, 1)));
+
+            strip.GetVisualParent()!.GetVisualChildren().OfType<Button>().First().RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            var ffplay = Process.GetProcessesByName("ffplay").Single(p => File.ReadAllText($"/proc/{p.Id}/cmdline").Contains(clip));
+            var args = File.ReadAllText($"/proc/{ffplay.Id}/cmdline").Split('\0');
+            Assert.Equal(("1.5", "3"), (args[Array.IndexOf(args, "-ss") + 1], args[Array.IndexOf(args, "-t") + 1]));
+            Assert.True(ffplay.WaitForExit(15_000));   // it stops by itself at the end handle
+        }
+        finally
+        {
+            edit.IsTrimming = false;
+            win.Close();
+            AppState.Shared.Assets.Remove(asset);
+            Directory.Delete(dir, true);
+        }
     }
 
     [Fact]

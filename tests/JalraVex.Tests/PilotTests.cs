@@ -250,6 +250,13 @@ public class PilotTests : IClassFixture<PilotStandIn>
         using var thumb = SKBitmap.Decode(await new HttpClient().GetByteArrayAsync(first.RemoteThumbUrl));
         Assert.Equal(384, thumb.Width);
         Assert.EndsWith("original-" + first.RemoteId, first.RemoteBigUrl);
+
+        // Full view shows the stand-in's larger render in place of the thumbnail.
+        var view = new PhotoEditView();
+        _state.Select(first);
+        _state.DisplayMode = DisplayMode.Full;
+        await Until(() => view.GetLogicalDescendants().OfType<Image>().Any(i => i.Source is { } shown && shown != first.Thumbnail));
+        _state.DisplayMode = DisplayMode.Grid;
         _state.PilotStopBrowsing();
     }
 }
