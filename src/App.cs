@@ -103,15 +103,6 @@ public class App : Application
 
         SkinService.ApplyFromSettings(); // user skin folders → DynamicResource bindings
 
-        // C2PA: clear leftover work files, verify the bundled tool, then provision.
-        _ = Task.Run(async () =>
-        {
-            C2paManager.SweepWorkRoot();
-            // Written from a pool thread; readers see "Checking…" until this completes.
-            C2paStartupStatus = await C2paManager.VerifyToolAsync();
-            await C2paProvisioner.EnsureProvisionedAsync();
-        });
-
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
             desktop.MainWindow = new MainWindow();
@@ -136,6 +127,16 @@ public class App : Application
                         PilotWebAuth.HandleCallback(url));
             }
         }
+
+        // C2PA: clear leftover work files, verify the bundled tool, then provision (after the
+        // saved Pilot session is back, since enrolment needs the sign-in).
+        _ = Task.Run(async () =>
+        {
+            C2paManager.SweepWorkRoot();
+            // Written from a pool thread; readers see "Checking…" until this completes.
+            C2paStartupStatus = await C2paManager.VerifyToolAsync();
+            await C2paProvisioner.EnsureProvisionedAsync();
+        });
 
         // Protocol activation delivers the callback link.
         if (TryGetFeature(typeof(IActivatableLifetime)) is IActivatableLifetime activatable)

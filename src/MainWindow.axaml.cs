@@ -52,8 +52,12 @@ public partial class MainWindow : Window
                 if (openTpl == "edit")
                 {
                     var t = Services.TemplateStorage.LoadAll().FirstOrDefault();
-                    if (t != null)
-                        await new Views.Templates.TemplateEditorWindow(t).ShowDialog(this);
+                    // The editor hands the edited template back; it is saved as the manager saves its edits.
+                    if (t != null && await new Views.Templates.TemplateEditorWindow(t).ShowDialog<Models.MetadataTemplate?>(this) is { } saved)
+                    {
+                        Services.TemplateStorage.Save(saved);
+                        Views.Templates.TemplateManagerWindow.ShowSaved(saved.Id);
+                    }
                 }
             };
         if (Environment.GetEnvironmentVariable("FTX_RESTORE") == "1")

@@ -47,6 +47,9 @@ public sealed class TemplateManagerWindow : Window
         _open.Show(owner);
     }
 
+    /// <summary>A template saved outside the manager (FTX_TPL=edit): the open manager lists and selects it.</summary>
+    public static void ShowSaved(Guid id) => _open?.Reload(id);
+
     // ── Reload & selection ─────────────────────────────────────────
 
     private void Reload(Guid? select = null)
