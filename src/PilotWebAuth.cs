@@ -72,13 +72,6 @@ namespace JalraVex
                 {
                     await Dispatcher.UIThread.InvokeAsync(() =>
                     {
-                        // A token Pilot does not know signs nothing in.
-                        if (PilotApiClient.IsUnauthorized(ex))
-                        {
-                            AppState.Shared.SetPilotSession(null, null, new List<PilotCompany>());
-                            AppState.Shared.StatusMessage = "Pilot sign-in failed: " + ex.Message;
-                            return;
-                        }
                         AppState.Shared.SetPilotSession(userName ?? "Connected", token, new List<PilotCompany>());
                         AppState.Shared.StatusMessage = "Connected to Pilot (profile fetch failed: " + ex.Message + ")";
                     });

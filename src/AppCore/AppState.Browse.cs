@@ -385,14 +385,7 @@ public partial class AppState
 
     public void DeletePicture()
     {
-        if (CurrentAsset is not { IsRemote: false } a || !TrashService.MoveToTrash(a.FilePath)) return;
-        Tray.Remove(a);
-        Assets.Remove(a);
-        ForgetFromSelectionOrder(a);
-        ThumbnailService.Unregister(a);
-        TotalAssetCount = Assets.Count;
-        RebuildViewAssets();
-        SelectionChanged();
+        if (CurrentAsset is { IsRemote: false } a) Views.UnifiedGridView.MoveToTrash(new List<MediaAsset> { a });
     }
 
     // ── Tray ──────────────────────────────────────────────────────────────

@@ -206,8 +206,4 @@ public static class PilotApiClient
 
     public static Task<List<PilotStoryAsset>> GetStoryAssetsAsync(int storyId) =>
         GetJsonAsync<List<PilotStoryAsset>>(Request(HttpMethod.Get, $"stories/{storyId}/assets"));
-
-    /// <summary>True for the server's "unknown or expired token" answer.</summary>
-    public static bool IsUnauthorized(Exception ex) =>
-        ex is HttpRequestException { StatusCode: HttpStatusCode.Unauthorized };
 }

@@ -53,8 +53,8 @@ public static class SendService
             return;
         }
         state.AddSendLog(new SendLogEntry(DateTime.Now,
-            $"Send started: {items.Count} file{(items.Count > 1 ? "s" : "")}",
-            $"{targets.Count} destination{(targets.Count > 1 ? "s" : "")}", true, null));
+            $"{items.Count} file{(items.Count > 1 ? "s" : "")}",
+            $"{targets.Count} destination{(targets.Count > 1 ? "s" : "")}", true, "send started"));
 
         _busy = true;
         state.IsScanning = true;
@@ -73,10 +73,6 @@ public static class SendService
                     case DestinationType.Ftp: await SendToFtpAsync(dest, items, failed, state); break;
                     case DestinationType.PilotMiniDam:
                     case DestinationType.PilotDam: await SendToPilotAsync(dest, items, failed, state); break;
-                    default:
-                        foreach (var a in items) failed.Add(a);
-                        state.AddSendLog(new SendLogEntry(DateTime.Now, $"({items.Count} files)", dest.Name, false, $"Unknown destination type {dest.Type}"));
-                        break;
                 }
             }
         }

@@ -22,11 +22,9 @@ public static class VideoService
 
     private static string Ffmpeg => ThumbnailService.FfmpegPath ?? throw new InvalidOperationException(Loc.T("ffmpeg not found"));
 
-    /// <summary>The Whisper model (ggml format): FTX_WHISPER_MODEL, else
-    /// &lt;AppData&gt;/JalraVex/whisper/ggml-base.bin.</summary>
+    /// <summary>The Whisper model (ggml format): &lt;AppData&gt;/JalraVex/whisper/ggml-base.bin.</summary>
     public static string WhisperModelPath =>
-        Environment.GetEnvironmentVariable("FTX_WHISPER_MODEL") is { Length: > 0 } p ? p
-        : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "JalraVex", "whisper", "ggml-base.bin");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "JalraVex", "whisper", "ggml-base.bin");
 
     public static bool TranscriptionAvailable => TranscriptionUnavailableReason.Length == 0;
 

@@ -293,8 +293,8 @@ public sealed class CropOverlay : Control
 
     protected override void OnPointerMoved(PointerEventArgs e)
     {
-        // Guards against dividing by a zero display width or height.
-        if (_drag == DragMode.None || ImageBounds.Width <= 0 || ImageBounds.Height <= 0)
+        // Guards against dividing by a zero display width.
+        if (_drag == DragMode.None || ImageBounds.Width <= 0)
         {
             return;
         }

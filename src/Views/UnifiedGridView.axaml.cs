@@ -371,25 +371,27 @@ public partial class UnifiedGridView : UserControl
         menu.Open(anchor);
     }
 
-    private void MoveToTrash(List<MediaAsset> targets)
+    /// <summary>Also the Delete command of the photo view (AppState.DeletePicture).</summary>
+    internal static void MoveToTrash(List<MediaAsset> targets)
     {
+        var state = AppState.Shared;
         foreach (var asset in targets)
         {
             // An asset leaves the tray, the list and the selection order only when its move to the
             // trash succeeded; failures stay in place.
             if (TrashService.MoveToTrash(asset.FilePath))
             {
-                _state.Tray.Remove(asset);
-                _state.Assets.Remove(asset);
-                _state.ForgetFromSelectionOrder(asset);
+                state.Tray.Remove(asset);
+                state.Assets.Remove(asset);
+                state.ForgetFromSelectionOrder(asset);
                 ThumbnailService.Unregister(asset);
             }
         }
         // Counts and the selection version are refreshed once after the whole batch.
-        _state.TotalAssetCount   = _state.Assets.Count;
-        _state.RebuildViewAssets();
-        _state.SelectedAssetCount = _state.Assets.Count(a => a.IsSelected);
-        _state.SelectionVersion++;
+        state.TotalAssetCount   = state.Assets.Count;
+        state.RebuildViewAssets();
+        state.SelectedAssetCount = state.Assets.Count(a => a.IsSelected);
+        state.SelectionVersion++;
     }
 
     private async Task ApplyTemplateAsync(MetadataTemplate template, List<MediaAsset> targets)

@@ -1,6 +1,8 @@
 using System.Diagnostics;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
@@ -279,36 +281,32 @@ public class BrowseTests
         state.Tray.Clear();
     }
 
-    [Fact]
-    public void Review_session_decides_forward_finishes_and_undoes_in_reverse()
+    [AvaloniaFact]
+    public async Task Review_window_keys_pick_reject_undo_and_rate_from_the_selected_photo()
     {
-        var list = Enumerable.Range(0, 3).Select(i => Asset($"{i}.jpg")).ToList();
-        var session = new ReviewSession(list, 1);
+        var dir = NewFolder();
+        foreach (var n in new[] { "0.jpg", "1.jpg", "2.jpg" }) Still(dir, n);
+        var w = new MainWindow();   // the window's own state becomes AppState.Shared
+        w.Show();
+        var state = Fresh();
+        await state.OpenFolderAsync(dir);
+        (state.SortField, state.SortAscending) = (SortField.Filename, true);
+        var list = state.ViewAssets.ToList();
+        state.Select(list[1]);
+        w.KeyPressQwerty(PhysicalKey.R, RawInputModifiers.Control);
+        var review = w.OwnedWindows.OfType<ReviewWindow>().Single();
 
-        session.Pick();
-        Assert.Equal((PickStatus.Pick, 2), (list[1].PickStatus, session.CurrentIndex));
-        session.Reject();
-        Assert.Null(session.CurrentAsset);                       // past the last: finished
-        Assert.Equal((1, 1), (session.PickCount, session.RejectCount));
-        session.Prev();
-        Assert.Same(list[2], session.CurrentAsset);
+        review.KeyPressQwerty(PhysicalKey.Space, RawInputModifiers.None);    // pick 1, on to 2
+        review.KeyPressQwerty(PhysicalKey.X, RawInputModifiers.None);        // reject 2: finished
+        Assert.Equal((PickStatus.Pick, PickStatus.Reject), (list[1].PickStatus, list[2].PickStatus));
+        review.KeyPressQwerty(PhysicalKey.Z, RawInputModifiers.None);        // back on 2, unflagged
+        review.KeyPressQwerty(PhysicalKey.Digit4, RawInputModifiers.None);   // rated, stays on 2
+        Assert.Equal((PickStatus.None, 4, true), (list[2].PickStatus, list[2].Rating, list[2].IsMetadataDirty));
+        Assert.Equal(PickStatus.None, list[0].PickStatus);
 
-        session.Undo();
-        Assert.Equal((PickStatus.None, 2), (list[2].PickStatus, session.CurrentIndex));
-        session.Undo();
-        Assert.Equal((PickStatus.None, 1), (list[1].PickStatus, session.CurrentIndex));
-        Assert.False(session.CanUndo);
-
-        session.SetRating(7);                                    // stays on the asset, clamped
-        Assert.Equal((5, true, 1), (list[1].Rating, list[1].IsMetadataDirty, session.CurrentIndex));
-        session.Undo();
-        Assert.Equal(0, list[1].Rating);
-
-        var empty = new ReviewSession(new List<MediaAsset>(), 0);
-        empty.Pick();
-        Assert.True(empty.IsEmpty);
-        Assert.Null(empty.CurrentAsset);
-        Assert.False(empty.CanUndo);
+        review.Close();
+        Assert.Same(list[2], state.CurrentAsset);    // the library selects where the review ended
+        w.Close();
     }
 
     [AvaloniaFact]

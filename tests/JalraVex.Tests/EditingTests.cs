@@ -235,17 +235,12 @@ public class EditingTests
     [Fact]
     public async Task Transcription_without_the_model_is_unavailable_and_names_the_missing_file()
     {
-        var old = Environment.GetEnvironmentVariable("FTX_WHISPER_MODEL");
-        var missing = Path.Combine(Path.GetTempPath(), "no-such-dir", "ggml-base.bin");
-        Environment.SetEnvironmentVariable("FTX_WHISPER_MODEL", missing);
-        try
-        {
-            Assert.False(VideoService.TranscriptionAvailable);
-            Assert.Contains(missing, VideoService.TranscriptionUnavailableReason);
-            var ex = await Assert.ThrowsAsync<InvalidOperationException>(
-                () => VideoService.TranscribeAsync("any.mp4", _ => { }, CancellationToken.None));
-            Assert.Contains("Whisper model", ex.Message);
-        }
-        finally { Environment.SetEnvironmentVariable("FTX_WHISPER_MODEL", old); }
+        // The tests' own home holds no model.
+        var missing = Path.Combine(Environment.GetEnvironmentVariable("HOME")!, ".config", "JalraVex", "whisper", "ggml-base.bin");
+        Assert.False(VideoService.TranscriptionAvailable);
+        Assert.Contains(missing, VideoService.TranscriptionUnavailableReason);
+        var ex = await Assert.ThrowsAsync<InvalidOperationException>(
+            () => VideoService.TranscribeAsync("any.mp4", _ => { }, CancellationToken.None));
+        Assert.Contains("Whisper model", ex.Message);
     }
 }

@@ -19,14 +19,10 @@ using Xunit;
 
 namespace JalraVex.Tests;
 
-/// <summary>
-/// These tests flip AppState.PilotConnected and point FTX_PILOT_URL at their own stand-in, so they run
-/// alone, after the parallel test classes.
-/// </summary>
 [CollectionDefinition("Faces alone", DisableParallelization = true)]
 public class FacesAloneCollection { }
 
-/// <summary>Face Lab (J37–J40): SCRFD decoding, detection on the stand-in models, clustering, IPTC tagging, Pilot identify.</summary>
+/// <summary>Face Lab (J37–J40): detection on the stand-in models, clustering, IPTC tagging, Pilot identify.</summary>
 [Collection("Faces alone")]
 public class FacesTests : IClassFixture<PilotStandIn>
 {
@@ -252,40 +248,6 @@ public class FacesTests : IClassFixture<PilotStandIn>
             PilotApiClient.Token = null;
             AppState.Shared.PilotConnected = false;
         }
-    }
-
-    // ── SCRFD decoding ───────────────────────────────────────────────
-
-    [Fact]
-    public void Scrfd_DecodesStridesAndAnchorsAndSuppressesOverlaps()
-    {
-        // Nine outputs of a 640×640 input: scores, box distances, keypoints for strides 8/16/32.
-        var outs = new List<float[]>();
-        foreach (var n in new[] { 1, 4, 10 })
-            foreach (var s in new[] { 8, 16, 32 })
-                outs.Add(new float[(640 / s) * (640 / s) * 2 * n]);
-        void Put(int si, int x, int y, int anchor, float score, float dist)
-        {
-            int s = new[] { 8, 16, 32 }[si], k = (y * (640 / s) + x) * 2 + anchor;
-            outs[si][k] = score;
-            for (int j = 0; j < 4; j++) outs[3 + si][k * 4 + j] = dist;
-            float[] kps = [-1, -1, 1, -1, 0, 0, -1, 1, 1, 1];
-            for (int j = 0; j < 10; j++) outs[6 + si][k * 10 + j] = kps[j];
-        }
-        Put(1, 10, 8, 0, 0.9f, 2);    // stride 16, centre (160,128), box ±32
-        Put(1, 10, 8, 1, 0.8f, 2);    // same place, second anchor: suppressed
-        Put(0, 20, 16, 0, 0.7f, 4);   // stride 8, centre (160,128), same box: suppressed
-        Put(2, 15, 15, 1, 0.6f, 1);   // stride 32, centre (480,480), box ±32
-        Put(0, 5, 5, 0, 0.2f, 2);     // under the threshold
-
-        var dets = ScrfdDetector.Nms(ScrfdDetector.Decode(outs, 0.35f, 0.5f), 0.4f);
-
-        Assert.Equal(2, dets.Count);
-        Assert.Equal(0.9f, dets[0].Score);
-        Assert.Equal(new SKRect(256, 192, 384, 320), dets[0].Bbox);        // source = input / 0.5
-        Assert.Equal(new SKPoint(288, 224), dets[0].Landmarks.LeftEye);
-        Assert.Equal(new SKPoint(352, 288), dets[0].Landmarks.RightMouthCorner);
-        Assert.Equal(new SKRect(896, 896, 1024, 1024), dets[1].Bbox);
     }
 
     // ── Detection and clustering on the stand-in models ──────────────

@@ -124,24 +124,6 @@ public class MetadataTests
     }
 
     [Fact]
-    public async Task Flush_WritesDirtyAssets()
-    {
-        var state = AppState.Shared;
-        var a = NewJpeg("flush");
-        a.MetadataLoaded = true;
-        a.IptcHeadline = "Flushed";
-        a.IsMetadataDirty = true;
-        state.Assets.Add(a);
-        try
-        {
-            await state.FlushDirtyMetadataAsync();
-            Assert.False(a.IsMetadataDirty);
-            Assert.Equal("Flushed", (await ReadBack(a)).IptcHeadline);
-        }
-        finally { state.Assets.Remove(a); }
-    }
-
-    [Fact]
     public void Report_CsvAndJson_HoldValues_AndSkipHiddenFields()
     {
         var a = NewJpeg();

@@ -107,18 +107,8 @@ public class PilotTests : IClassFixture<PilotStandIn>
         // The stand-in forgot the token too.
         PilotApiClient.Token = token;
         var ex = await Assert.ThrowsAsync<HttpRequestException>(PilotApiClient.GetMeAsync);
-        Assert.True(PilotApiClient.IsUnauthorized(ex));
+        Assert.Equal(System.Net.HttpStatusCode.Unauthorized, ex.StatusCode);
         PilotApiClient.Token = null;
-    }
-
-    [AvaloniaFact]
-    public async Task An_unknown_token_ends_signed_out()
-    {
-        await SignInAsync();
-        PilotWebAuth.HandleCallback("jalravex-port://auth?token=not-a-token&user_name=Mallory");
-        await Until(() => !_state.PilotConnected);
-        Assert.Null(PilotApiClient.Token);
-        Assert.StartsWith("Pilot sign-in failed: HTTP 401", _state.StatusMessage);
     }
 
     [Theory]

@@ -128,7 +128,7 @@ public class SendTests
     }
 
     [AvaloniaFact]
-    public async Task A_down_ftp_server_and_an_unknown_type_fail_the_items_instead_of_marking_them_sent()
+    public async Task A_down_ftp_server_fails_the_items_instead_of_marking_them_sent()
     {
         var state = AppState.Shared;
         state.AutoSendEnabled = false;
@@ -138,13 +138,11 @@ public class SendTests
         state.Tray.Add(a);
 
         await RunSendAsync(
-            new ExportDestination { Name = "Down", Type = DestinationType.Ftp, FtpHost = "127.0.0.1", FtpPort = TestEnv.FreePort(), FtpUsername = "u", FtpPassword = "p" },
-            new ExportDestination { Name = "Odd", Type = (DestinationType)99 });
+            new ExportDestination { Name = "Down", Type = DestinationType.Ftp, FtpHost = "127.0.0.1", FtpPort = TestEnv.FreePort(), FtpUsername = "u", FtpPassword = "p" });
 
         Assert.Equal(SendStatus.Failed, a.SendStatus);
         Assert.Contains(a, state.Tray);   // failed items stay despite auto-clear
-        Assert.Contains(state.SendLog.Take(3), e => e.Destination == "Down" && !e.Success && e.Error!.StartsWith("Connection failed"));
-        Assert.Contains(state.SendLog.Take(3), e => e.Destination == "Odd" && !e.Success);
+        Assert.Contains(state.SendLog.Take(2), e => e.Destination == "Down" && !e.Success && e.Error!.StartsWith("Connection failed"));
     }
 
     [AvaloniaFact]

@@ -123,7 +123,7 @@ public class SettingsC2paTests
         using var deviceKey = C2paKeyStore.GenerateKeyPair();
         using var issued = new CertificateRequest("CN=device", deviceKey, HashAlgorithmName.SHA256)
             .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(365));
-        int port = 40000 + Environment.ProcessId % 20000;
+        int port = TestEnv.FreePort();
         using var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();

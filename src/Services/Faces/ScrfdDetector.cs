@@ -100,7 +100,7 @@ public static class ScrfdDetector
     /// top, right and bottom edges and keypoints offsets from the centre, all in stride units.
     /// Coordinates are divided by <paramref name="scale"/> to come back to source pixels.
     /// </summary>
-    public static List<Detection> Decode(IReadOnlyList<float[]> outputs, float scoreThreshold, float scale)
+    private static List<Detection> Decode(IReadOnlyList<float[]> outputs, float scoreThreshold, float scale)
     {
         if (outputs.Count < 9)
             throw new InvalidOperationException($"SCRFD: expected 9 outputs, got {outputs.Count}");
@@ -131,7 +131,7 @@ public static class ScrfdDetector
     }
 
     /// <summary>Greedy non-maximum suppression: highest score first, drops boxes overlapping a kept one by more than the IoU threshold.</summary>
-    public static List<Detection> Nms(List<Detection> dets, float iouThreshold)
+    private static List<Detection> Nms(List<Detection> dets, float iouThreshold)
     {
         var kept = new List<Detection>();
         foreach (var d in dets.OrderByDescending(d => d.Score))
