@@ -29,7 +29,7 @@ public partial class MainWindow : Window
         PickingEngine.Attach(_state);
         // Must follow InitializeComponent, since it reads the Columns grid created there.
         RestoreEnvironment();
-        Closing += (_, _) => SaveEnvironment();
+        Closing += (_, _) => { SaveEnvironment(); _state.PersistSession(); };
         Closing += (_, _) => _state.FlushDirtyMetadataAsync();   // commit pending metadata edits to disk
         // Also flushed whenever the window loses focus, not only on close.
         Deactivated += (_, _) => _state.FlushDirtyMetadataAsync();

@@ -70,6 +70,7 @@ namespace JalraVex.Views
                 HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,
                 VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled,
             };
+            strip.Bind(BackgroundProperty, strip.GetResourceObservable(SkinService.FilmstripBg));
             var left = new DockPanel();
             DockPanel.SetDock(strip, Dock.Bottom);
             left.Children.Add(strip);

@@ -17,7 +17,7 @@ namespace JalraVex.Tests;
 
 public class BrowseTests
 {
-    private static string NewFolder()
+    internal static string NewFolder()
     {
         var dir = Path.Combine(Path.GetTempPath(), "jalravex-browse-" + Guid.NewGuid().ToString("N")[..8]);
         Directory.CreateDirectory(dir);
@@ -25,7 +25,7 @@ public class BrowseTests
     }
 
     /// <summary>A small still: left half red, right half blue.</summary>
-    private static string Still(string dir, string name, int w = 60, int h = 40)
+    internal static string Still(string dir, string name, int w = 60, int h = 40)
     {
         using var bmp = new SKBitmap(w, h);
         using (var canvas = new SKCanvas(bmp))

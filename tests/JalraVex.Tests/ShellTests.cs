@@ -43,7 +43,7 @@ public class ShellTests
     }
 
     [AvaloniaFact]
-    public void Main_window_starts_with_styled_toolbar_and_keeps_layout_across_restart()
+    public async Task Main_window_starts_with_styled_toolbar_and_keeps_layout_and_session_across_restart()
     {
         // A sidebar width below its 200 minimum falls back to the minimum.
         var s = SettingsService.Load();
@@ -69,6 +69,21 @@ public class ShellTests
         Assert.Contains(w.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "No Photos" && t.IsEffectivelyVisible);
 
         columns.ColumnDefinitions[0].Width = new GridLength(260);
+        // IPTC mode on p3 with a new thumbnail size, the filmstrip bar following the canvas.
+        var dir = BrowseTests.NewFolder();
+        foreach (var n in new[] { "p2.jpg", "p3.jpg" }) BrowseTests.Still(dir, n);
+        var state = AppState.Shared;
+        await state.OpenFolderAsync(dir);
+        state.Select(state.Assets.Single(a => a.Filename == "p3.jpg"));
+        (state.DisplayMode, state.ThumbnailSize) = (Models.DisplayMode.Edit, 300);
+        Dispatcher.UIThread.RunJobs();
+        var edit = w.GetVisualDescendants().OfType<UnifiedEditView>().Single();
+        var strip = edit.GetVisualDescendants().OfType<ScrollViewer>().First(v => v.Content is ItemsControl);
+        foreach (var canvas in new[] { "black", "white" })
+        {
+            SkinService.ApplyCanvas(canvas);
+            Assert.Same(Avalonia.Application.Current!.Resources[SkinService.FilmstripBg], strip.Background);
+        }
         w.Close();
 
         var saved = SettingsService.Load();
@@ -76,6 +91,12 @@ public class ShellTests
         Assert.Equal(320, saved.DetailWidth);
         Assert.Equal(1000, saved.WinW);
         Assert.Equal(700, saved.WinH);
+        Assert.Equal((Path.Combine(dir, "p3.jpg"), "Edit", 300), (saved.LastFile, saved.DisplayMode, saved.ThumbnailSize));
+
+        // FTX_RESTORE=1 comes back in IPTC mode on p3.
+        new MainWindow().Show();
+        await AppState.Shared.RestoreSessionAsync();
+        Assert.Equal((Models.DisplayMode.Edit, "p3.jpg"), (AppState.Shared.DisplayMode, AppState.Shared.CurrentAsset?.Filename));
     }
 
     [AvaloniaFact]
