@@ -41,12 +41,13 @@ namespace JalraVex.Services
             var cm = AppState.Shared;
             string root = EnsureRoot();
 
-            // Reads the clock three times, so a batch started just before midnight can mix parts
-            // of two dates; every asset in one call shares this one folder.
+            // Reads the clock once, so a batch started just before midnight is filed under one
+            // date; every asset in one call shares this one folder.
+            var now = DateTime.Now;
             string destFolder = Path.Combine(root,
-                DateTime.Now.Year.ToString(),
-                DateTime.Now.Month.ToString("00"),
-                DateTime.Now.Day.ToString("00"));
+                now.Year.ToString(),
+                now.Month.ToString("00"),
+                now.Day.ToString("00"));
             Directory.CreateDirectory(destFolder);
 
             int added = 0, failed = 0, signed = 0;
@@ -56,9 +57,10 @@ namespace JalraVex.Services
                 cm.StatusMessage = $"Adding to Library ({i + 1}/{assets.Count}): {asset.Filename}";
                 try
                 {
-                    // Files with the same name in one day overwrite each other, because both the
-                    // move and the copy use overwrite: true.
+                    // A name already taken in this day's folder gets a number, so a second file
+                    // of the same name never overwrites the first: IMG_0001_2.jpg, IMG_0001_3.jpg.
                     string dest = Path.Combine(destFolder, asset.Filename);
+                    for (int n = 2; File.Exists(dest); n++) dest = Path.Combine(destFolder, $"{Path.GetFileNameWithoutExtension(asset.Filename)}_{n}{Path.GetExtension(asset.Filename)}");
                     if (asset.IsRemote)
                     {
                         // The download lands in a staging file first and is then moved, so a

@@ -512,7 +512,11 @@ public static class ThumbnailService
             {
                 var bytes = await Http.GetByteArrayAsync(asset.RemoteThumbUrl, ct);
                 Directory.CreateDirectory(CacheDir);
-                await File.WriteAllBytesAsync(cacheFile, bytes, ct);
+                // Written to a private temp file and moved into place, so a cancelled or failed
+                // write never leaves half a thumbnail in the cache.
+                var tmp = cacheFile + "." + Guid.NewGuid().ToString("N")[..8] + ".tmp";
+                await File.WriteAllBytesAsync(tmp, bytes, ct);
+                File.Move(tmp, cacheFile, overwrite: true);
                 NoteDiskWrite();
             }
             var bmp = await Task.Run(() => ImageDecoder.DecodeOriented(cacheFile, width: 400), ct);
@@ -548,7 +552,10 @@ public static class ThumbnailService
         {
             var bytes = await Http.GetByteArrayAsync(src, ct);
             Directory.CreateDirectory(CacheDir);
-            await File.WriteAllBytesAsync(cacheFile, bytes, ct);
+            // Through a temp file, as for the thumbnail, so a partial render is never returned.
+            var tmp = cacheFile + "." + Guid.NewGuid().ToString("N")[..8] + ".tmp";
+            await File.WriteAllBytesAsync(tmp, bytes, ct);
+            File.Move(tmp, cacheFile, overwrite: true);
             NoteDiskWrite();
             return cacheFile;
         }

@@ -243,8 +243,19 @@ public class BrowseTests
 
         await LibraryService.AddSelectionAsync();
 
-        Assert.True(File.Exists(Path.Combine(LibraryService.Root, DateTime.Now.ToString("yyyy/MM/dd"), name)));
+        var copied = Path.Combine(LibraryService.Root, DateTime.Now.ToString("yyyy/MM/dd"), name);
+        Assert.True(File.Exists(copied));
         Assert.StartsWith("Added 1 to FTX Library", state.StatusMessage);
+
+        // Another photo of the same name on the same day keeps the first copy.
+        var first = File.ReadAllBytes(copied);
+        var other = NewFolder();
+        Still(other, name, 80, 50);
+        await state.OpenFolderAsync(other);
+        state.Select(state.Assets.Single());
+        await LibraryService.AddSelectionAsync();
+        Assert.Equal(first, File.ReadAllBytes(copied));
+        Assert.Equal(File.ReadAllBytes(Path.Combine(other, name)), File.ReadAllBytes(Path.ChangeExtension(copied, null) + "_2.jpg"));
     }
 
     [AvaloniaFact]
