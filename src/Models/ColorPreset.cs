@@ -146,9 +146,11 @@ namespace JalraVex.Models
         {
             try
             {
-                // Read-modify-write: if the file is corrupt, the load returns empty and this save
-                // overwrites the file, dropping all earlier custom presets.
-                var presets = LoadCustomPresets();
+                // Read-modify-write: an unreadable or corrupt file throws here instead of loading as
+                // empty, so the save leaves it alone rather than dropping the earlier presets.
+                var presets = File.Exists(CustomPresetsPath)
+                    ? JsonSerializer.Deserialize<List<ColorPreset>>(File.ReadAllText(CustomPresetsPath)) ?? new List<ColorPreset>()
+                    : new List<ColorPreset>();
                 // Saving with an existing Id replaces that preset, and the replacement moves to
                 // the end of the list.
                 presets.RemoveAll(p => p.Id == preset.Id);

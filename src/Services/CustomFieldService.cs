@@ -284,7 +284,7 @@ namespace JalraVex.Services
                 System.IO.File.WriteAllText(System.IO.Path.Combine(Dir, d.Id + ".json"),
                     JsonSerializer.Serialize(d, new JsonSerializerOptions { WriteIndented = true }));
             }
-            catch (Exception) { }
+            catch (Exception ex) { AppCore.AppState.Shared.StatusMessage = $"⚠ Couldn't save destination {d.Name}: {ex.Message}"; }
         }
 
         public static void Delete(ExportDestination d)

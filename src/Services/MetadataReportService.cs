@@ -87,9 +87,8 @@ namespace JalraVex.Services
         private static string Escape(string? v)
         {
             v = v ?? "";
-            // A bare carriage return does not trigger quoting; only a comma, a quote or a line
-            // feed does.
-            if (v.Contains(',') || v.Contains('"') || v.Contains('\n'))
+            // A comma, a quote, a line feed or a carriage return triggers quoting.
+            if (v.Contains(',') || v.Contains('"') || v.Contains('\n') || v.Contains('\r'))
                 return "\"" + v.Replace("\"", "\"\"") + "\"";
             return v;
         }

@@ -106,11 +106,12 @@ public static class SendService
         var done = 0;
         foreach (var a in items)
         {
+            ExportResult? prep = null;
             try
             {
                 // The running count is passed to PrepareAsync, presumably for sequence-based
                 // naming. It counts failed files too.
-                var prep = await ExportProcessor.PrepareAsync(a, dest, done);
+                prep = await ExportProcessor.PrepareAsync(a, dest, done);
                 await Task.Run(() =>
                 {
                     // An empty SubfolderName falls back to the folder itself even when
@@ -120,8 +121,8 @@ public static class SendService
                     // Existing files with the same name are overwritten.
                     File.Copy(prep.Path, Path.Combine(subDir, prep.FileName), overwrite: true);
                     if (prep.SidecarPath is { } xmp) { File.Copy(xmp, Path.Combine(subDir, Path.ChangeExtension(prep.FileName, ".xmp")), overwrite: true); File.Delete(xmp); }
-                    // The temp is deleted only after a successful copy. If the copy throws, it is
-                    // left on disk.
+                    // The temp is deleted after a successful copy; if the copy throws, the catch
+                    // below deletes it.
                     if (prep.IsTemp) File.Delete(prep.Path);
                 });
                 state.AddSendLog(new SendLogEntry(DateTime.Now,
@@ -130,6 +131,8 @@ public static class SendService
             }
             catch (Exception ex)
             {
+                if (prep is { IsTemp: true }) try { File.Delete(prep.Path); } catch { }
+                if (prep?.SidecarPath is { } sidecar) try { File.Delete(sidecar); } catch { }
                 failed.Add(a);
                 state.AddSendLog(new SendLogEntry(DateTime.Now, a.Filename, dest.Name, false, ex.Message));
             }
@@ -152,14 +155,15 @@ public static class SendService
             if (await client.AutoConnect() is null) throw new IOException($"no FTP server answered at {dest.FtpHost}:{dest.FtpPort}");
             // A trailing slash is trimmed so joining with "/" gives no "//". A blank path uploads
             // to the root.
-            var base_ = string.IsNullOrWhiteSpace(dest.FtpRemotePath) ? "/" : dest.FtpRemotePath.TrimEnd('/');
+            var base_ = string.IsNullOrWhiteSpace(dest.FtpRemotePath) ? "" : dest.FtpRemotePath.TrimEnd('/');
             var done = 0;
             var remoteBase = dest.CreateSubfolder && dest.SubfolderName.Length > 0 ? base_ + "/" + dest.SubfolderName : base_;
             foreach (var a in items)
             {
+                ExportResult? prep = null;
                 try
                 {
-                    var prep = await ExportProcessor.PrepareAsync(a, dest, done);
+                    prep = await ExportProcessor.PrepareAsync(a, dest, done);
                     var status = await client.UploadFile(prep.Path, remoteBase + "/" + prep.FileName,
                         FtpRemoteExists.Overwrite, createRemoteDir: true, verifyOptions: FtpVerify.None);
                     if (prep.SidecarPath is { } xmp)
@@ -181,6 +185,9 @@ public static class SendService
                 }
                 catch (Exception ex)
                 {
+                    // An upload that throws leaves no processed temp behind either.
+                    if (prep is { IsTemp: true }) try { File.Delete(prep.Path); } catch { }
+                    if (prep?.SidecarPath is { } sidecar) try { File.Delete(sidecar); } catch { }
                     failed.Add(a);
                     state.AddSendLog(new SendLogEntry(DateTime.Now, a.Filename, dest.Name, false, ex.Message));
                 }

@@ -19,7 +19,9 @@ public static class SingleInstanceActivation
     /// their own primary instance.
     /// </summary>
     private const string MutexName = "Local\\JalraVex.Primary";
-    private const string PipeName = "JalraVex.Activation.v1";
+    // Named per user, like the session-scoped mutex, so another user's instance neither holds the
+    // name nor receives this user's links.
+    private static readonly string PipeName = "JalraVex.Activation.v1." + Environment.UserName;
     private static Mutex? _mutex;
 
     /// <summary>Try to become the primary UI process. False = another one is already running.</summary>

@@ -659,15 +659,16 @@ public static class C2paManager
 
         using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         timeoutCts.CancelAfter(timeout);
-        // Only the linked token carries the timeout. When the caller's own token is cancelled, the
-        // filter lets OperationCanceledException pass through unchanged, so cancellation is never
-        // reported as a timeout.
+        // Only the linked token carries the timeout. When the caller's own token is cancelled,
+        // OperationCanceledException is rethrown unchanged, so cancellation is never reported as a
+        // timeout.
         try { await proc.WaitForExitAsync(timeoutCts.Token); }
-        catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+        catch (OperationCanceledException)
         {
-            // The whole process tree is killed so that no child keeps writing to the destination
-            // or holds the file open after the timeout is raised.
+            // On a timeout or a cancel, the whole process tree is killed so that no child keeps
+            // writing to the destination or holds the file open.
             try { proc.Kill(entireProcessTree: true); } catch (Exception) { }
+            if (ct.IsCancellationRequested) throw;
             throw new TimeoutException($"c2patool timed out after {timeout.TotalSeconds:0}s");
         }
 
