@@ -57,8 +57,8 @@ public static class TemplateSubstitution
         if (template is null) return null;
         if (template.Length == 0) return "";
         // A template that is only {empty}, apart from surrounding spaces, asks for the field to be
-        // cleared and returns null.
-        if (template.Trim() == "{empty}") return null;
+        // cleared and returns an empty string.
+        if (template.Trim() == "{empty}") return "";
 
         string s = template;
         // Line-break tokens are expanded first so the inserted values themselves are never scanned
