@@ -430,9 +430,10 @@ public partial class MainWindow : Window
                 case Key.T: if (shift && !alt) { Views.Templates.TemplateManagerWindow.Open(this); e.Handled = true; }
                     else if (alt) { this.FindControl<Views.ToolbarView>("Toolbar")?.ToggleTrim(); e.Handled = true; }
                     else if (e.Source is not TextBox) { _state.AddSelectionToTray(); e.Handled = true; } break;
-                // Undo and redo act only in Edit or Full mode; elsewhere Cmd+Z is left unhandled.
-                case Key.Z: if (!shift && !alt && _state.DisplayMode is DisplayMode.Edit or DisplayMode.Full) { _state.EditingState.Undo(); e.Handled = true; }
-                    else if (shift && !alt && _state.DisplayMode is DisplayMode.Edit or DisplayMode.Full) { _state.EditingState.Redo(); e.Handled = true; } break;
+                // Undo and redo act only in Edit or Full mode and outside a text field, which keeps
+                // Cmd+Z for its own text undo; elsewhere Cmd+Z is left unhandled.
+                case Key.Z: if (!shift && !alt && !inTextBox && _state.DisplayMode is DisplayMode.Edit or DisplayMode.Full) { _state.EditingState.Undo(); e.Handled = true; }
+                    else if (shift && !alt && !inTextBox && _state.DisplayMode is DisplayMode.Edit or DisplayMode.Full) { _state.EditingState.Redo(); e.Handled = true; } break;
                 // Inside a text field the brackets are left for text input.
                 case Key.OemOpenBrackets: if (inTextBox) break; EditingActions.RotateBy(-90); e.Handled = true; break;
                 case Key.OemCloseBrackets: if (inTextBox) break; EditingActions.RotateBy(90); e.Handled = true; break;

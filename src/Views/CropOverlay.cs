@@ -391,12 +391,23 @@ public sealed class CropOverlay : Control
                 }
             }
 
-            // The result is pushed inside the image: the origin must not go below 0, and the size
-            // is trimmed so that right and bottom stay at or below 1.
-            l = Math.Max(0, l);
-            t = Math.Max(0, t);
+            // The result is kept inside the image: an edge dragged past 0 stops there while the
+            // opposite edge stays put, and the size is trimmed so that right and bottom stay at or
+            // below 1. A locked ratio then shrinks the longer side back to it, keeping the anchored
+            // edge (or the centre for N/S and W/E drags) where it was.
+            if (l < 0) { w += l; l = 0; }
+            if (t < 0) { h += t; t = 0; }
             w = Math.Min(w, 1 - l);
             h = Math.Min(h, 1 - t);
+            if (NormalizedRatio() is { } r)
+            {
+                double fw = Math.Min(w, h * r), fh = fw / r;
+                if (_drag is DragMode.NW or DragMode.SW or DragMode.W) l += w - fw;
+                else if (_drag is DragMode.N or DragMode.S) l += (w - fw) / 2;
+                if (_drag is DragMode.NW or DragMode.NE or DragMode.N) t += h - fh;
+                else if (_drag is DragMode.W or DragMode.E) t += (h - fh) / 2;
+                (w, h) = (fw, fh);
+            }
             CropRect = new Rect(l, t, w, h);
         }
 

@@ -193,10 +193,10 @@ public partial class DestinationEditorWindow : Window
         try
         {
             // The null-forgiving operators only silence warnings; a null field or a connect
-            // failure ends up in the catch block.
+            // failure ends up in the catch block. AutoConnect gives null when no setting worked.
             using var client = new AsyncFtpClient(FHost.Text!, FUser.Text!, FPass.Text!,
                 int.TryParse(FPort.Text, out var port) ? port : 21);
-            await client.AutoConnect();
+            if (await client.AutoConnect() is null) throw new InvalidOperationException(Loc.T("No FTP server answered"));
             await client.Disconnect();
             TestResult.Text       = Loc.T("✓ Connected");
             TestResult.Foreground = new SolidColorBrush(Color.FromRgb(52, 199, 89));

@@ -74,8 +74,8 @@ public sealed class PhotosStyleSlider : Control
         // Thumb
         double thumbR = (_dragging ? ThumbSize * 1.15 : ThumbSize) / 2;
         // Keeps the whole thumb inside the bounds. Example: width 100 and radius 7 give a centre
-        // between 7 and 93.
-        double thumbX = Math.Clamp(valueX, thumbR, w - thumbR);
+        // between 7 and 93; a control narrower than the thumb puts the centre at the radius.
+        double thumbX = Math.Clamp(valueX, thumbR, Math.Max(thumbR, w - thumbR));
         ctx.DrawEllipse(Brushes.White, new Pen(new SolidColorBrush(Color.FromArgb(77, 255, 255, 255)), 0.5), new Point(thumbX, cy), thumbR, thumbR);
     }
 

@@ -93,6 +93,28 @@ public class EditingTests
             EditingActions.PendingCrop = new Rect(0.2, 0.2, 0.3, 0.3);
             EditingActions.CancelCrop();
             Assert.Equal(new Rect(0, 0, 0.5, 0.5), edit.CropRect);
+
+            // A handle dragged past the image's edge stops there: the opposite edge stays, and a
+            // locked 1:1 ratio still holds (the 600×400 image sits at 100,100 in the overlay).
+            var overlay = new CropOverlay { ImageBounds = new Rect(100, 100, 600, 400), SourceWidth = 600, SourceHeight = 400 };
+            var win = new Window { Width = 900, Height = 700, Content = overlay };
+            win.Show();
+            void Drag(Point from, Point to) { win.MouseDown(from, MouseButton.Left); win.MouseMove(to); win.MouseUp(to, MouseButton.Left); }
+            overlay.SetRect(new Rect(0.25, 0.25, 0.5, 0.5));
+            Drag(new Point(250, 300), new Point(20, 300));              // W handle past the left edge
+            Assert.Equal((0, 0.75), (overlay.CropRect.X, Math.Round(overlay.CropRect.Right, 9)));
+            overlay.Aspect = CropAspectRatio.R1x1;
+            overlay.SetRect(new Rect(0.25, 0.25, 0.4, 0.6));            // 240×240 px
+            Drag(new Point(490, 440), new Point(790, 440));             // SE handle past the right edge
+            Assert.Equal(overlay.CropRect.Width * 600, overlay.CropRect.Height * 400, 6);
+            Assert.Equal((0.25, 0.25), (overlay.CropRect.X, overlay.CropRect.Y));
+            win.Close();
+
+            // A colour slider narrower than its thumb still draws.
+            var slider = new PhotosStyleSlider();
+            slider.Measure(new Size(10, 18));
+            slider.Arrange(new Rect(0, 0, 10, 18));
+            new Avalonia.Media.Imaging.RenderTargetBitmap(new PixelSize(10, 18)).Render(slider);
         }
         finally
         {

@@ -146,6 +146,15 @@ public class ShellTests
         state.EditingState.IsCropping = true;
         w.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
         Assert.False(state.EditingState.IsCropping);
+
+        // Ctrl+Z in a text field undoes the typing there and leaves the photo's edits alone.
+        state.DisplayMode = Models.DisplayMode.Edit;
+        state.EditingState.PushUndo(); state.EditingState.Exposure = 1;
+        search.Focus();
+        w.KeyTextInput("ab");
+        w.KeyPressQwerty(PhysicalKey.Z, RawInputModifiers.Control);
+        Assert.Equal((1.0, ""), (state.EditingState.Exposure, search.Text ?? ""));
+        state.EditingState.Reset();
         w.Close();
     }
 }
