@@ -145,13 +145,15 @@ public sealed class IptcTagsField : UserControl
         string text = (_input.Text ?? "").Trim().TrimEnd(',').Trim();
         // The input is cleared even when the text is empty or already present.
         _input.Text = "";
-        // Duplicates are rejected using an exact, case-sensitive string match.
-        if (text.Length == 0 || _tags.Contains(text))
+        // Duplicates are rejected using an exact, case-sensitive string match. Pasted text with
+        // inner commas gives one chip per item, as the comma-joined Value splits it there anyway.
+        var added = FaceIptcWriter.SplitList(text).Distinct().Where(t => !_tags.Contains(t)).ToList();
+        if (added.Count == 0)
         {
             return;
         }
 
-        _tags.Add(text);
+        _tags.AddRange(added);
         RebuildChips();
         ValueChanged?.Invoke();
     }

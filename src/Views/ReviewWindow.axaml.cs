@@ -132,6 +132,7 @@ namespace JalraVex.Views
             {
                 ThumbnailService.SetFocusAsset("review", null);  // don't leave a stale prefetch focus behind
                 _currentBitmap?.Dispose();  // the full-size bitmap this window owns
+                _loadedPath = null!;  // a decode still in flight then finds itself stale and disposes its bitmap
                 MediaAsset cur = _session.CurrentAsset;
                 // An empty or finished session hands no asset back, so the library selection is
                 // left as it is.

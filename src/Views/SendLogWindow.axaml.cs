@@ -17,7 +17,10 @@ public partial class SendLogWindow : Window
     {
         InitializeComponent();
         LogItems.ItemsSource = _state.SendLog;
-        _state.SendLog.CollectionChanged += (_, _) => Sync();
+        System.Collections.Specialized.NotifyCollectionChangedEventHandler onChange = (_, _) => Sync();
+        _state.SendLog.CollectionChanged += onChange;
+        // The shared log outlives the window, so the handler leaves with it.
+        Closed += (_, _) => _state.SendLog.CollectionChanged -= onChange;
         ClearButton.Click += (_, _) => _state.SendLog.Clear();
         // Events fire only on later changes, so this covers entries logged before the window
         // opened.

@@ -312,8 +312,11 @@ public partial class SettingsWindow : Window
             C2paKeyStore.Reset(keepDeviceId: true);
             RefreshC2paStatus();
         };
-        // Enrollment can finish after the settings page is already on screen.
-        C2paProvisioner.Enrolled += () => Dispatcher.UIThread.Post(RefreshC2paStatus);
+        // Enrollment can finish after the settings page is already on screen; the static event
+        // lets go of the window when it closes.
+        Action onEnrolled = () => Dispatcher.UIThread.Post(RefreshC2paStatus);
+        C2paProvisioner.Enrolled += onEnrolled;
+        Closed += (_, _) => C2paProvisioner.Enrolled -= onEnrolled;
         RefreshC2paStatus();
     }
 

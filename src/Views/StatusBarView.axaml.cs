@@ -12,7 +12,11 @@ public partial class StatusBarView : UserControl
     public StatusBarView()
     {
         InitializeComponent();
-        _state.PropertyChanged += (_, _) => Sync();
+        System.ComponentModel.PropertyChangedEventHandler onChange = (_, _) => Sync();
+        // The shared state outlives the view, so the handler is held only while the view is in a
+        // window, and a view put back catches up at once.
+        AttachedToVisualTree += (_, _) => { _state.PropertyChanged += onChange; Sync(); };
+        DetachedFromVisualTree += (_, _) => _state.PropertyChanged -= onChange;
         // The shared state may already hold values before any change fires, so sync once now.
         Sync();
     }

@@ -29,8 +29,9 @@ public partial class ToolbarView : UserControl
         if (TopLevel.GetTopLevel(this) is not Window window) return;
 
         var assets = _state.Assets.Where(a => a.IsSelected && !a.IsRemote).ToList();
-        // An empty selection falls back to the view, so a single click exports what is on screen.
-        if (assets.Count == 0)
+        // An empty selection falls back to the view, so a single click exports what is on screen;
+        // a selection of remote items only exports nothing.
+        if (!_state.Assets.Any(a => a.IsSelected))
             assets = _state.ViewAssets.Where(a => !a.IsRemote).ToList();
         if (assets.Count == 0)
         {

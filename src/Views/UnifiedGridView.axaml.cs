@@ -344,8 +344,8 @@ public partial class UnifiedGridView : UserControl
 
         menu.Items.Add(new Separator());
 
-        // File actions are enabled only when at least one target is local; trash passes only the
-        // local ones.
+        // File actions are enabled only when at least one target is local; reveal shows the first
+        // local one and trash passes only the local ones.
         bool canAct = targets.Any(t => !t.IsRemote);
 
         var rename = new MenuItem { Header = Loc.T("Batch Rename…"), IsEnabled = canAct };
@@ -361,7 +361,7 @@ public partial class UnifiedGridView : UserControl
             Header = OperatingSystem.IsMacOS() ? Loc.T("Show in Finder") : Loc.T("Show in Explorer"),
             IsEnabled = canAct
         };
-        reveal.Click += (_, _) => RevealInFileManager(targets[0]);
+        reveal.Click += (_, _) => RevealInFileManager(targets.First(t => !t.IsRemote));
         menu.Items.Add(reveal);
 
         var trash = new MenuItem { Header = Loc.T("Move to Trash"), IsEnabled = canAct };
@@ -407,7 +407,7 @@ public partial class UnifiedGridView : UserControl
         }
         await _state.FlushDirtyMetadataAsync();
         _state.SelectionVersion++;
-        _state.ScanMessage = Loc.T("Applied '{0}' to {1} photo(s)", template.Name, targets.Count);
+        _state.ScanMessage = Loc.T("Applied '{0}' to {1} photo(s)", template.Name, targets.Count(t => !t.IsRemote));
     }
 
     private async Task SaveTemplateFromAsync(MediaAsset asset)

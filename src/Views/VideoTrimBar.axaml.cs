@@ -259,6 +259,9 @@ namespace JalraVex.Views
                 if (cts.IsCancellationRequested) return;
                 await Dispatcher.UIThread.InvokeAsync(() =>
                 {
+                    // Checked again on the UI thread, where LoadVideo cancels, so a newer load that
+                    // started after the check above keeps its own duration.
+                    if (cts.IsCancellationRequested) return;
                     // Field and shared editing state are written only on the UI thread. Until then
                     // `_duration` stays 0, so the labels show 0:00.0 and trimming is refused.
                     _duration = duration;
@@ -272,7 +275,7 @@ namespace JalraVex.Views
                 // A newer load may have started while frames were extracted. Its strip must not
                 // receive this load's frames.
                 if (cts.IsCancellationRequested) return;
-                await Dispatcher.UIThread.InvokeAsync(() => _strip.SetFrames(frames));
+                await Dispatcher.UIThread.InvokeAsync(() => { if (!cts.IsCancellationRequested) _strip.SetFrames(frames); });
             }, cts.Token);
         }
 

@@ -30,7 +30,7 @@ public sealed class SendToPilotWindow : Window
     private readonly ComboBox _companyPicker = new();
     private readonly ComboBox _galleryPicker = new();
     private readonly TextBlock _trayCount = new() { FontSize = 11 };
-    private readonly ProgressBar _progress = new() { IsVisible = false, Height = 6, Margin = new Thickness(16, 4) };
+    private readonly ProgressBar _progress = new() { IsVisible = false, Height = 6, Margin = new Thickness(16, 4), Maximum = 1 };
     private readonly TextBlock _statusLine = new() { IsVisible = false, FontSize = 10, Foreground = new SolidColorBrush(Color.FromArgb(160, 128, 128, 128)), Margin = new Thickness(16, 0) };
     private readonly TextBlock _result = new() { IsVisible = false, FontSize = 12, FontWeight = FontWeight.SemiBold, Margin = new Thickness(16, 4, 16, 0), TextWrapping = TextWrapping.Wrap };
     private readonly DockPanel _shareRow = new() { IsVisible = false, Margin = new Thickness(16, 0) };
@@ -266,8 +266,12 @@ public sealed class SendToPilotWindow : Window
     {
         // Any load failure is treated as "no galleries". The picker then still offers the "no
         // gallery" entry and uploads stay possible.
-        try { _collections = await PilotApiClient.GetCollectionsAsync(companyId); }
-        catch (Exception) { _collections = new(); }
+        List<PilotApiClient.PilotCollection> loaded;
+        try { loaded = await PilotApiClient.GetCollectionsAsync(companyId); }
+        catch (Exception) { loaded = new(); }
+        // A load that ends after the company was changed again is dropped; the newer load fills the picker.
+        if (SelectedCompanyId() != companyId) return;
+        _collections = loaded;
 
         _galleryPicker.Items.Clear();
         _galleryPicker.Items.Add(Loc.T("No gallery (assets only)"));

@@ -253,9 +253,9 @@ public sealed class TemplateManagerWindow : Window
         editItem.Click += async (_, _) => await EditSelectedAsync();
         menu.Items.Add(editItem);
 
-        // Apply is disabled up front when no template is selected or no local photo is selected in
-        // the main window.
-        var applyItem = new MenuItem { Header = Loc.T("Apply to Selection"), IsEnabled = CanApply };
+        // Apply is disabled up front when no template is selected, no local photo is selected in
+        // the main window, or an apply or sync is still running.
+        var applyItem = new MenuItem { Header = Loc.T("Apply to Selection"), IsEnabled = !_busy && CanApply };
         applyItem.Click += async (_, _) => await ApplyToSelectionAsync();
         menu.Items.Add(applyItem);
 
