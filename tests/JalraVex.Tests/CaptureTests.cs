@@ -23,6 +23,13 @@ public class CaptureTests
         Assert.Equal(new byte[] { 0xFF, 0xD8 }, bytes[..2]);
         Assert.Equal(new byte[] { 0xFF, 0xD9 }, bytes[^2..]);
         File.Delete(path!);
+
+        // Closing the window while recording disposes the service: the movie is still finalised.
+        var movie = svc.StartRecording();
+        await Task.Delay(2000);
+        svc.Dispose();
+        Assert.True(File.ReadAllBytes(movie!).AsSpan().IndexOf("moov"u8) >= 0);
+        File.Delete(movie!);
     }
 
     [Fact]

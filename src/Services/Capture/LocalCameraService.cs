@@ -319,14 +319,14 @@ public sealed class LocalCameraService : IDisposable
                 if (read <= 0) break;
                 // Copies byte by byte into a growing list; each frame is then cut off the front.
                 for (var i = 0; i < read; i++) buf.Add(chunk[i]);
-                ExtractFrames(buf);
+                ExtractFrames(buf, ct);
             }
         }
         catch { }
     }
 
     /// <summary>Cuts complete JPEGs (SOI 0xFFD8 .. EOI 0xFFD9) out of the stream buffer.</summary>
-    void ExtractFrames(List<byte> buf)
+    void ExtractFrames(List<byte> buf, CancellationToken ct)
     {
         while (true)
         {
@@ -351,8 +351,9 @@ public sealed class LocalCameraService : IDisposable
             var frame = new byte[len];
             buf.CopyTo(0, frame, 0, len);
             // The whole array reference is swapped under the lock, so readers get a complete frame
-            // and never a partly filled one.
-            lock (_frameLock) _latestJpeg = frame;
+            // and never a partly filled one. A reader already stopped by a restart or switch stores
+            // nothing, so its last buffered frame cannot outlive the clear in StartPreview.
+            lock (_frameLock) if (!ct.IsCancellationRequested) _latestJpeg = frame;
             buf.RemoveRange(0, len);
         }
     }
@@ -414,5 +415,15 @@ public sealed class LocalCameraService : IDisposable
         }
     }
 
-    public void Dispose() => StopProcess();
+    /// <summary>
+    /// A recording in progress is stopped with the quit command, as in StopRecordingAsync, so its
+    /// file is finalised; the preview is not restarted.
+    /// </summary>
+    public void Dispose()
+    {
+        if (!IsRecording) { StopProcess(); return; }
+        IsRecording = false;
+        // Run on the thread pool so the awaits inside never wait for a blocked UI thread.
+        Task.Run(StopProcessGracefulAsync).Wait();
+    }
 }

@@ -214,6 +214,9 @@ public sealed class CanonCaptureWindow : Window
             // downloaded file.
             using var ms = new MemoryStream(File.ReadAllBytes(path));
             (_lastThumb.Source as Bitmap)?.Dispose();
+            // Cleared with the dispose, so a shot that does not decode (a RAW file) leaves an empty
+            // thumbnail rather than a disposed bitmap on screen.
+            _lastThumb.Source = null;
             _lastThumb.Source = new Bitmap(ms);
             _lastThumbBtn.IsVisible = true;
         }
@@ -371,6 +374,8 @@ public sealed class CanonCaptureWindow : Window
         _cam.StopLiveView();
         (_live.Source as Bitmap)?.Dispose();
         (_lastThumb.Source as Bitmap)?.Dispose();
+        foreach (var cell in _filmstrip.Children)
+            if (cell is Border { Child: Image { Source: Bitmap shot } }) shot.Dispose();
     }
 
     // ---- UI building ------------------------------------------------

@@ -271,6 +271,9 @@ public sealed class CaptureWindow : Window
         {
             using var ms = new System.IO.MemoryStream(System.IO.File.ReadAllBytes(path));
             (_thumb.Source as Bitmap)?.Dispose();
+            // Cleared with the dispose, so a capture that does not decode (a video) leaves an empty
+            // thumbnail rather than a disposed bitmap on screen.
+            _thumb.Source = null;
             // Decoded from an in-memory copy so the bitmap holds no handle on the saved file.
             _thumb.Source = new Bitmap(ms);
             _thumbBtn.IsVisible = true;
