@@ -141,6 +141,38 @@ public class FacesTests : IClassFixture<PilotStandIn>
                 }
                 Assert.Contains("Anna Ruiz", keywords);
                 Assert.Contains("Anna Ruiz", asset.IptcKeywords);
+
+                // A large photo shown just before this one decodes slower; this one stays shown.
+                using (var big = new SKBitmap(6000, 4000))
+                using (var data = big.Encode(SKEncodedImageFormat.Jpeg, 92))
+                    File.WriteAllBytes(Path.Combine(dir, "big.jpg"), data.ToArray());
+                lab!.ShowAsset(new MediaAsset { FilePath = Path.Combine(dir, "big.jpg"), Filename = "big.jpg", Type = AssetType.Photo });
+                lab.ShowAsset(asset);
+                var view = lab.GetVisualDescendants().OfType<FaceBBoxView>().Single();
+                var bitmap = typeof(FaceBBoxView).GetField("_bitmap", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+                for (int i = 0; i < 300 && bitmap.GetValue(view) is null; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
+                var shown = bitmap.GetValue(view);
+                for (int i = 0; i < 100; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(20); }
+                Assert.Same(shown, bitmap.GetValue(view));
+
+                // Once the window is closed, a cluster change no longer repaints its card.
+                var shell = lab.GetLogicalDescendants().OfType<Border>().Single(b => b.CornerRadius == new CornerRadius(12));
+                var card = shell.Child;
+                lab.Close();
+                cluster.ShowDiagnostics = true;
+                Dispatcher.UIThread.RunJobs();
+                Assert.Same(card, shell.Child);
+
+                // With the first owner closed, the face service's sign-in prompt goes over the latest one.
+                owner.Close();
+                var owner2 = new Window();
+                owner2.Show();
+                AppState.Shared.PilotConnected = false;
+                FaceLab.OpenFor(asset, owner2);
+                FaceState.Shared.DetectFacesInAsset(asset);
+                Dispatcher.UIThread.RunJobs();
+                Assert.Equal(2, owner2.OwnedWindows.Count);
+                owner2.Close();
             });
         }
         finally
@@ -241,6 +273,10 @@ public class FacesTests : IClassFixture<PilotStandIn>
             await faces.IdentifyUnknownFacesAsync(allowAws: false);
             Assert.Equal("Anna Ruiz", cluster.IdentifiedName);
             Assert.Equal("local", cluster.IdentificationSource);
+
+            await _pilot.AdminAsync("faces", new { active = false });
+            await faces.RecheckClusterAsync(cluster.Id);      // 402: the name found before stays
+            Assert.Equal("Anna Ruiz", cluster.IdentifiedName);
         }
         finally
         {
@@ -279,6 +315,19 @@ public class FacesTests : IClassFixture<PilotStandIn>
             Assert.Equal(2, clusters.Count);
             Assert.Equal(new[] { a1, a2 }, clusters[0].Faces.Select(x => x.SourcePath).Order());
             Assert.Equal(b, clusters[1].Faces.Single().SourcePath);
+
+            // The embedder feeds the model RGB: a skin-coloured square aligned in place embeds as
+            // the same colour put straight into the model.
+            using var skin = new SKBitmap(112, 112);
+            skin.Erase(new SKColor(224, 172, 140));
+            var lm = new Landmarks5(new(38.2946f, 51.6963f), new(73.5318f, 51.5014f), new(56.0252f, 71.7366f),
+                                    new(41.5493f, 92.3655f), new(70.7299f, 92.2041f));
+            float[] Plane(byte v) => Enumerable.Repeat((v - 127.5f) / 127.5f, 112 * 112).ToArray();
+            using var model = new Microsoft.ML.OnnxRuntime.InferenceSession(ArcFaceEmbedder.ModelPath);
+            using var res = model.Run([Microsoft.ML.OnnxRuntime.NamedOnnxValue.CreateFromTensor("input.1",
+                new Microsoft.ML.OnnxRuntime.Tensors.DenseTensor<float>(Plane(224).Concat(Plane(172)).Concat(Plane(140)).ToArray(), [1, 3, 112, 112]))]);
+            var expected = res.First().AsEnumerable<float>().ToArray();
+            Assert.All(ArcFaceEmbedder.Embed(skin, lm).Zip(expected), p => Assert.Equal(p.Second, p.First, 0.001f));
         }
         finally { AppState.Shared.PilotConnected = false; }
     }

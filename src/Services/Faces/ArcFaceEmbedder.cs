@@ -106,7 +106,7 @@ namespace JalraVex.Services.Faces
             // drift result cannot block embedding.
             RunSelfTestOnce(session);
 
-            // 112×112 aligned crop in CHW float32, channels in the bitmap's BGRA byte order.
+            // 112×112 aligned crop in CHW float32, channels in RGB order.
             var input = new DenseTensor<float>(AlignAndTensorize(sourceImage, landmarks),
                                                 new[] { 1, 3, ModelInputSize, ModelInputSize });
 
@@ -183,7 +183,7 @@ namespace JalraVex.Services.Faces
 
         /// <summary>
         /// Build a 112×112 aligned face tensor in NCHW (CHW since batch=1) float32 layout,
-        /// channels in the bitmap's BGRA byte order.
+        /// channels in RGB order (read from the bitmap's BGRA bytes).
         /// Uses inverse bilinear interpolation through the similarity transform that maps the 5
         /// detected landmarks onto the canonical 112-pixel ArcFace template.
         /// </summary>
@@ -285,11 +285,11 @@ namespace JalraVex.Services.Faces
                             return (byte)Math.Max(0, Math.Min(255, MathF.Round(v)));
                         }
 
-                        // Bitmap byte 0 is blue in BGRA, so channel 0 of the tensor holds blue
-                        // despite the variable name.
-                        byte r = Lerp(0);
+                        // Bitmap byte 0 is blue and byte 2 red in BGRA; the model takes red as
+                        // channel 0.
+                        byte r = Lerp(2);
                         byte g = Lerp(1);
-                        byte bb = Lerp(2);
+                        byte bb = Lerp(0);
 
                         // Normalise to (x - 127.5) / 127.5 → [-1, +1].
                         output[0 * 12544 + dstIdx] = (r - 127.5f) * invScale;

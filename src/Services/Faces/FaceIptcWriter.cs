@@ -36,9 +36,8 @@ public static class FaceIptcWriter
     public static string MergeIntoList(string joined, string name)
     {
         List<string> items = SplitList(joined).ToList();
-        // Contains is case-sensitive while the sort ignores case, so "anna" and "Anna" can both
-        // end up in the list.
-        if (!items.Contains(name)) items.Add(name);
+        // Contains ignores case like the sort, so "Anna" is not added beside an existing "anna".
+        if (!items.Contains(name, StringComparer.OrdinalIgnoreCase)) items.Add(name);
         items.Sort(StringComparer.OrdinalIgnoreCase);
         return string.Join(", ", items);
     }
@@ -91,11 +90,15 @@ public static class FaceIptcWriter
             {
                 using var p = System.Diagnostics.Process.Start(psi);
                 if (p == null) return false;
-                // The exit code is read even when the 30-second wait times out; reading it from a
-                // process still running throws, which lands in the catch below.
-                p.WaitForExit(30_000);
+                // Stderr is read while exiftool runs, so many warnings cannot fill the pipe and
+                // stall it.
+                var stderr = p.StandardError.ReadToEndAsync();
+                // A run past the 30-second wait is killed, so it cannot rewrite the file after the
+                // failure is reported; its exit code is then non-zero, or reading it throws into
+                // the catch below.
+                if (!p.WaitForExit(30_000)) p.Kill(entireProcessTree: true);
                 if (p.ExitCode != 0)
-                    MetadataWriter.ReportWriteFailure(asset.Filename, p.StandardError.ReadToEnd().Trim());
+                    MetadataWriter.ReportWriteFailure(asset.Filename, stderr.Result.Trim());
                 return p.ExitCode == 0;
             });
         }

@@ -145,9 +145,9 @@ public sealed partial class FaceState : ObservableObject {
             list = new List<string>();
             _folderRoster[folderPath] = list;
         }
-        // This duplicate check is case-sensitive, while the sort and the folder keys ignore case.
-        // "anna" and "Anna" would both be kept.
-        if (list.Contains(trimmed)) return;
+        // The duplicate check ignores case like the sort and the folder keys, so "anna" after
+        // "Anna" is not kept twice.
+        if (list.Contains(trimmed, StringComparer.OrdinalIgnoreCase)) return;
         list.Add(trimmed);
         // Sorting after every add keeps the roster in case-insensitive alphabetical order for
         // suggestion lists.
@@ -341,7 +341,12 @@ public sealed partial class FaceState : ObservableObject {
         // Wipe previous results so the badge transitions through "—" while
         // we're waiting on Pilot. Otherwise stale green color sits there
         // until the response lands (and looks like the recheck button is
-        // a no-op when the response is slow).
+        // a no-op when the response is slow). They are put back when the
+        // request fails or brings no result for this cluster.
+        var previous = (cluster.IdentifiedName, cluster.IdentifiedPersonId, cluster.IdentificationSource,
+            cluster.Confidence, cluster.AwsSuggestionName, cluster.AwsSuggestionConfidence);
+        void RestorePrevious() => (cluster.IdentifiedName, cluster.IdentifiedPersonId, cluster.IdentificationSource,
+            cluster.Confidence, cluster.AwsSuggestionName, cluster.AwsSuggestionConfidence) = previous;
         cluster.IdentifiedName = null;
         cluster.IdentifiedPersonId = null;
         cluster.IdentificationSource = null;
@@ -372,6 +377,7 @@ public sealed partial class FaceState : ObservableObject {
                 if (result == null) {
                     Console.WriteLine($"[FTX-Faces] recheck {clusterId}: server returned no result");
                     FaceStatusMessage = "Recheck returned no result — check Pilot logs";
+                    RestorePrevious();
                     return;
                 }
                 if (result.Match is { } m) {
@@ -406,6 +412,7 @@ public sealed partial class FaceState : ObservableObject {
                     FacialRecognitionNotActive = true;
                 }
                 FaceStatusMessage = $"Recheck failed: {ex.Message}";
+                RestorePrevious();
             });
         } finally {
             // Runs through the Dispatcher because IsRechecking drives the UI and this code may
@@ -469,6 +476,7 @@ public sealed partial class FaceState : ObservableObject {
                 $"(was correcting from {wrongId?.ToString() ?? "—"})");
         } catch (Exception ex) {
             Console.WriteLine($"[FTX-Faces] correction push failed: {ex.Message}");
+            await Dispatcher.UIThread.InvokeAsync(() => FaceStatusMessage = $"Save to Pilot failed: {ex.Message}");
         }
     }
 }

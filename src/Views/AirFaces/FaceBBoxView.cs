@@ -37,13 +37,17 @@ public sealed class FaceBBoxView : Control
     /// </summary>
     private Bitmap? _bitmap;
     private int _pixelW, _pixelH;
+    /// <summary>Counts Load calls; only the latest load's result is shown.</summary>
+    private int _loads;
 
     /// <summary>Load the source file off-UI-thread, convert to an
     /// Avalonia bitmap, and trigger a repaint.</summary>
     public void Load(string path)
     {
-        // Cleared first so the previous photo is not shown under the new path's boxes while
-        // decoding runs.
+        // Cleared (and freed) first so the previous photo is not shown under the new path's boxes
+        // while decoding runs.
+        var load = ++_loads;
+        _bitmap?.Dispose();
         _bitmap = null;
         InvalidateVisual();
         _ = Task.Run(() =>
@@ -53,9 +57,10 @@ public sealed class FaceBBoxView : Control
             if (bmp is null) return;
             var avaloniaBmp = ImageDecoder.ToAvaloniaPublic(bmp);
             // Fields are set and the repaint requested on the UI thread, since Render reads them
-            // there. A slow earlier load can post after a later one and win.
+            // there. A slow earlier load that posts after a later Load is dropped.
             Dispatcher.UIThread.Post(() =>
             {
+                if (load != _loads) { avaloniaBmp.Dispose(); return; }
                 _bitmap = avaloniaBmp;
                 _pixelW = avaloniaBmp.PixelSize.Width;
                 _pixelH = avaloniaBmp.PixelSize.Height;

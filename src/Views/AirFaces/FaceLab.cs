@@ -23,6 +23,8 @@ public static class FaceLab
     /// Guards against subscribing the login handler more than once across repeated opens.
     /// </summary>
     private static bool _loginHooked;
+    /// <summary>The window of the latest open; the login prompt shows over it.</summary>
+    private static Window? _owner;
 
     public static void OpenFor(MediaAsset? asset, Window owner)
     {
@@ -38,13 +40,14 @@ public static class FaceLab
 
         // Hook the face service's login request once, so later detection
         // attempts that need a login can show the prompt.
+        _owner = owner;
         if (!_loginHooked)
         {
             _loginHooked = true;
-            // The handler is attached once and keeps the owner from the first call, so later
-            // prompts are shown over that window.
+            // The handler is attached once and reads the owner of the latest call, so a prompt
+            // never goes to a window closed since the first call.
             FaceState.Shared.PilotLoginRequired += () =>
-                Avalonia.Threading.Dispatcher.UIThread.Post(() => ShowLoginAlert(owner));
+                Avalonia.Threading.Dispatcher.UIThread.Post(() => ShowLoginAlert(_owner!));
         }
 
         // Without a Pilot connection the window never opens; only the sign-in prompt appears.

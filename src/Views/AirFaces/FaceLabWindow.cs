@@ -48,6 +48,8 @@ public sealed class FaceLabWindow : Window
     // subscription wired in RebuildCards to repaint only the affected card
     // when the cluster's properties change.
     private readonly Dictionary<string, Border> _cardShells = new(StringComparer.Ordinal);
+    // The per-cluster handlers of the current board, removed on every rebuild and on close.
+    private readonly Dictionary<FaceCluster, PropertyChangedEventHandler> _cardHandlers = new();
 
     public FaceLabWindow(MediaAsset asset)
     {
@@ -514,6 +516,7 @@ public sealed class FaceLabWindow : Window
         // The shell map is cleared together with the cards. A handler from an earlier build whose
         // cluster is no longer on this photo then finds no shell and does nothing.
         _cardShells.Clear();
+        UnhookCards();
         if (myClusters.Count == 0)
         {
             _cards.Children.Add(new StackPanel
@@ -555,11 +558,13 @@ public sealed class FaceLabWindow : Window
 
             // Repaint only this card when the cluster changes, looking the
             // shell up by id so a rebuilt board repaints its current shell.
-            cluster.PropertyChanged += (_, _) => Dispatcher.UIThread.Post(() =>
+            PropertyChangedEventHandler handler = (_, _) => Dispatcher.UIThread.Post(() =>
             {
                 if (_cardShells.TryGetValue(cluster.Id, out var capturedShell))
                     FillCard(capturedShell, cluster);
             });
+            cluster.PropertyChanged += handler;
+            _cardHandlers[cluster] = handler;
 
             FillCard(shell, cluster);
             _cards.Children.Add(shell);
@@ -1033,6 +1038,13 @@ public sealed class FaceLabWindow : Window
         _faces.ClustersChanged -= OnClustersChanged;
         _faces.RosterChanged -= RebuildRoster;
         _faces.PropertyChanged -= OnFacesPropertyChanged;
+        UnhookCards();
+    }
+
+    private void UnhookCards()
+    {
+        foreach (var (cluster, handler) in _cardHandlers) cluster.PropertyChanged -= handler;
+        _cardHandlers.Clear();
     }
 
     private void OnWindowKeyDown(object? sender, KeyEventArgs e)

@@ -215,10 +215,11 @@ public sealed class ManualFaceMarkerWindow : Window
         }
         catch (Exception ex)
         {
-            _status.Text = Loc.T("Error: {0}", ex.Message);
-            // Unlocks the buttons so the user can retry or change the selection.
+            // Unlocks the buttons so the user can retry or change the selection; the error is set
+            // after SyncFooter, which would otherwise overwrite it with the selection size.
             _processing = false;
             SyncFooter();
+            _status.Text = Loc.T("Error: {0}", ex.Message);
         }
     }
 }

@@ -58,6 +58,7 @@ namespace JalraVex.Views.AirFaces
                 var avBmp = ImageDecoder.ToAvaloniaPublic(b);
                 Dispatcher.UIThread.Post(() =>
                 {
+                    _bitmap?.Dispose();
                     _bitmap = avBmp;
                     _pxW = avBmp.PixelSize.Width;
                     _pxH = avBmp.PixelSize.Height;
