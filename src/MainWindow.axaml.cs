@@ -432,8 +432,9 @@ public partial class MainWindow : Window
                     else if (e.Source is not TextBox) { _state.AddSelectionToTray(); e.Handled = true; } break;
                 // Undo and redo act only in Edit or Full mode and outside a text field, which keeps
                 // Cmd+Z for its own text undo; elsewhere Cmd+Z is left unhandled.
-                case Key.Z: if (!shift && !alt && !inTextBox && _state.DisplayMode is DisplayMode.Edit or DisplayMode.Full) { _state.EditingState.Undo(); e.Handled = true; }
-                    else if (shift && !alt && !inTextBox && _state.DisplayMode is DisplayMode.Edit or DisplayMode.Full) { _state.EditingState.Redo(); e.Handled = true; } break;
+                case Key.Z: if (inTextBox) break;
+                    if (!shift && !alt && _state.DisplayMode is DisplayMode.Edit or DisplayMode.Full) { _state.EditingState.Undo(); e.Handled = true; }
+                    else if (shift && !alt && _state.DisplayMode is DisplayMode.Edit or DisplayMode.Full) { _state.EditingState.Redo(); e.Handled = true; } break;
                 // Inside a text field the brackets are left for text input.
                 case Key.OemOpenBrackets: if (inTextBox) break; EditingActions.RotateBy(-90); e.Handled = true; break;
                 case Key.OemCloseBrackets: if (inTextBox) break; EditingActions.RotateBy(90); e.Handled = true; break;
